@@ -1,0 +1,15 @@
+using System.Security.Cryptography;
+using Pelnoro.Application.Notifications;
+using Pelnoro.Application.Persistence;
+using Pelnoro.Application.Security;
+using Pelnoro.Shared.Auth;
+using QRCoder;
+
+namespace Pelnoro.Application.Auth;
+
+/// <summary>
+/// Issuer text and challenge duration, in minutes, for MfaService.
+/// </summary>
+public sealed record MfaServiceOptions(
+    string Issuer,
+    int ChallengeMinutes);

@@ -1,0 +1,7 @@
+using Microsoft.AspNetCore.Components;
+
+namespace Pelnoro.UI.Layout;
+
+public partial class AuthLayout : LayoutComponentBase
+{
+}
