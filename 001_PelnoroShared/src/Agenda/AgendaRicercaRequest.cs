@@ -74,7 +74,7 @@ public sealed record AgendaRicercaRequest
         return FiltriGriglia.LeggiOid(
             PosizioniOid,
             PosizioneOid,
-            consentiTuttiResponsabili: false);
+            ammettiDaAssegnare: false);
     }
 
     /// <returns>
@@ -82,11 +82,11 @@ public sealed record AgendaRicercaRequest
     /// </returns>
     public int[] LeggiResponsabili()
     {
-        // Managers pass true for consentiTuttiResponsabili, while positions pass false.
+        // Managers pass true for ammettiDaAssegnare, while positions pass false.
         return FiltriGriglia.LeggiOid(
             ResponsabiliOid,
             ResponsabileOid,
-            consentiTuttiResponsabili: true);
+            ammettiDaAssegnare: true);
     }
 
     /// <returns>

@@ -2,13 +2,12 @@ namespace Pelnoro.Shared.Preferenze;
 
 public enum OperazioneSelezioneGriglia
 {
-    Guida,
-    Toggle,
-    IncludiIntervallo,
-    EscludiIntervallo,
-    SelezionaTutti,
-    DeselezionaTutti,
-    Completa
+    /// <summary>
+    /// Numbering starts at 1, so default(0) matches no defined operation.
+    /// </summary>
+    ImpostaRiga = 1,
+    SelezionaRisultati = 2,
+    DeselezionaTutto = 3
 }
 
 /// <summary>
@@ -31,7 +30,7 @@ public static class FiltriGriglia
 
 /// <summary>
 /// Aggiornamento unico della selezione griglia. Nel solo caso
-/// <see cref="OperazioneSelezioneGriglia.Guida"/> il client invia anche i filtri effettivi;
+/// <see cref="OperazioneSelezioneGriglia.SelezionaRisultati"/> il client invia anche i filtri effettivi;
 /// l'API ricava il perimetro e il server aggiorna PreferenzeUtente atomicamente.
 /// </summary>
 /// <typeparam name="TFiltro">DTO dei filtri della griglia in guida.</typeparam>

@@ -245,7 +245,7 @@ ORDER BY {{CreaOrdinamentoAgenda(richiesta.Ordinamento)}}, S.OID
         await VerificaSchemaAgendaAsync(connection, cancellationToken);
         switch (richiesta.Operazione)
         {
-            case OperazioneSelezioneGriglia.Imposta:
+            case OperazioneSelezioneGriglia.ImpostaRiga:
                 // Imposta needs a positive Oid; otherwise it returns false.
                 if (richiesta.Oid > 0)
                 {
@@ -265,7 +265,7 @@ ORDER BY {{CreaOrdinamentoAgenda(richiesta.Ordinamento)}}, S.OID
                 }
 
                 break;
-            case OperazioneSelezioneGriglia.Aggiungi:
+            case OperazioneSelezioneGriglia.SelezionaRisultati:
                 if (richiesta.Filtri is not null)
                 {
                     // This mirrors the empty grid case: when the filters could show no rows,
@@ -288,7 +288,7 @@ LEFT JOIN AGENDA_AVVOCATO A ON A.OID = S.AVVOCATO_OID
                 }
 
                 break;
-            case OperazioneSelezioneGriglia.Svuota:
+            case OperazioneSelezioneGriglia.DeselezionaTutto:
                 await SelezioneGriglia.SvuotaAsync(connection, utente, tuttiTipi: true, cancellationToken);
                 return true;
         }
@@ -345,7 +345,7 @@ LEFT JOIN AGENDA_AVVOCATO A ON A.OID = S.AVVOCATO_OID
 
         // The custom range has inclusive bounds, each optional. It does not add TerminiDaSeguire,
         // so any state and archive status can match.
-        if (richiesta.Termine == AgendaFiltroTermine.Personalizzato)
+        if (richiesta.Termine == AgendaFiltroTermine.Intervallo)
         {
             if (richiesta.IntervalloTermineInvertito())
             {
@@ -366,23 +366,23 @@ LEFT JOIN AGENDA_AVVOCATO A ON A.OID = S.AVVOCATO_OID
         else if (richiesta.Termine != AgendaFiltroTermine.Tutti && Enum.IsDefined(richiesta.Termine))
         {
             condizioni.Add(TerminiDaSeguire);
-            // With today on 10 March, Prossimi covers 11–17 March and Futuri starts on 18 March.
+            // With today on 10 March, Imminenti covers 11–17 March and Regolari starts on 18 March.
             // Any other defined value covers 10–17 March inclusive.
             condizioni.Add(richiesta.Termine switch
             {
-                AgendaFiltroTermine.Scaduti => "S.TERMINE_REALE < CAST(@OGGI AS DATE)",
+                AgendaFiltroTermine.Superati => "S.TERMINE_REALE < CAST(@OGGI AS DATE)",
                 AgendaFiltroTermine.Oggi => "S.TERMINE_REALE = CAST(@OGGI AS DATE)",
-                AgendaFiltroTermine.Prossimi => "S.TERMINE_REALE > CAST(@OGGI AS DATE) AND S.TERMINE_REALE <= CAST(@LIMITE AS DATE)",
-                AgendaFiltroTermine.Futuri => "S.TERMINE_REALE > CAST(@LIMITE AS DATE)",
+                AgendaFiltroTermine.Imminenti => "S.TERMINE_REALE > CAST(@OGGI AS DATE) AND S.TERMINE_REALE <= CAST(@LIMITE AS DATE)",
+                AgendaFiltroTermine.Regolari => "S.TERMINE_REALE > CAST(@LIMITE AS DATE)",
                 _ => "S.TERMINE_REALE BETWEEN CAST(@OGGI AS DATE) AND CAST(@LIMITE AS DATE)"
             });
-            // Parameters are added only for the placeholders the chosen condition uses. Futuri
-            // uses only LIMITE, while Scaduti and Oggi use only OGGI.
-            if (richiesta.Termine != AgendaFiltroTermine.Futuri)
+            // Parameters are added only for the placeholders the chosen condition uses. Regolari
+            // uses only LIMITE, while Superati and Oggi use only OGGI.
+            if (richiesta.Termine != AgendaFiltroTermine.Regolari)
             {
                 parametri.Add(("OGGI", oggi));
             }
-            if (richiesta.Termine is not AgendaFiltroTermine.Scaduti and not AgendaFiltroTermine.Oggi)
+            if (richiesta.Termine is not AgendaFiltroTermine.Superati and not AgendaFiltroTermine.Oggi)
             {
                 parametri.Add(("LIMITE", oggi.AddDays(7)));
             }

@@ -17,11 +17,11 @@ public sealed record DesktopAuthenticationResult(
     /// A failure still reports Completed as its next step.
     /// </summary>
     public static DesktopAuthenticationResult Failed(string message) =>
-        new(false, message, LoginNextStep.Completed, null, null);
+        new(false, message, LoginNextStep.Authenticated, null, null);
 
     public static DesktopAuthenticationResult PasswordChangeRequired(int userOid) =>
         new(true, null, LoginNextStep.PasswordChangeRequired, userOid, null);
 
     public static DesktopAuthenticationResult Authenticated(UserInfo user) =>
-        new(true, null, LoginNextStep.Completed, user.Oid, user);
+        new(true, null, LoginNextStep.Authenticated, user.Oid, user);
 }

@@ -158,7 +158,7 @@ public class CambiaPassword : ComponentBase
                 model.NuovaPassword,
                 model.ConfermaPassword);
             // Both ChangePassword and Mfa lead to the MFA page, carrying the checked return URL.
-            if (next is LoginNextStep.ChangePassword or LoginNextStep.Mfa)
+            if (next is LoginNextStep.PasswordChangeRequired or LoginNextStep.MfaSetupRequired or LoginNextStep.MfaVerificationRequired)
             {
                 Navigation.NavigateTo(WithReturnUrl("/mfa"), forceLoad: false, replace: true);
             }

@@ -171,14 +171,14 @@ public class Login : ComponentBase
         var result = await AuthState.LoginAsync(model, rememberMe);
         switch (result)
         {
-            case LoginNextStep.Completed:
+            case LoginNextStep.Authenticated:
                 Navigation.NavigateTo(Destination(), forceLoad: false, replace: true);
                 break;
-            case LoginNextStep.MustChangePassword:
+            case LoginNextStep.PasswordChangeRequired:
                 Navigation.NavigateTo(WithReturnUrl("/cambia-password"), forceLoad: false, replace: true);
                 break;
             // Both MFA setup and MFA verification are handled by the same page.
-            case LoginNextStep.MfaSetupRequired or LoginNextStep.MfaRequired:
+            case LoginNextStep.MfaSetupRequired or LoginNextStep.MfaVerificationRequired:
                 Navigation.NavigateTo(WithReturnUrl("/mfa"), forceLoad: false, replace: true);
                 break;
             // Any other result counts as a failed sign-in, and the session's own error is

@@ -850,7 +850,7 @@ public class Pratiche : ComponentBase, IDisposable
     }
 
     Task SetRowSelectionAsync(PraticaElencoDto pratica, bool selezionata) =>
-        UpdateSelectionAsync(new AggiornaSelezioneGrigliaRequest<PraticheSearchOptions>(OperazioneSelezioneGriglia.Imposta)
+        UpdateSelectionAsync(new AggiornaSelezioneGrigliaRequest<PraticheSearchOptions>(OperazioneSelezioneGriglia.ImpostaRiga)
         {
             Oid = pratica.Oid,
             TipoProcedura = pratica.TipoProcedura,
@@ -858,10 +858,10 @@ public class Pratiche : ComponentBase, IDisposable
         });
 
     Task SelectAllAsync() => !soloSelezionate
-        ? UpdateSelectionAsync(new AggiornaSelezioneGrigliaRequest<PraticheSearchOptions>(OperazioneSelezioneGriglia.Seleziona) { Filtri = BuildSearchOptions() })
+        ? UpdateSelectionAsync(new AggiornaSelezioneGrigliaRequest<PraticheSearchOptions>(OperazioneSelezioneGriglia.SelezionaRisultati) { Filtri = BuildSearchOptions() })
         : Task.CompletedTask;
 
-    Task ClearSelectionAsync() => UpdateSelectionAsync(new AggiornaSelezioneGrigliaRequest<PraticheSearchOptions>(OperazioneSelezioneGriglia.Deseleziona));
+    Task ClearSelectionAsync() => UpdateSelectionAsync(new AggiornaSelezioneGrigliaRequest<PraticheSearchOptions>(OperazioneSelezioneGriglia.DeselezionaTutto));
 
     async Task UpdateSelectionAsync(AggiornaSelezioneGrigliaRequest<PraticheSearchOptions> richiesta)
     {
@@ -878,7 +878,7 @@ public class Pratiche : ComponentBase, IDisposable
                 return;
             }
             error = null;
-            if (richiesta.Operazione == OperazioneSelezioneGriglia.Imposta)
+            if (richiesta.Operazione == OperazioneSelezioneGriglia.ImpostaRiga)
             {
                 // Rows are identified by procedure type and Oid together, matching the row key
                 // used when rendering.
@@ -894,12 +894,12 @@ public class Pratiche : ComponentBase, IDisposable
             }
             // Clearing the selection while showing only selected rows would leave nothing to show.
             // The mode is switched off, and that reloads the full filtered list.
-            if (soloSelezionate && richiesta.Operazione == OperazioneSelezioneGriglia.Deseleziona)
+            if (soloSelezionate && richiesta.Operazione == OperazioneSelezioneGriglia.DeselezionaTutto)
             {
                 await SetSelectionFilterAsync(false);
                 return;
             }
-            var selezionata = richiesta.Operazione == OperazioneSelezioneGriglia.Seleziona;
+            var selezionata = richiesta.Operazione == OperazioneSelezioneGriglia.SelezionaRisultati;
             // Select-all and clear-all update only the rows already loaded. Rows fetched later
             // carry their state from the server.
             for (var index = 0; index < items.Count; index++) items[index] = items[index] with { Selezionata = selezionata };

@@ -72,10 +72,10 @@ public partial class AgendaPanel : IDisposable
       token);
   }
 
-  private readonly GridOrdering<AgendaOrdinamento> ordinamento = new(AgendaOrdinamento.TermineReale);
+  private readonly GridOrdering<AgendaOrdinamento> ordinamento = new(AgendaOrdinamento.Termine);
   private static readonly (AgendaOrdinamento Colonna, string Titolo)[] Colonne =
   [
-    (AgendaOrdinamento.TermineReale, "Termine reale"),
+    (AgendaOrdinamento.Termine, "Termine reale"),
     (AgendaOrdinamento.Posizione, "Posizione"),
     (AgendaOrdinamento.Oggetto, "Oggetto"),
     (AgendaOrdinamento.Responsabile, "Responsabile"),
@@ -84,7 +84,7 @@ public partial class AgendaPanel : IDisposable
   private static readonly (AgendaFiltroTermine Valore, string Titolo)[] FiltriTermineRapidi =
   [
     (AgendaFiltroTermine.Tutti, "Tutti"),
-    (AgendaFiltroTermine.Entro7Giorni, "Entro 7 giorni"),
+    (AgendaFiltroTermine.EntroSetteGiorni, "Entro 7 giorni"),
     (AgendaFiltroTermine.Superati, "Superati"),
     (AgendaFiltroTermine.Oggi, "Oggi"),
     (AgendaFiltroTermine.Imminenti, "Imminenti"),
@@ -133,7 +133,7 @@ public partial class AgendaPanel : IDisposable
   /// </summary>
   private bool DateTermineInvertite => bozzaTermineDa > bozzaTermineA;
 
-  private string EtichettaTermine => termine == AgendaFiltroTermine.IntervalloReale
+  private string EtichettaTermine => termine == AgendaFiltroTermine.Intervallo
     ? "Da – A"
     : FiltriTermineRapidi.First(opzione => opzione.Valore == termine).Titolo;
 
@@ -297,7 +297,7 @@ public partial class AgendaPanel : IDisposable
   }
 
   private Task ImpostaSelezioneAsync(int oid, bool selezionata) => AggiornaSelezioneAsync(
-    new AggiornaSelezioneGrigliaRequest<AgendaRicercaRequest>(OperazioneSelezioneGriglia.Imposta)
+    new AggiornaSelezioneGrigliaRequest<AgendaRicercaRequest>(OperazioneSelezioneGriglia.ImpostaRiga)
     {
       Oid = oid,
       Selezionata = selezionata
@@ -308,7 +308,7 @@ public partial class AgendaPanel : IDisposable
   /// </summary>
   private Task SelezionaTutteAsync() => soloSelezionate
     ? Task.CompletedTask
-    : AggiornaSelezioneAsync(new AggiornaSelezioneGrigliaRequest<AgendaRicercaRequest>(OperazioneSelezioneGriglia.SelezionaOccorrenze)
+    : AggiornaSelezioneAsync(new AggiornaSelezioneGrigliaRequest<AgendaRicercaRequest>(OperazioneSelezioneGriglia.SelezionaRisultati)
       {
         Filtri = PreparaRichiesta()
       });
@@ -332,7 +332,7 @@ public partial class AgendaPanel : IDisposable
       }
 
       errore = null;
-      if (richiesta.Operazione == OperazioneSelezioneGriglia.Imposta)
+      if (richiesta.Operazione == OperazioneSelezioneGriglia.ImpostaRiga)
       {
         var indice = scadenze.FindIndex(item => item.Oid == richiesta.Oid);
         if (indice >= 0)
@@ -354,7 +354,7 @@ public partial class AgendaPanel : IDisposable
       {
         // Only rows already loaded are updated locally. The server applies the operation to the
         // whole filtered set.
-        var selezionata = richiesta.Operazione == OperazioneSelezioneGriglia.SelezionaOccorrenze;
+        var selezionata = richiesta.Operazione == OperazioneSelezioneGriglia.SelezionaRisultati;
         for (var indice = 0; indice < scadenze.Count; indice++)
           scadenze[indice] = scadenze[indice] with { Selezionata = selezionata };
       }
@@ -379,8 +379,8 @@ public partial class AgendaPanel : IDisposable
     if (termineAperto) { ChiudiFiltroTermine(); return; }
     // The draft dates start from the applied range only when a range is the active period.
     // Otherwise they start empty.
-    bozzaTermineDa = termine == AgendaFiltroTermine.IntervalloReale ? termineDa : null;
-    bozzaTermineA = termine == AgendaFiltroTermine.IntervalloReale ? termineA : null;
+    bozzaTermineDa = termine == AgendaFiltroTermine.Intervallo ? termineDa : null;
+    bozzaTermineA = termine == AgendaFiltroTermine.Intervallo ? termineA : null;
     termineAperto = true;
   }
   private void ChiudiFiltroTermine() => termineAperto = false;
@@ -416,16 +416,16 @@ public partial class AgendaPanel : IDisposable
     var vuoto = !bozzaTermineDa.HasValue && !bozzaTermineA.HasValue;
     // Clearing the dates matters only when a range is active. In that case the period returns to
     // Tutti.
-    if (vuoto && termine != AgendaFiltroTermine.IntervalloReale)
+    if (vuoto && termine != AgendaFiltroTermine.Intervallo)
       return Task.CompletedTask;
 
     // Blur and Enter can both fire for the same dates, and unchanged dates must not reload the
     // grid.
-    if (termine == AgendaFiltroTermine.IntervalloReale &&
+    if (termine == AgendaFiltroTermine.Intervallo &&
         termineDa == bozzaTermineDa && termineA == bozzaTermineA)
       return Task.CompletedTask;
 
-    termine = vuoto ? AgendaFiltroTermine.Tutti : AgendaFiltroTermine.IntervalloReale;
+    termine = vuoto ? AgendaFiltroTermine.Tutti : AgendaFiltroTermine.Intervallo;
     termineDa = bozzaTermineDa;
     termineA = bozzaTermineA;
     return FiltriCambiatiAsync();
