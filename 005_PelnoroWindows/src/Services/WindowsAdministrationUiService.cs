@@ -121,12 +121,12 @@ public sealed class WindowsAdministrationUiService(
             : status switch
             {
                 UtenteWriteStatus.NotFound => "Utente non trovato.",
-                UtenteWriteStatus.DuplicatoNome => "Esiste già un utente con questo nome.",
-                UtenteWriteStatus.Conflitto => "L'utente è stato modificato da un'altra postazione. Ricarica e riprova.",
-                UtenteWriteStatus.RuoloNonValido => "Il ruolo selezionato non è valido.",
-                UtenteWriteStatus.UltimoAdminAttivo => "Non è possibile rimuovere l'ultimo amministratore attivo.",
-                UtenteWriteStatus.AutoDisattivazioneNonConsentita => "Non puoi disattivare il tuo account.",
-                UtenteWriteStatus.AutoDeclassamentoNonConsentito => "Non puoi rimuovere il ruolo amministratore dal tuo account.",
+                UtenteWriteStatus.Duplicate => "Esiste già un utente con questo nome.",
+                UtenteWriteStatus.ConcurrencyConflict => "L'utente è stato modificato da un'altra postazione. Ricarica e riprova.",
+                UtenteWriteStatus.InvalidRole => "Il ruolo selezionato non è valido.",
+                UtenteWriteStatus.LastAdmin => "Non è possibile rimuovere l'ultimo amministratore attivo.",
+                UtenteWriteStatus.SelfDeactivate => "Non puoi disattivare il tuo account.",
+                UtenteWriteStatus.SelfDemote => "Non puoi rimuovere il ruolo amministratore dal tuo account.",
                 _ => "Operazione non completata."
             };
 

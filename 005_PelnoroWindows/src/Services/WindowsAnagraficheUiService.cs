@@ -87,9 +87,9 @@ public sealed class WindowsAnagraficheUiService(
             return result.Status switch
             {
                 AnagraficaWriteStatus.Success when result.Value is not null => UiOperationResult<DebitoreDto>.Ok(result.Value),
-                AnagraficaWriteStatus.Conflict => UiOperationResult<DebitoreDto>.Failed(
+                AnagraficaWriteStatus.Duplicate => UiOperationResult<DebitoreDto>.Failed(
                     "Esiste già un soggetto con la stessa denominazione."),
-                AnagraficaWriteStatus.StaleVersion => UiOperationResult<DebitoreDto>.Failed(
+                AnagraficaWriteStatus.ConcurrencyConflict => UiOperationResult<DebitoreDto>.Failed(
                     "Il soggetto è stato modificato da un altro utente. Ricarica i dati e riprova."),
                 AnagraficaWriteStatus.NotFound => UiOperationResult<DebitoreDto>.Failed("Il soggetto non esiste più."),
                 _ => UiOperationResult<DebitoreDto>.Failed("Operazione non completata.")
@@ -118,8 +118,8 @@ public sealed class WindowsAnagraficheUiService(
             return result.Status switch
             {
                 AnagraficaWriteStatus.Success when result.Value is not null => UiOperationResult<PosizioneDto>.Ok(result.Value),
-                AnagraficaWriteStatus.Conflict => UiOperationResult<PosizioneDto>.Failed("Esiste già una posizione con la stessa descrizione."),
-                AnagraficaWriteStatus.StaleVersion => UiOperationResult<PosizioneDto>.Failed(
+                AnagraficaWriteStatus.Duplicate => UiOperationResult<PosizioneDto>.Failed("Esiste già una posizione con la stessa descrizione."),
+                AnagraficaWriteStatus.ConcurrencyConflict => UiOperationResult<PosizioneDto>.Failed(
                     "La posizione è stata modificata da un altro utente. Ricarica i dati e riprova."),
                 AnagraficaWriteStatus.NotFound => UiOperationResult<PosizioneDto>.Failed("La posizione non esiste più."),
                 _ => UiOperationResult<PosizioneDto>.Failed("Operazione non completata.")

@@ -188,16 +188,16 @@ public sealed class WindowsFascicoliUiService(
                 UiOperationResult<FascicoloDettaglioDto>.Ok(result.Value),
             FascicoloWriteStatus.NotFound =>
                 UiOperationResult<FascicoloDettaglioDto>.Failed("Il Fascicolo non esiste più."),
-            FascicoloWriteStatus.DuplicateAffidoId =>
+            FascicoloWriteStatus.DuplicateAffido =>
                 UiOperationResult<FascicoloDettaglioDto>.Failed(
                     "Esiste già un Affido con lo stesso ID in questo Fascicolo."),
             FascicoloWriteStatus.DuplicateNumeroArchivio =>
                 UiOperationResult<FascicoloDettaglioDto>.Failed(
                     "Esiste già un Fascicolo con lo stesso numero archivio."),
-            FascicoloWriteStatus.InvalidData =>
+            FascicoloWriteStatus.InvalidReference =>
                 UiOperationResult<FascicoloDettaglioDto>.Failed(
                     "Verifica debitori, creditori e posizione."),
-            FascicoloWriteStatus.StaleData =>
+            FascicoloWriteStatus.ConcurrencyConflict =>
                 UiOperationResult<FascicoloDettaglioDto>.Failed(
                     "L'Affido è stato modificato da un altro utente. Ricarica e riprova."),
             FascicoloWriteStatus.LastAffido =>

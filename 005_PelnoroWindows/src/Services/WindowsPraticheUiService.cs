@@ -204,16 +204,16 @@ public sealed class WindowsPraticheUiService : IPraticheUiService
         return null;
     }
     /// <summary>
-    /// Ok with a null Value falls through to the generic message.
+    /// Success with a null Value falls through to the generic message.
     /// </summary>
     private static UiOperationResult<PraticaDettaglioDto> Map(PraticaWriteResult result) => result.Status switch
     {
-        PraticaWriteStatus.Ok when result.Value is not null => UiOperationResult<PraticaDettaglioDto>.Ok(result.Value),
+        PraticaWriteStatus.Success when result.Value is not null => UiOperationResult<PraticaDettaglioDto>.Ok(result.Value),
         PraticaWriteStatus.NotFound => UiOperationResult<PraticaDettaglioDto>.Failed("La pratica non esiste più."),
-        PraticaWriteStatus.DuplicateTerzo => UiOperationResult<PraticaDettaglioDto>.Failed("Esiste già un Fascicolo con lo stesso numero archivio."),
+        PraticaWriteStatus.Duplicate => UiOperationResult<PraticaDettaglioDto>.Failed("Esiste già un Fascicolo con lo stesso numero archivio."),
         PraticaWriteStatus.DuplicateAffido => UiOperationResult<PraticaDettaglioDto>.Failed("Gli ID Affido devono essere univoci all'interno del Fascicolo."),
-        PraticaWriteStatus.Inconsistent => UiOperationResult<PraticaDettaglioDto>.Failed("Il Fascicolo deve avere identificazione completa e almeno un Affido."),
-        PraticaWriteStatus.Conflict => UiOperationResult<PraticaDettaglioDto>.Failed("La pratica è stata modificata da un altro utente. Ricarica i dati e riprova."),
+        PraticaWriteStatus.InvalidReference => UiOperationResult<PraticaDettaglioDto>.Failed("Il Fascicolo deve avere identificazione completa e almeno un Affido."),
+        PraticaWriteStatus.ConcurrencyConflict => UiOperationResult<PraticaDettaglioDto>.Failed("La pratica è stata modificata da un altro utente. Ricarica i dati e riprova."),
         _ => UiOperationResult<PraticaDettaglioDto>.Failed("Operazione non completata.")
     };
     private static UiOperationResult<PraticaDettaglioDto> ValidationError(string message, params string[] fields)
