@@ -9,5 +9,5 @@ public interface IDomainFirebirdConnectionFactory
 {
     bool IsDemo { get; }
     FbConnection Create();
-    int ResolveAuditUserOid(int authenticatedUserOid);
+    int ResolveAuditUserOid(int? authenticatedUserOid);
 }
