@@ -1,6 +1,4 @@
-using Pelnoro.Shared.Common;
 using Pelnoro.Shared.Ricorsi;
-using Pelnoro.Shared.Tabelle;
 
 namespace Pelnoro.Application.Ricorsi;
 
