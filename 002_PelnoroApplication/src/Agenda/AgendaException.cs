@@ -25,6 +25,48 @@ internal static partial class AgendaKleosReader
     private static readonly CultureInfo Italiana = CultureInfo.GetCultureInfo("it-IT");
     private static readonly string[] ColonneRichieste = ["Ultimo giorno", "Oggetto", "Stato", "Cliente", "Fascicolo"];
 
+    /// <summary>
+    /// Opens the Kleos workbook within the size limits and reads the first sheet whose header row
+    /// holds every required column.
+    /// </summary>
+    public static IReadOnlyList<AgendaRigaKleos> Leggi(byte[] file)
+    {
+        if (file is null || file.Length == 0 || file.Length > AgendaImportLimiti.MaxFileBytes)
+            throw new AgendaException($"Scegli un file Excel di al massimo {AgendaImportLimiti.MaxFileBytes / 1048576} MB.");
+        XLWorkbook cartella;
+        try
+        {
+            // The expanded size is checked before ClosedXML loads the package, so a small file
+            // that unpacks into a huge one is refused.
+            using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(file), System.IO.Compression.ZipArchiveMode.Read))
+            {
+                if (zip.Entries.Sum(voce => voce.Length) > MaxFileEspanso)
+                    throw new AgendaException("Il file Excel è troppo grande.");
+            }
+            cartella = new XLWorkbook(new MemoryStream(file));
+        }
+        catch (Exception ex) when (ex is not AgendaException)
+        {
+            throw new AgendaException("Il file non è un Excel valido (.xlsx).");
+        }
+
+        using (cartella)
+        {
+            string[]? primeIntestazioni = null;
+            foreach (var foglio in cartella.Worksheets)
+            {
+                var ultimaColonna = foglio.Row(1).LastCellUsed()?.Address.ColumnNumber ?? 0;
+                var intestazioni = Enumerable.Range(1, ultimaColonna).Select(colonna => Testo(foglio.Cell(1, colonna)).Trim()).ToArray();
+                primeIntestazioni ??= intestazioni;
+                if (ColonneRichieste.All(nome => intestazioni.Contains(nome, StringComparer.OrdinalIgnoreCase)))
+                    return LeggiRighe(foglio, intestazioni);
+            }
+
+            var mancanti = ColonneRichieste.Where(nome => primeIntestazioni?.Contains(nome, StringComparer.OrdinalIgnoreCase) != true);
+            throw new AgendaException($"Nel file mancano le colonne: {string.Join(", ", mancanti)}.");
+        }
+    }
+
     private static List<AgendaRigaKleos> LeggiRighe(IXLWorksheet foglio, string[] intestazioni)
     {
         // The result is 1-based, and 0 when the header is absent. Every column read below must
@@ -51,7 +93,9 @@ internal static partial class AgendaKleosReader
                 valori[colFascicolo - 1].Trim(),
                 valori[colOggetto - 1].Trim(),
                 TrovaTermine(oggetto) ?? LeggiData(foglioRiga.Cell(colTermine)),
-                stato == "Non eseguita" ? null : stato);
+                // A "Non eseguita" row keeps its state; only an unknown state is null and goes to
+                // review.
+                stato!);
             var campi = intestazioni.Select((titolo, indice) => new AgendaCampoExcelDto(
                 titolo.Length > 0 ? titolo : $"Colonna {indice + 1}", valori[indice])).ToArray();
             righe.Add(new(riga, valori[colCliente - 1].Trim(), dati, campi));

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Pelnoro.Application.Persistence;
 using Pelnoro.Shared.Auth;
 
 namespace Pelnoro.Application.Auth;
@@ -178,6 +177,10 @@ public sealed class DesktopAuthenticationService
             await WriteAccessLogAsync(user.Oid, user.NomeUtente, false, "Credenziali non valide", now, cancellationToken);
             return DesktopAuthenticationResult.Failed("Credenziali non valide.");
         }
+
+        // A correct password clears the failure count and records the access, so earlier
+        // failures don't make a later single failure lock the account.
+        await repository.UpdateLoginSuccessAsync(user.Oid, now, cancellationToken);
 
         // Expiry is checked only after a correct password. It is logged as a success so the change
         // screen can follow.

@@ -1,7 +1,4 @@
 using System.Security.Cryptography;
-using Pelnoro.Application.Notifications;
-using Pelnoro.Application.Persistence;
-using Pelnoro.Application.Security;
 using Pelnoro.Shared.Auth;
 using QRCoder;
 

@@ -22,7 +22,7 @@ public sealed class PraticaService
         }
 
         // Problems are collected, not thrown. The timeline and phase are still built from whatever
-        // dates are present, so callers must check Errori.
+        // dates are present, so callers must check Errors.
         var errors = new List<string>();
 
         if (request.DataInvioIstanzaPignoramentoMobiliare is not null)
@@ -243,8 +243,8 @@ public sealed class PraticaService
 
             DataInvioIstanza492Bis: request.DataInvioIstanza492Bis,
             DataRestituzioneVerbale492Bis: request.DataRestituzioneVerbale492Bis,
-            DifferenzaGiorni492Bis: differenzaGiorni492Bis,
-            TermineVistoUnep: termineVisto492,
+            GiorniSospensionePrecetto492Bis: differenzaGiorni492Bis,
+            TermineComunicazioneSceltaBeni: termineVisto492,
             DataPerenzioneProrogata: termineIscrizione492,
 
             DataComunicazioneSceltaBeniUnep: request.DataComunicazioneSceltaBeniUnep,
@@ -257,18 +257,19 @@ public sealed class PraticaService
             TermineIscrizioneRuolo: termineIscrizioneRuolo,
 
             DataUdienza: request.DataUdienza,
-            ScadenzaNotificaUdienza30Gg: scadenzaNotificaUdienza,
+            TermineNotificaAvvisoDecreto: scadenzaNotificaUdienza,
 
             DataNotificaAvvisoDecretoUdienza: request.DataNotificaAvvisoDecretoUdienza,
             DataDepositoAvvisoDecretoNotificato: request.DataDepositoAvvisoDecretoNotificato,
-            ScadenzaDepositoUdienza10Gg: scadenzaDepositoUdienza,
+            TermineDepositoAvvisoDecreto: scadenzaDepositoUdienza,
 
             ProceduraDefinita: request.ProceduraDefinita,
-            TipoProcedura: request.TipoProcedura);
+            TipoProcedura: request.TipoProcedura,
+            DataInvioIstanzaPignoramentoMobiliare: null);
 
         return new PraticaCalculationResult(
-            Errori: errors,
-            SegmentoFase: DeterminePhaseCode(timeline),
+            Errors: errors,
+            PhaseCode: DeterminePhaseCode(timeline),
             Timeline: timeline);
     }
 
@@ -368,8 +369,8 @@ public sealed class PraticaService
             DataPerenzionePrecetto: perenzionePrecetto,
             DataInvioIstanza492Bis: null,
             DataRestituzioneVerbale492Bis: null,
-            DifferenzaGiorni492Bis: null,
-            TermineVistoUnep: null,
+            GiorniSospensionePrecetto492Bis: null,
+            TermineComunicazioneSceltaBeni: null,
             DataPerenzioneProrogata: null,
             DataComunicazioneSceltaBeniUnep: null,
             DataInvioAttoPignoramentoUnep: null,
@@ -378,17 +379,17 @@ public sealed class PraticaService
             DataIscrizioneRuolo: request.DataIscrizioneRuolo,
             TermineIscrizioneRuolo: scadenzaIscrizioneRuolo,
             DataUdienza: request.DataUdienza,
-            ScadenzaNotificaUdienza30Gg: null,
+            TermineNotificaAvvisoDecreto: null,
             DataNotificaAvvisoDecretoUdienza: null,
             DataDepositoAvvisoDecretoNotificato: null,
-            ScadenzaDepositoUdienza10Gg: null,
+            TermineDepositoAvvisoDecreto: null,
             ProceduraDefinita: request.ProceduraDefinita,
             TipoProcedura: request.TipoProcedura,
             DataInvioIstanzaPignoramentoMobiliare: request.DataInvioIstanzaPignoramentoMobiliare);
 
         return new PraticaCalculationResult(
-            Errori: errors,
-            SegmentoFase: DeterminePhaseCode(timeline),
+            Errors: errors,
+            PhaseCode: DeterminePhaseCode(timeline),
             Timeline: timeline);
     }
 
@@ -484,9 +485,9 @@ public sealed class PraticaService
         }
 
         return new PraticaDeadline(
-            DataScadenza: candidateDate,
-            Titolo: candidateLabel,
-            Gravita: GetDeadlineStatus(candidateDate.Value, referenceDate));
+            Date: candidateDate,
+            Description: candidateLabel,
+            Status: GetDeadlineStatus(candidateDate.Value, referenceDate));
     }
 
     /// <summary>

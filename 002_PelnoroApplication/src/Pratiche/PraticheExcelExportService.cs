@@ -196,7 +196,8 @@ public sealed class PraticheExcelExportService
         SetSection(sheet, "D17:E17", "Istanza vendita / assegnazione", false);
         SetDateRow(sheet, "D18", "E18", "Art. 497 c.p.c.", practice.TermineArt497Cpc, true);
         SetLabelValue(sheet, "D19", "E19", "Scadenza reale art. 497 c.p.c.", string.Empty);
-        SetDateRow(sheet, "D20", "E20", "Deposito istanza vendita / assegnazione", practice.DataIscrizioneRuolo, false);
+        // No field records this deposit yet, so the row stays empty for the office to fill in.
+        SetDateRow(sheet, "D20", "E20", "Deposito istanza vendita / assegnazione", null, false);
 
         SetSection(sheet, "A22:B22", "Udienza e notifica", IsCurrentSection(practice, PracticeSection.Udienza));
         SetDateRow(sheet, "A23", "B23", "Data udienza", practice.DataUdienza, false);
