@@ -78,7 +78,7 @@ public class PelnoroShell : ComponentBase, IDisposable
             __builder.AddAttribute(17, "type", "button");
             __builder.AddAttribute(18, "class", "menu-toggle");
             __builder.AddAttribute(19, "aria-label", "Apri menu");
-            __builder.AddAttribute(20, "aria-expanded", menuOpen);
+            __builder.AddAttribute(20, "aria-expanded", menuOpen ? "true" : "false");
             __builder.AddAttribute(21, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleMenu));
             __builder.OpenComponent<global::Pelnoro.UI.Components.Navigation.AppIcon>(22);
             __builder.AddComponentParameter(23, "Name", "menu");

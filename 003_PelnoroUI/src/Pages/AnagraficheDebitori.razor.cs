@@ -191,7 +191,7 @@ public class AnagraficheDebitori : ComponentBase, IDisposable
         try
         {
             // At most 50 rows are shown. An empty search is still sent as is.
-            var result = await ApiClient.SearchAsync(search, includeInactive, take: 50);
+            var result = await ApiClient.SearchAsync(search, includeInactive, limit: 50);
             if (result.Success && result.Value is not null)
             {
                 items = result.Value;
@@ -317,7 +317,7 @@ public class AnagraficheDebitori : ComponentBase, IDisposable
     {
         // Includes deactivated entries so a duplicate name is found even when it is hidden from
         // the list.
-        var result = await ApiClient.SearchAsync(value, includeInactive: true, take: 6);
+        var result = await ApiClient.SearchAsync(value, includeInactive: true, limit: 6);
         if (!result.Success || result.Value is null)
             return [];
 

@@ -333,7 +333,7 @@ public class AnagrafichePosizioni : ComponentBase, IDisposable
     {
         // Inactive entries are included so that a new name similar to a deactivated one is also
         // flagged.
-        var result = await ApiClient.SearchAsync(value, includeInactive: true, maxCount: 6);
+        var result = await ApiClient.SearchAsync(value, includeInactive: true, limit: 6);
         if (!result.Success || result.Value is null)
         {
             return Array.Empty<string>();

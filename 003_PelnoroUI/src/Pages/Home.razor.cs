@@ -147,7 +147,7 @@ public class Home : ComponentBase
         builder.OpenElement(0, "button");
         builder.AddAttribute(1, "type", "button");
         builder.AddAttribute(2, "class", "feature-card " + (selected ? "selected" : null));
-        builder.AddAttribute(3, "aria-pressed", selected);
+        builder.AddAttribute(3, "aria-pressed", selected ? "true" : "false");
         // While the list reports selection-only mode, the filters are locked. SelectType checks
         // the same flag.
         builder.AddAttribute(4, "disabled", soloPraticheSelezionate);

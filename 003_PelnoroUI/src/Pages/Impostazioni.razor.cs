@@ -61,7 +61,7 @@ public class Impostazioni : ComponentBase, IDisposable
             builder.OpenElement(12, "button");
             builder.AddAttribute(13, "type", "button");
             builder.AddAttribute(14, "class", "theme-card " + (selected ? "selected" : null));
-            builder.AddAttribute(15, "aria-pressed", selected);
+            builder.AddAttribute(15, "aria-pressed", selected ? "true" : "false");
             // All cards are disabled while a save is in flight, which stops a second ChangeAsync
             // from starting before the first returns.
             builder.AddAttribute(16, "disabled", saving);

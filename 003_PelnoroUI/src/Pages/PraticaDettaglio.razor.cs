@@ -550,7 +550,7 @@ public partial class PraticaDettaglio : ComponentBase, IDisposable
             archived = detail.Archiviata;
             eliminated = detail.Eliminata;
             model.Versione = detail.Versione;
-            dirty = false;
+            // Unsaved edits stay in the form (and keep the leave guard) until they are saved.
             archiveDialogOpen = false;
         }
         finally
@@ -602,7 +602,7 @@ public partial class PraticaDettaglio : ComponentBase, IDisposable
             archived = detail.Archiviata;
             eliminated = detail.Eliminata;
             model.Versione = detail.Versione;
-            dirty = false;
+            // Unsaved edits stay in the form (and keep the leave guard) until they are saved.
             deleteDialogOpen = false;
         }
         finally

@@ -261,7 +261,7 @@ public class Pratiche : ComponentBase, IDisposable
             builder.OpenElement(2, "button");
             builder.AddAttribute(3, "type", "button");
             builder.AddAttribute(4, "class", "primary-button inline button-link practice-list-create-button");
-            builder.AddAttribute(5, "aria-expanded", newMenuOpen);
+            builder.AddAttribute(5, "aria-expanded", newMenuOpen ? "true" : "false");
             builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleNewMenu));
             builder.OpenComponent<AppIcon>(7);
             builder.AddComponentParameter(8, "Name", "plus");
@@ -1056,8 +1056,11 @@ public class Pratiche : ComponentBase, IDisposable
         }
     }
 
-    void Open(PraticaElencoDto item) => Navigation.NavigateTo(
-        $"{DetailPath(item.TipoProcedura)}/{item.Oid}");
+    void Open(PraticaElencoDto item)
+    {
+        if (DetailPath(item.TipoProcedura) is { } path)
+            Navigation.NavigateTo($"{path}/{item.Oid}");
+    }
 
     void ToggleNewMenu()
     {
@@ -1094,13 +1097,14 @@ public class Pratiche : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Procedure types without their own entry, including OPPOSIZIONE, open under "/pratiche".
+    /// Procedure types without a detail page, such as OPPOSIZIONE, have no path and do not open.
     /// </summary>
-    static string DetailPath(string tipoProcedura) => tipoProcedura switch
+    static string? DetailPath(string tipoProcedura) => tipoProcedura switch
     {
         "RICORSO_DECRETO_INGIUNTIVO" => "/ricorsi",
+        "PIGNORAMENTO_PRESSO_TERZI" => "/pratiche",
         "PIGNORAMENTO_MOBILIARE" => "/pignoramenti-mobiliari",
-        _ => "/pratiche"
+        _ => null
     };
 
     static string TypeAbbreviation(string tipoProcedura) => tipoProcedura switch

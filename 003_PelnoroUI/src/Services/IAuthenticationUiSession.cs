@@ -10,7 +10,10 @@ public interface IAuthenticationUiSession
     bool RequiresMfaVerification { get; }
     bool SupportsRememberMe { get; }
     MfaSetupInfo? MfaSetup { get; }
-    IReadOnlyList<string> RecoveryCodes { get; }
+    /// <summary>
+    /// Null when there are no recovery codes to show.
+    /// </summary>
+    IReadOnlyList<string>? RecoveryCodes { get; }
     string? LastError { get; }
 
     /// <summary>

@@ -3,7 +3,10 @@ namespace Pelnoro.UI.Services;
 public interface IPelnoroUiNavigation
 {
     void NavigateTo(string destination, bool forceLoad = false, bool replace = false);
-    void SetQueryParameter(string name, string value);
+    /// <summary>
+    /// A null value removes the parameter from the current address.
+    /// </summary>
+    void SetQueryParameter(string name, string? value);
     void Reload();
     /// <summary>
     /// Dispose the returned handle to unregister the guard.

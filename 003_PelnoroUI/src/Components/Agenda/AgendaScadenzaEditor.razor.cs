@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Pelnoro.Shared.Agenda;
+using Pelnoro.Shared.Anagrafiche;
 using Pelnoro.UI.Components.Pratiche;
 using Pelnoro.UI.Services;
 

@@ -215,7 +215,7 @@ public class FascicoloPanel : ComponentBase, IDisposable
         builder.OpenElement(0, "button");
         builder.AddAttribute(1, "type", "button");
         builder.AddAttribute(2, "role", "tab");
-        builder.AddAttribute(3, "aria-selected", activeTab == tab);
+        builder.AddAttribute(3, "aria-selected", activeTab == tab ? "true" : "false");
         builder.AddAttribute(4, "class", activeTab == tab ? "active" : null);
         // Switching tabs keeps the open editor, the pending deletion and the dirty flags.
         builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => activeTab = tab));
@@ -404,7 +404,7 @@ public class FascicoloPanel : ComponentBase, IDisposable
         // Starting a procedure needs write access and a saved fascicolo, whose Oid goes in the
         // query string.
         builder.AddAttribute(8, "disabled", FascicoloOid <= 0 || !AuthState.CanWriteData);
-        builder.AddAttribute(9, "aria-expanded", newMenuOpen);
+        builder.AddAttribute(9, "aria-expanded", newMenuOpen ? "true" : "false");
         builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleNewMenu));
         builder.AddContent(11, "Nuovo ");
         builder.AddMarkupContent(12, "<span aria-hidden=\"true\">▾</span>");

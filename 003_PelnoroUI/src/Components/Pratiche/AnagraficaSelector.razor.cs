@@ -159,7 +159,7 @@ public class AnagraficaSelector : ComponentBase, IDisposable
         builder.AddAttribute(12, "placeholder", Placeholder);
         builder.AddAttribute(13, "autocomplete", "off");
         builder.AddAttribute(14, "disabled", Disabled || lockedByCreation);
-        builder.AddAttribute(15, "aria-expanded", showResults);
+        builder.AddAttribute(15, "aria-expanded", showResults ? "true" : "false");
         builder.AddAttribute(16, "onfocus", EventCallback.Factory.Create<FocusEventArgs>(this, OpenResultsAsync));
         builder.AddAttribute(17, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenResultsAsync));
         builder.AddAttribute(18, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, SearchChangedAsync));

@@ -203,7 +203,7 @@ public class SoggettiMultipliEditor : ComponentBase, IDisposable
                     builder.OpenElement(80, "button");
                     builder.AddAttribute(81, "type", "button");
                     builder.AddAttribute(82, "role", "option");
-                    builder.AddAttribute(83, "aria-selected", selected);
+                    builder.AddAttribute(83, "aria-selected", selected ? "true" : "false");
                     builder.AddAttribute(84, "class", "subject-picker-option " + (selected ? "selected" : null));
                     builder.AddAttribute(85, "disabled", creating || alreadyAdded);
                     builder.AddAttribute(86, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectCandidate(option)));
