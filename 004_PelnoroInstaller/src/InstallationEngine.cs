@@ -135,7 +135,7 @@ internal sealed class InstallationEngine(InstallerLog log)
                 : "Avvio installazione Pelnoro.");
 
             if (!isRepair &&
-                request.Mode == InstallationMode.PostazioneClient)
+                request.Mode == InstallationMode.Client)
             {
                 if (string.IsNullOrWhiteSpace(request.ClientConfigurationPackage))
                 {
@@ -187,7 +187,7 @@ internal sealed class InstallationEngine(InstallerLog log)
                 if (!isRepair)
                 {
                     DatabaseProvisioner databaseProvisioner = new(log, processRunner);
-                    if (request.DataSource == InstallationDataSource.PelnoroCloud)
+                    if (request.DataSource == InstallationDataSource.MigratedBackup)
                     {
                         await databaseProvisioner.ProvisionMigratedAsync(
                             port,
@@ -266,7 +266,7 @@ internal sealed class InstallationEngine(InstallerLog log)
                 "Completa l'attivazione online prima di installare il server Pelnoro.");
         }
 
-        if (request.DataSource != InstallationDataSource.PelnoroCloud)
+        if (request.DataSource != InstallationDataSource.MigratedBackup)
         {
             return;
         }
@@ -424,7 +424,7 @@ internal sealed class InstallationEngine(InstallerLog log)
             ?? throw new InvalidOperationException("Unità di installazione non disponibile.");
         DriveInfo drive = new(root);
         long reserveDuringMigration = 0;
-        if (request.DataSource == InstallationDataSource.PelnoroCloud &&
+        if (request.DataSource == InstallationDataSource.MigratedBackup &&
             File.Exists(request.MigrationBackupPath))
         {
             long backupLength = new FileInfo(request.MigrationBackupPath).Length;

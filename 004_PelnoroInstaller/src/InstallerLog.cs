@@ -13,7 +13,7 @@ internal sealed class InstallerLog : IDisposable
         // prefix keeps runs in separate files.
         string logPath = Path.Combine(
             InstallerConstants.LogDirectory,
-            $"CalvoTra-{DateTime.Now:yyyyMMdd-HHmmss}-{requestId[..8]}.log");
+            $"Pelnoro-{DateTime.Now:yyyyMMdd-HHmmss}-{requestId[..8]}.log");
         persistentWriter = CreateWriter(logPath);
         progressWriter = CreateWriter(progressPath);
         Write("Avvio procedura Pelnoro.");

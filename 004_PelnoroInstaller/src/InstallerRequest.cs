@@ -14,7 +14,7 @@ internal sealed class InstallerRequest
     public InstallationMode Mode { get; set; }
     public InstallationDataSource DataSource { get; set; }
     public bool UpdateLegacy { get; set; }
-    public ExistingDatabaseTarget UpdateDatabaseTarget { get; set; }
+    public ExistingDatabaseTarget? UpdateDatabaseTarget { get; set; }
     public string AdministratorUserName { get; set; } = string.Empty;
     public string ProtectedAdministratorPassword { get; set; } = string.Empty;
     public string ProtectedFirebirdAdministratorPassword { get; set; } = string.Empty;

@@ -93,8 +93,8 @@ internal sealed class FirebirdSetupService
             selectedInstallation.Root,
             realAlias,
             demoAlias,
-            RealDatabasePath: null,
-            DemoDatabasePath: null);
+            LicenseInstallationId: null,
+            LicenseInstallationToken: null);
 
         // Secrets are saved before aliases and permissions, so if a later step fails, a rerun
         // takes the existing-configuration path with the same aliases.
