@@ -1,5 +1,7 @@
+extern alias Installer;
+
 using System.Security.Cryptography;
-using Pelnoro.Installer.Services;
+using Installer::Pelnoro.Installer.Services;
 
 namespace Pelnoro.Tests.Online;
 

@@ -5,3 +5,9 @@ namespace Pelnoro.Installer.Services;
 /// issued. ValidUntil is null when the portal gives no end date.
 /// </summary>
 internal sealed record OnlineLicenseActivation(string InstallationId, string InstallationToken, DateTime? ValidUntil);
+
+/// <summary>
+/// A cloud backup downloaded under %TEMP%\PelnoroInstaller, in its own folder, and checked
+/// against the size and SHA-256 (64 hex digits) the WebApp declared.
+/// </summary>
+internal sealed record DownloadedMigrationBackup(string Path, string Sha256, string? OriginalFileName);
