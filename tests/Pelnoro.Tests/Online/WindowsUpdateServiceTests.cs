@@ -1,17 +1,48 @@
 using System.Security.Cryptography;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Pelnoro.Windows;
 using Pelnoro.Windows.Services;
 
 namespace Pelnoro.Tests.Online;
 
 public class WindowsUpdateServiceTests
 {
+    private static readonly Version Current = WindowsUpdateService.CurrentVersion;
+
     [Fact]
-    public async Task Newer_release_is_found_downloaded_and_a_wrong_package_refused()
+    public async Task Notice_shows_a_newer_release_and_none_is_offered_when_up_to_date()
+    {
+        var package = Path.GetTempFileName();
+        await File.WriteAllBytesAsync(package, RandomNumberGenerator.GetBytes(1_000));
+        try
+        {
+            var newer = $"{Current.Major + 1}.0.0";
+            await using (var portal = await PortaleInProva.StartAsync("--package", package, "--version", newer))
+            {
+                using var ctx = new BunitContext();
+                ctx.Services.AddSingleton(new WindowsUpdateService(portal.Address, Path.GetTempPath()));
+                var notice = ctx.Render<WindowsUpdateNotice>();
+                notice.WaitForAssertion(() => Assert.Contains($"È disponibile Pelnoro {newer}.", notice.Markup));
+                Assert.Equal("Aggiorna ora", notice.Find("button").TextContent);
+            }
+
+            await using (var portal = await PortaleInProva.StartAsync("--package", package, "--version", Current.ToString()))
+                Assert.Null(await new WindowsUpdateService(portal.Address, Path.GetTempPath()).FindNewerReleaseAsync());
+        }
+        finally
+        {
+            File.Delete(package);
+        }
+    }
+
+    [Fact]
+    public async Task Package_is_downloaded_and_one_not_matching_the_manifest_refused()
     {
         var work = Directory.CreateTempSubdirectory("pelnoro-update-").FullName;
         var package = Path.Combine(work, "published.exe");
         await File.WriteAllBytesAsync(package, RandomNumberGenerator.GetBytes(100_000));
-        var newer = new Version(WindowsUpdateService.CurrentVersion.Major + 1, 0, 0).ToString();
+        var newer = $"{Current.Major + 1}.0.0";
         try
         {
             await using var portal = await PortaleInProva.StartAsync("--package", package, "--version", newer);
@@ -20,7 +51,6 @@ public class WindowsUpdateServiceTests
 
             var release = await service.FindNewerReleaseAsync();
             Assert.NotNull(release);
-            Assert.Equal(newer, release.Version);
             var installer = await service.DownloadAsync(release);
             Assert.Equal(Path.Combine(cache, newer, "PelnoroSetup.exe"), installer);
             Assert.Equal(await File.ReadAllBytesAsync(package), await File.ReadAllBytesAsync(installer));
@@ -38,14 +68,13 @@ public class WindowsUpdateServiceTests
     }
 
     [Fact]
-    public async Task No_release_is_offered_for_a_malformed_or_current_manifest_or_no_portal()
+    public async Task Malformed_manifest_or_unreachable_portal_offers_no_release()
     {
         var package = Path.GetTempFileName();
         await File.WriteAllBytesAsync(package, RandomNumberGenerator.GetBytes(1_000));
         try
         {
-            var current = WindowsUpdateService.CurrentVersion;
-            foreach (var version in new[] { $"{current.Major + 1}.0", "ultima", current.ToString() })
+            foreach (var version in new[] { $"{Current.Major + 1}.0", "ultima" })
             {
                 await using var portal = await PortaleInProva.StartAsync("--package", package, "--version", version);
                 Assert.Null(await new WindowsUpdateService(portal.Address, Path.GetTempPath()).FindNewerReleaseAsync());
