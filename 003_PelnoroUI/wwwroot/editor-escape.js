@@ -4,8 +4,11 @@
 document.addEventListener('keydown', event => {
   if (event.key !== 'Escape' || event.defaultPrevented) return;
   const origine = event.target instanceof Element ? event.target : null;
+  // With nothing focused the last editor on the page (the topmost dialog) takes the key.
   const editori = document.querySelectorAll('[data-escape-editor]');
-  const editor = origine?.closest('[data-escape-editor]') ?? editori[editori.length - 1];
+  const editor = !origine || origine === document.body
+    ? editori[editori.length - 1]
+    : origine.closest('[data-escape-editor]');
   if (!editor) return;
 
   const chiudi = editor.querySelector('[data-escape-dismiss]');
