@@ -421,7 +421,7 @@ WHERE OID = @OID AND VERSIONE = @VERSIONE
         }
 
         await using var command = Comando(connection, null,
-            ElencoSelect + (condizioni.Count == 0 ? string.Empty : "WHERE " + string.Join("\nAND ", condizioni)),
+            ElencoSelect + (condizioni.Count == 0 ? string.Empty : "\nWHERE " + string.Join("\nAND ", condizioni)),
             [.. parametri]);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var righe = new List<Riga>();
@@ -518,7 +518,7 @@ WHERE V.TIPO_PROCEDURA = @TIPO AND {filtro}
         FbConnection connection, FbTransaction? transaction, string where, int oid, CancellationToken cancellationToken)
     {
         var soggetti = await SoggettiAsync(connection, transaction, cancellationToken);
-        await using var command = Comando(connection, transaction, DettaglioSelect + where + "\nORDER BY PR.OID", ("OID", oid));
+        await using var command = Comando(connection, transaction, DettaglioSelect + "\n" + where + "\nORDER BY PR.OID", ("OID", oid));
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var pratiche = new List<PraticaDettaglioDto>();
         while (await reader.ReadAsync(cancellationToken))
