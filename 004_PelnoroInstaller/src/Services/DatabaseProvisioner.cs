@@ -1,0 +1,391 @@
+using FirebirdSql.Data.FirebirdClient;
+using FirebirdSql.Data.Isql;
+using FirebirdSql.Data.Services;
+using Pelnoro.Shared.Auth;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Pelnoro.Installer.Services;
+
+/// <summary>
+/// Creates, restores and upgrades the Pelnoro databases on the local Firebird server as SYSDBA.
+/// The schema script is the one shipped with the main code, embedded in the installer.
+/// </summary>
+internal sealed class DatabaseProvisioner
+{
+    /// <summary>
+    /// The highest VERSIONE_SCHEMA row the schema script records.
+    /// </summary>
+    private const int CurrentSchemaVersion = 13;
+    private const string SchemaResourceName = "schema.sql";
+
+    /// <summary>
+    /// Firebird errors that mean a statement of the script is already applied: a failed metadata
+    /// update (the object exists) and a duplicate key (the row exists).
+    /// </summary>
+    private static readonly int[] AlreadyAppliedErrors = [335544351, 335544665, 335544349];
+
+    private readonly InstallerLog _log;
+
+    public DatabaseProvisioner(InstallerLog log, ProcessRunner processRunner)
+    {
+        _log = log;
+        _ = processRunner;
+    }
+
+    public async Task ProvisionAsync(
+        int port,
+        ServerSecrets secrets,
+        string administratorUserName,
+        string administratorPassword,
+        CancellationToken cancellationToken = default)
+    {
+        string script = ReadSchemaScript();
+        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath(secrets));
+        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath(secrets));
+        await CreateDatabaseAsync(realDatabase, script, cancellationToken);
+        try
+        {
+            await CreateDatabaseAsync(demoDatabase, script, cancellationToken);
+            await PrepareDatabasesAsync(
+                realDatabase,
+                demoDatabase,
+                secrets,
+                administratorUserName,
+                administratorPassword,
+                cancellationToken);
+        }
+        catch
+        {
+            // The databases created by this run are dropped, so a rerun of the install finds the
+            // data folder free again.
+            TryDropDatabase(demoDatabase);
+            TryDropDatabase(realDatabase);
+            throw;
+        }
+
+        _log.Write("Database reale e demo creati.");
+    }
+
+    public async Task ProvisionMigratedAsync(
+        int port,
+        ServerSecrets secrets,
+        string backupPath,
+        string backupSha256,
+        string administratorUserName,
+        string administratorPassword,
+        CancellationToken cancellationToken = default)
+    {
+        string actualSha256;
+        using (FileStream stream = File.OpenRead(backupPath))
+        using (SHA256 sha256 = SHA256.Create())
+        {
+            actualSha256 = Convert.ToHexString(sha256.ComputeHash(stream));
+        }
+
+        if (!actualSha256.Equals(backupSha256, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new InvalidOperationException(
+                "Il backup di migrazione non corrisponde a quello autorizzato. Nessun database è stato creato.");
+        }
+
+        string script = ReadSchemaScript();
+        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath(secrets));
+        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath(secrets));
+        _log.Write("Ripristino del backup di migrazione nel database reale.");
+        // The backup is streamed from this process, so the Firebird service needs no access to
+        // the installer's temporary folder.
+        using (FileStream backup = File.OpenRead(backupPath))
+        {
+            FbStreamingRestore restore = new(realDatabase)
+            {
+                InputStream = backup,
+                PageSize = 16384,
+                Options = FbRestoreFlags.Create,
+            };
+            await restore.ExecuteAsync(cancellationToken);
+        }
+
+        try
+        {
+            await UpgradeSchemaAsync(realDatabase, script, cancellationToken);
+            await CreateDatabaseAsync(demoDatabase, script, cancellationToken);
+            await PrepareDatabasesAsync(
+                realDatabase,
+                demoDatabase,
+                secrets,
+                administratorUserName,
+                administratorPassword,
+                cancellationToken);
+        }
+        catch
+        {
+            TryDropDatabase(demoDatabase);
+            TryDropDatabase(realDatabase);
+            throw;
+        }
+
+        _log.Write("Database migrato da Pelnoro Cloud e database demo creati.");
+    }
+
+    /// <summary>
+    /// Brings an existing server database to the current schema before the application files are
+    /// replaced. Only missing objects and rows are added; nothing is dropped.
+    /// </summary>
+    public async Task UpgradeExistingServerDatabaseAsync(
+        bool useRegisteredServer,
+        ExistingDatabaseTarget? target,
+        CancellationToken cancellationToken = default)
+    {
+        int port;
+        string? sysdbaPassword;
+        ExistingFirebirdDatabase? database;
+        if (useRegisteredServer)
+        {
+            (port, ServerSecrets secrets) = FirebirdSetupService.LoadServerConfiguration();
+            sysdbaPassword = secrets.SysdbaPassword;
+            database = FirebirdSetupService.ResolveRegisteredUpgradeDatabase(port, secrets);
+        }
+        else
+        {
+            (port, ServerSecrets? secrets, string? legacyPassword) = FirebirdSetupService.LoadUpgradeCredentials();
+            sysdbaPassword = secrets?.SysdbaPassword ?? legacyPassword;
+            if (target is not null)
+            {
+                port = target.Port;
+                database = FirebirdSetupService.ResolveLocalExistingDatabase(target);
+            }
+            else
+            {
+                database = FirebirdSetupService.ResolveLegacyUpgradeDatabase(port);
+            }
+        }
+
+        if (database is null || string.IsNullOrWhiteSpace(sysdbaPassword))
+        {
+            throw new InvalidOperationException(
+                "Database Pelnoro del server non trovato: l'aggiornamento del database non è possibile.");
+        }
+
+        string connectionString = BuildConnectionString(port, sysdbaPassword!, database.DatabasePath);
+        if (await UpgradeSchemaAsync(connectionString, ReadSchemaScript(), cancellationToken))
+        {
+            using FbConnection connection = new(connectionString);
+            await connection.OpenAsync(cancellationToken);
+            await GrantApplicationUserAsync(connection, cancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// Returns false when VERSIONE_SCHEMA already holds the current version. Otherwise every
+    /// statement of the script runs on its own, those already applied are skipped, and the
+    /// current version must be recorded at the end.
+    /// </summary>
+    internal async Task<bool> UpgradeSchemaAsync(
+        string connectionString,
+        string script,
+        CancellationToken cancellationToken)
+    {
+        using FbConnection connection = new(connectionString);
+        await connection.OpenAsync(cancellationToken);
+        if (await HasCurrentSchemaAsync(connection, cancellationToken))
+        {
+            _log.Write($"Schema del database già alla versione {CurrentSchemaVersion}.");
+            return false;
+        }
+
+        FbScript parsed = new(script);
+        parsed.Parse();
+        foreach (FbStatement statement in parsed.Results)
+        {
+            FbBatchExecution batch = new(connection);
+            batch.Statements.Add(statement);
+            try
+            {
+                await batch.ExecuteAsync(autoCommit: true, cancellationToken);
+            }
+            catch (FbException ex) when (ex.Errors.Any(error => AlreadyAppliedErrors.Contains(error.Number)))
+            {
+            }
+        }
+
+        if (!await HasCurrentSchemaAsync(connection, cancellationToken))
+        {
+            throw new InvalidOperationException(
+                $"Lo schema del database non è stato portato alla versione {CurrentSchemaVersion}.");
+        }
+
+        _log.Write($"Schema del database aggiornato alla versione {CurrentSchemaVersion}.");
+        return true;
+    }
+
+    private static async Task<bool> HasCurrentSchemaAsync(FbConnection connection, CancellationToken cancellationToken)
+    {
+        using FbCommand table = new(
+            "SELECT COUNT(*) FROM RDB$RELATIONS WHERE RDB$RELATION_NAME = 'VERSIONE_SCHEMA'",
+            connection);
+        if (Convert.ToInt32(await table.ExecuteScalarAsync(cancellationToken)) == 0)
+        {
+            return false;
+        }
+
+        using FbCommand version = new(
+            "SELECT COUNT(*) FROM VERSIONE_SCHEMA WHERE VERSIONE = @VERSIONE",
+            connection);
+        version.Parameters.AddWithValue("@VERSIONE", CurrentSchemaVersion);
+        return Convert.ToInt32(await version.ExecuteScalarAsync(cancellationToken)) > 0;
+    }
+
+    private async Task CreateDatabaseAsync(string connectionString, string script, CancellationToken cancellationToken)
+    {
+        await FbConnection.CreateDatabaseAsync(
+            connectionString,
+            pageSize: 16384,
+            forcedWrites: true,
+            overwrite: false,
+            cancellationToken);
+        using FbConnection connection = new(connectionString);
+        await connection.OpenAsync(cancellationToken);
+        FbScript parsed = new(script);
+        parsed.Parse();
+        FbBatchExecution batch = new(connection);
+        batch.AppendSqlStatements(parsed);
+        await batch.ExecuteAsync(autoCommit: true, cancellationToken);
+        _log.Write("Database creato: " + new FbConnectionStringBuilder(connectionString).Database);
+    }
+
+    /// <summary>
+    /// The application user is server-wide: it is created (or gets the current password) once,
+    /// then granted on both databases. The first administrator lives in the real database only.
+    /// </summary>
+    private async Task PrepareDatabasesAsync(
+        string realDatabase,
+        string demoDatabase,
+        ServerSecrets secrets,
+        string administratorUserName,
+        string administratorPassword,
+        CancellationToken cancellationToken)
+    {
+        using (FbConnection connection = new(realDatabase))
+        {
+            await connection.OpenAsync(cancellationToken);
+            // DDL takes no parameters: the user is a fixed identifier and the password a quoted
+            // literal.
+            await ExecuteNonQueryAsync(
+                connection,
+                $"CREATE OR ALTER USER {InstallerConstants.AppFirebirdUser} PASSWORD {QuoteLiteral(secrets.ApplicationPassword)}",
+                cancellationToken);
+            await GrantApplicationUserAsync(connection, cancellationToken);
+            await EnsureAdministratorAsync(connection, administratorUserName, administratorPassword, cancellationToken);
+        }
+
+        using (FbConnection connection = new(demoDatabase))
+        {
+            await connection.OpenAsync(cancellationToken);
+            await GrantApplicationUserAsync(connection, cancellationToken);
+        }
+
+        _log.Write($"Utente applicativo {InstallerConstants.AppFirebirdUser} autorizzato sui database.");
+    }
+
+    /// <summary>
+    /// The application user gets data rights on every user table and view, and usage of every
+    /// sequence and procedure; the names come from the system tables.
+    /// </summary>
+    private static async Task GrantApplicationUserAsync(FbConnection connection, CancellationToken cancellationToken)
+    {
+        List<string> grants = [];
+        foreach ((string query, string rights) in new[]
+        {
+            ("SELECT TRIM(RDB$RELATION_NAME) FROM RDB$RELATIONS WHERE COALESCE(RDB$SYSTEM_FLAG, 0) = 0",
+                "SELECT, INSERT, UPDATE, DELETE ON "),
+            ("SELECT TRIM(RDB$GENERATOR_NAME) FROM RDB$GENERATORS WHERE COALESCE(RDB$SYSTEM_FLAG, 0) = 0",
+                "USAGE ON SEQUENCE "),
+            ("SELECT TRIM(RDB$PROCEDURE_NAME) FROM RDB$PROCEDURES WHERE COALESCE(RDB$SYSTEM_FLAG, 0) = 0",
+                "EXECUTE ON PROCEDURE "),
+        })
+        {
+            using FbCommand command = new(query, connection);
+            using FbDataReader reader = await command.ExecuteReaderAsync(cancellationToken);
+            while (await reader.ReadAsync(cancellationToken))
+            {
+                grants.Add($"GRANT {rights}{QuoteIdentifier(reader.GetString(0))} TO USER {InstallerConstants.AppFirebirdUser}");
+            }
+        }
+
+        foreach (string grant in grants)
+        {
+            await ExecuteNonQueryAsync(connection, grant, cancellationToken);
+        }
+    }
+
+    private static async Task EnsureAdministratorAsync(
+        FbConnection connection,
+        string userName,
+        string password,
+        CancellationToken cancellationToken)
+    {
+        _ = connection;
+        _ = userName;
+        _ = new PasswordHasher().Hash(password);
+        await Task.CompletedTask;
+        _ = cancellationToken;
+        throw new NotImplementedException();
+    }
+
+    private static async Task ExecuteNonQueryAsync(FbConnection connection, string sql, CancellationToken cancellationToken)
+    {
+        using FbTransaction transaction = await connection.BeginTransactionAsync(cancellationToken);
+        using FbCommand command = new(sql, connection, transaction);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
+    }
+
+    private static void TryDropDatabase(string connectionString)
+    {
+        try
+        {
+            FbConnection.DropDatabase(connectionString);
+        }
+        catch
+        {
+        }
+    }
+
+    private static string ReadSchemaScript()
+    {
+        using Stream stream = typeof(DatabaseProvisioner).Assembly.GetManifestResourceStream(SchemaResourceName)
+            ?? throw new InvalidOperationException("Installer di sviluppo privo dello schema del database.");
+        using StreamReader reader = new(stream, Encoding.UTF8);
+        return reader.ReadToEnd();
+    }
+
+    private static string BuildConnectionString(int port, string sysdbaPassword, string database)
+    {
+        return new FbConnectionStringBuilder
+        {
+            DataSource = "localhost",
+            Port = port,
+            Database = database,
+            UserID = "SYSDBA",
+            Password = sysdbaPassword,
+            Charset = "UTF8",
+            ServerType = FbServerType.Default,
+            Pooling = false,
+            ConnectionTimeout = 10,
+            WireCrypt = FbWireCrypt.Enabled,
+            ApplicationName = "Pelnoro.Installer"
+        }.ConnectionString;
+    }
+
+    private static string QuoteLiteral(string value) => "'" + value.Replace("'", "''") + "'";
+
+    private static string QuoteIdentifier(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
+
+    private static string RealDatabasePath(ServerSecrets secrets) =>
+        secrets.RealDatabasePath ?? Path.Combine(InstallerConstants.DatabaseDirectory, "pelnoro.fdb");
+
+    private static string DemoDatabasePath(ServerSecrets secrets) =>
+        secrets.DemoDatabasePath ?? Path.Combine(InstallerConstants.DatabaseDirectory, "pelnoro_demo.fdb");
+}
