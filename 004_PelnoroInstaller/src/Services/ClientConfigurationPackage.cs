@@ -63,7 +63,7 @@ internal static class ClientConfigurationPackage
         {
             byte[] expected = hmac.ComputeHash(package, 0, package.Length - MacLength);
             byte[] actual = package.Skip(package.Length - MacLength).ToArray();
-            if (!CryptographicOperations.FixedTimeEquals(expected, actual))
+            if (!expected.SequenceEqual(actual))
             {
                 throw InvalidPackage();
             }

@@ -42,8 +42,8 @@ internal sealed class DatabaseProvisioner
         CancellationToken cancellationToken = default)
     {
         string script = ReadSchemaScript();
-        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath(secrets));
-        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath(secrets));
+        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath);
+        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath);
         await CreateDatabaseAsync(realDatabase, script, cancellationToken);
         try
         {
@@ -91,8 +91,8 @@ internal sealed class DatabaseProvisioner
         }
 
         string script = ReadSchemaScript();
-        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath(secrets));
-        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath(secrets));
+        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath);
+        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath);
         _log.Write("Ripristino del backup di migrazione nel database reale.");
         // The backup is streamed from this process, so the Firebird service needs no access to
         // the installer's temporary folder.
@@ -205,8 +205,10 @@ internal sealed class DatabaseProvisioner
             {
                 await batch.ExecuteAsync(autoCommit: true, cancellationToken);
             }
-            catch (FbException ex) when (ex.Errors.Any(error => AlreadyAppliedErrors.Contains(error.Number)))
+            catch (FbException ex) when ((ex.InnerException as FbException ?? ex).Errors
+                .Any(error => AlreadyAppliedErrors.Contains(error.Number)))
             {
+                // The batch wraps the server's error, whose codes tell an applied statement.
             }
         }
 
@@ -320,18 +322,68 @@ internal sealed class DatabaseProvisioner
         }
     }
 
+    /// <summary>
+    /// Creates the first administrator (role ADMIN) with the wizard's name and password, or, when
+    /// a user of that name already exists (a migrated database), gives it that password, unlocks
+    /// and activates it and adds the ADMIN role. The password lasts two years, as after a change.
+    /// </summary>
     private static async Task EnsureAdministratorAsync(
         FbConnection connection,
         string userName,
         string password,
         CancellationToken cancellationToken)
     {
-        _ = connection;
-        _ = userName;
-        _ = new PasswordHasher().Hash(password);
-        await Task.CompletedTask;
-        _ = cancellationToken;
-        throw new NotImplementedException();
+        if (string.IsNullOrWhiteSpace(userName) || string.IsNullOrEmpty(password))
+        {
+            throw new InvalidOperationException("Nome e password del primo amministratore sono obbligatori.");
+        }
+
+        DateTime now = DateTime.UtcNow;
+        string hash = new PasswordHasher().Hash(password);
+        using FbTransaction transaction = await connection.BeginTransactionAsync(cancellationToken);
+        using FbCommand find = new(
+            "SELECT OID FROM UTENTE WHERE UPPER(TRIM(NOME_UTENTE)) = UPPER(TRIM(@NOME_UTENTE))",
+            connection,
+            transaction);
+        find.Parameters.AddWithValue("@NOME_UTENTE", userName.Trim());
+        object? existing = await find.ExecuteScalarAsync(cancellationToken);
+        int oid;
+        string sql;
+        if (existing is null or DBNull)
+        {
+            using FbCommand next = new("SELECT NEXT VALUE FOR SQ_UTENTE FROM RDB$DATABASE", connection, transaction);
+            oid = Convert.ToInt32(await next.ExecuteScalarAsync(cancellationToken));
+            sql = "INSERT INTO UTENTE (OID, NOME_UTENTE, HASH_PASSWORD, PASSWORD_SCADE_IL, CREATO_IL) " +
+                  "VALUES (@OID, @NOME_UTENTE, @HASH_PASSWORD, @PASSWORD_SCADE_IL, @ORA)";
+        }
+        else
+        {
+            oid = Convert.ToInt32(existing);
+            sql = "UPDATE UTENTE SET HASH_PASSWORD = @HASH_PASSWORD, PASSWORD_SCADE_IL = @PASSWORD_SCADE_IL, " +
+                  "ATTIVO = '1', TENTATIVI_FALLITI = 0, BLOCCATO_FINO_AL = '0001-01-01 00:00:00', " +
+                  "VERSIONE = VERSIONE + 1, AGGIORNATO_IL = @ORA WHERE OID = @OID";
+        }
+
+        using (FbCommand write = new(sql, connection, transaction))
+        {
+            write.Parameters.AddWithValue("@OID", oid);
+            write.Parameters.AddWithValue("@NOME_UTENTE", userName.Trim());
+            write.Parameters.AddWithValue("@HASH_PASSWORD", hash);
+            write.Parameters.AddWithValue("@PASSWORD_SCADE_IL", now.AddYears(2));
+            write.Parameters.AddWithValue("@ORA", now);
+            await write.ExecuteNonQueryAsync(cancellationToken);
+        }
+
+        using (FbCommand role = new(
+            "UPDATE OR INSERT INTO UTENTE_RUOLO (UTENTE_OID, RUOLO) VALUES (@OID, 'ADMIN') MATCHING (UTENTE_OID, RUOLO)",
+            connection,
+            transaction))
+        {
+            role.Parameters.AddWithValue("@OID", oid);
+            await role.ExecuteNonQueryAsync(cancellationToken);
+        }
+
+        await transaction.CommitAsync(cancellationToken);
     }
 
     private static async Task ExecuteNonQueryAsync(FbConnection connection, string sql, CancellationToken cancellationToken)
@@ -383,9 +435,12 @@ internal sealed class DatabaseProvisioner
 
     private static string QuoteIdentifier(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
-    private static string RealDatabasePath(ServerSecrets secrets) =>
-        secrets.RealDatabasePath ?? Path.Combine(InstallerConstants.DatabaseDirectory, "pelnoro.fdb");
+    /// <summary>
+    /// The real and demo files sit where FirebirdSetupService points the aliases.
+    /// </summary>
+    internal string DatabaseDirectory { get; set; } = InstallerConstants.DatabaseDirectory;
 
-    private static string DemoDatabasePath(ServerSecrets secrets) =>
-        secrets.DemoDatabasePath ?? Path.Combine(InstallerConstants.DatabaseDirectory, "pelnoro_demo.fdb");
+    private string RealDatabasePath => Path.Combine(DatabaseDirectory, "pelnoro.fdb");
+
+    private string DemoDatabasePath => Path.Combine(DatabaseDirectory, "pelnoro_demo.fdb");
 }

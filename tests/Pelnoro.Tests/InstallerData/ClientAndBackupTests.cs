@@ -1,0 +1,155 @@
+using FirebirdSql.Data.FirebirdClient;
+using FirebirdSql.Data.Services;
+using Pelnoro.Installer;
+using Pelnoro.Installer.Services;
+using Pelnoro.Shared.Installazione;
+using Pelnoro.Windows.Configuration;
+using Pelnoro.Windows.Services;
+
+namespace Pelnoro.Tests.InstallerData;
+
+public sealed class ClientAndBackupTests
+{
+    private static readonly string SysdbaPassword =
+        Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
+
+    private static readonly ServerSecrets Secrets = new(
+        "sysdba-secret",
+        "0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF",
+        "bWZhLWtleS1tZmEta2V5LW1mYS1rZXktbWZhLWtleS0=",
+        "FirebirdServerDefaultInstance",
+        @"C:\Program Files\Firebird\Firebird_3_0",
+        "pelnoro_01",
+        "pelnoro_demo_01",
+        Guid.NewGuid().ToString(),
+        "licence-token");
+
+    [Fact]
+    public void The_server_package_reads_back_on_a_client_and_a_changed_one_is_refused()
+    {
+        string path = ClientConfigurationPackage.WriteServerPackage("STUDIO-SERVER", 3051, Secrets);
+        try
+        {
+            Assert.Equal(ClientConfigurationPackage.FileName, Path.GetFileName(path));
+            ClientConnectionConfiguration expected = new(
+                "STUDIO-SERVER", 3051, "pelnoro_01", "pelnoro_demo_01", "PELNORO_WINDOWS_APP",
+                Secrets.ApplicationPassword, Secrets.MfaEncryptionKey,
+                Secrets.LicenseInstallationId, Secrets.LicenseInstallationToken);
+            Assert.Equal(expected, ClientConfigurationPackage.ReadFile(path));
+
+            byte[] package = File.ReadAllBytes(path);
+            // The SYSDBA password never travels to the clients, and nothing is in clear text.
+            Assert.DoesNotContain("sysdba-secret", System.Text.Encoding.UTF8.GetString(package));
+            Assert.DoesNotContain("STUDIO-SERVER", System.Text.Encoding.UTF8.GetString(package));
+
+            foreach (int index in new[] { 0, 20, package.Length / 2, package.Length - 1 })
+            {
+                byte[] changed = (byte[])package.Clone();
+                changed[index] ^= 0x01;
+                Assert.Throws<InvalidOperationException>(() => ClientConfigurationPackage.Unprotect(changed));
+            }
+
+            Assert.Throws<InvalidOperationException>(() => ClientConfigurationPackage.Unprotect(package[..40]));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task The_settings_written_after_a_client_install_are_what_the_app_loads()
+    {
+        string path = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "Pelnoro", "Windows", "settings.json");
+        byte[]? saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        try
+        {
+            WindowsSettingsProvisioner.WriteForCurrentUser(new ClientConnectionConfiguration(
+                "STUDIO-SERVER", 3051, "pelnoro_01", "pelnoro_demo_01", "PELNORO_WINDOWS_APP",
+                "application-password", "mfa-key"));
+
+            FirebirdClientSettings settings = await new WindowsSettingsStore().LoadAsync();
+
+            Assert.Equal(
+                ("STUDIO-SERVER", 3051, "pelnoro_01", "PELNORO_WINDOWS_APP", "application-password"),
+                (settings.Server, settings.Port, settings.Database, settings.User, settings.Password));
+        }
+        finally
+        {
+            if (saved is null)
+            {
+                File.Delete(path);
+            }
+            else
+            {
+                File.WriteAllBytes(path, saved);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task The_app_and_the_elevated_worker_make_a_backup_over_the_pipe_that_restores()
+    {
+        using FirebirdDatabase database = new();
+        using (FbConnection connection = database.Open())
+        using (FbCommand insert = new(
+            "INSERT INTO UTENTE (OID, NOME_UTENTE, HASH_PASSWORD, PASSWORD_SCADE_IL) VALUES (5, 'bianchi', 'x', CURRENT_TIMESTAMP)",
+            connection))
+        {
+            insert.ExecuteNonQuery();
+        }
+
+        // The app connects as the application user, so the worker must ask for SYSDBA.
+        FirebirdClientSettings target = new()
+        {
+            Server = "localhost",
+            Port = 3050,
+            Database = database.Path,
+            User = "PELNORO_WINDOWS_APP",
+            Password = "not-sysdba"
+        };
+        Task<int>? worker = null;
+        int requests = 0;
+
+        WindowsDatabaseBackupResult cancelled = await DatabaseBackupService.RunAsync(
+            target,
+            () => { requests++; return Task.FromResult<string?>(null); },
+            id => worker = DatabaseBackupWorker.RunAsync(id),
+            CancellationToken.None);
+        Assert.Equal(WindowsDatabaseBackupStatus.Cancelled, cancelled.Status);
+        Assert.Equal(1, await worker!);
+
+        WindowsDatabaseBackupResult result = await DatabaseBackupService.RunAsync(
+            target,
+            () => { requests++; return Task.FromResult<string?>(SysdbaPassword); },
+            id => worker = DatabaseBackupWorker.RunAsync(id),
+            CancellationToken.None);
+        Assert.Equal(WindowsDatabaseBackupStatus.Success, result.Status);
+        Assert.Equal(0, await worker!);
+        Assert.Equal(2, requests);
+        Assert.Equal(InstallerConstants.BackupDirectory, Path.GetDirectoryName(result.Path));
+
+        string restored = Path.Combine(Path.GetDirectoryName(database.Path)!, $"restored-{Guid.NewGuid():N}.fdb");
+        string restoredConnection = new FbConnectionStringBuilder(database.ConnectionString) { Database = restored }.ToString();
+        try
+        {
+            using (FileStream input = File.OpenRead(result.Path!))
+            {
+                FbStreamingRestore restore = new(restoredConnection) { InputStream = input, Options = FbRestoreFlags.Create };
+                await restore.ExecuteAsync(CancellationToken.None);
+            }
+
+            using FbConnection connection = new(restoredConnection);
+            await connection.OpenAsync();
+            using FbCommand select = new("SELECT NOME_UTENTE FROM UTENTE WHERE OID = 5", connection);
+            Assert.Equal("bianchi", await select.ExecuteScalarAsync());
+        }
+        finally
+        {
+            File.Delete(result.Path!);
+            FbConnection.DropDatabase(restoredConnection);
+        }
+    }
+}
