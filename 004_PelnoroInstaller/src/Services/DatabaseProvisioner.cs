@@ -28,10 +28,12 @@ internal sealed class DatabaseProvisioner
 
     private readonly InstallerLog _log;
 
+    /// <summary>
+    /// Backups are restored through FirebirdClient's services API, so no Firebird tool is run.
+    /// </summary>
     public DatabaseProvisioner(InstallerLog log, ProcessRunner processRunner)
     {
         _log = log;
-        _ = processRunner;
     }
 
     public async Task ProvisionAsync(
