@@ -1,9 +1,10 @@
+extern alias Installer;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Services;
 using Pelnoro.Application.Auth;
 using Pelnoro.Application.Data;
-using Pelnoro.Installer;
-using Pelnoro.Installer.Services;
+using Installer::Pelnoro.Installer;
+using Installer::Pelnoro.Installer.Services;
 using Pelnoro.Shared.Auth;
 using System.Security.Cryptography;
 
