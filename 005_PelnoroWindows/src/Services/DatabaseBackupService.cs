@@ -9,6 +9,9 @@ using Microsoft.Win32;
 using Pelnoro.Shared.Installazione;
 using Pelnoro.Windows.Configuration;
 
+// The tests drive the pipe conversation with the worker run in-process.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Pelnoro.Tests")]
+
 namespace Pelnoro.Windows.Services;
 
 /// <summary>
