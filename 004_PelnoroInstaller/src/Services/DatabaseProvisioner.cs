@@ -46,10 +46,11 @@ internal sealed class DatabaseProvisioner
         string script = ReadSchemaScript();
         string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath);
         string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath);
-        await CreateDatabaseAsync(realDatabase, script, cancellationToken);
+        List<string> created = [];
         try
         {
-            await CreateDatabaseAsync(demoDatabase, script, cancellationToken);
+            await CreateDatabaseAsync(realDatabase, script, created, cancellationToken);
+            await CreateDatabaseAsync(demoDatabase, script, created, cancellationToken);
             await PrepareDatabasesAsync(
                 realDatabase,
                 demoDatabase,
@@ -60,10 +61,9 @@ internal sealed class DatabaseProvisioner
         }
         catch
         {
-            // The databases created by this run are dropped, so a rerun of the install finds the
-            // data folder free again.
-            TryDropDatabase(demoDatabase);
-            TryDropDatabase(realDatabase);
+            // Only the databases created by this run are dropped, so a rerun of the install finds
+            // the data folder free again and an existing file is never touched.
+            created.ForEach(TryDropDatabase);
             throw;
         }
 
@@ -109,10 +109,11 @@ internal sealed class DatabaseProvisioner
             await restore.ExecuteAsync(cancellationToken);
         }
 
+        List<string> created = [realDatabase];
         try
         {
             await UpgradeSchemaAsync(realDatabase, script, cancellationToken);
-            await CreateDatabaseAsync(demoDatabase, script, cancellationToken);
+            await CreateDatabaseAsync(demoDatabase, script, created, cancellationToken);
             await PrepareDatabasesAsync(
                 realDatabase,
                 demoDatabase,
@@ -123,8 +124,7 @@ internal sealed class DatabaseProvisioner
         }
         catch
         {
-            TryDropDatabase(demoDatabase);
-            TryDropDatabase(realDatabase);
+            created.ForEach(TryDropDatabase);
             throw;
         }
 
@@ -241,7 +241,11 @@ internal sealed class DatabaseProvisioner
         return Convert.ToInt32(await version.ExecuteScalarAsync(cancellationToken)) > 0;
     }
 
-    private async Task CreateDatabaseAsync(string connectionString, string script, CancellationToken cancellationToken)
+    private async Task CreateDatabaseAsync(
+        string connectionString,
+        string script,
+        List<string> created,
+        CancellationToken cancellationToken)
     {
         await FbConnection.CreateDatabaseAsync(
             connectionString,
@@ -249,6 +253,7 @@ internal sealed class DatabaseProvisioner
             forcedWrites: true,
             overwrite: false,
             cancellationToken);
+        created.Add(connectionString);
         using FbConnection connection = new(connectionString);
         await connection.OpenAsync(cancellationToken);
         FbScript parsed = new(script);

@@ -65,6 +65,14 @@ public sealed class DatabaseProvisionerTests : IDisposable
         await Assert.ThrowsAsync<FbException>(() =>
             provisioner.ProvisionAsync(3050, secrets, Administrator, AdministratorPassword));
         await AssertAdministratorSignsInAsync();
+
+        // With only the demo file left, a failed run drops the real database it created and
+        // leaves the demo one alone.
+        FbConnection.DropDatabase(SysdbaConnection("pelnoro.fdb"));
+        await Assert.ThrowsAsync<FbException>(() =>
+            provisioner.ProvisionAsync(3050, secrets, Administrator, AdministratorPassword));
+        Assert.False(File.Exists(Path.Combine(directory, "pelnoro.fdb")));
+        Assert.True(File.Exists(Path.Combine(directory, "pelnoro_demo.fdb")));
     }
 
     [Fact]
