@@ -327,9 +327,19 @@ public partial class WindowsApp : ComponentBase, IDisposable
                     connectionReady = diagnosticResult.Success;
                     showConnectionSettings = !connectionReady;
 
-                    // A remembered session is restored only once the database has answered.
+                    // A remembered session is restored only once the database has answered. A
+                    // session that cannot be restored leaves the verified settings in place and
+                    // the login form shown, so it is not reported as an unreadable configuration.
                     if (connectionReady)
-                        await AuthSession.TryRestoreRememberedSessionAsync();
+                    {
+                        try
+                        {
+                            await AuthSession.TryRestoreRememberedSessionAsync();
+                        }
+                        catch (Exception)
+                        {
+                        }
+                    }
                 }
                 else
                 {
