@@ -115,6 +115,11 @@ public class DatabaseBackup : ComponentBase, IDisposable
         {
             result = await BackupService.StartAsync(Target, RequestPasswordAsync, cancellationToken);
         }
+        catch (Exception exception)
+        {
+            // A failing service is reported on the page instead of escaping the click handler.
+            result = new WindowsDatabaseBackupResult(WindowsDatabaseBackupStatus.Failed, exception.Message);
+        }
         finally
         {
             // Runs whether the service returned or threw, so no password form outlives the backup
