@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Components.Authorization;
@@ -33,31 +34,7 @@ public partial class MainWindow : Window
     {
         var services = new ServiceCollection();
         services.AddWpfBlazorWebView();
-        services.AddAuthorizationCore();
-        services.AddLogging();
-        services.AddSingleton<WindowsSettingsStore>();
-        services.AddSingleton<WindowsUpdateService>();
-        services.AddSingleton<FirebirdConnectionDiagnostic>();
-        services.AddSingleton<DatabaseImportService>();
-        services.AddSingleton<DatabaseBackupService>();
-        services.AddSingleton<WindowsFirebirdConnectionFactory>();
-        // Interfaces are forwarded to the concrete singleton so both resolve to one shared
-        // instance; the same pattern is used below.
-        services.AddSingleton<IFirebirdConnectionFactory>(
-            provider => provider.GetRequiredService<WindowsFirebirdConnectionFactory>());
-        services.AddSingleton<PasswordHasher>();
-        services.AddSingleton<TokenHasher>();
-        services.AddSingleton<AuthRepository>();
-        services.AddSingleton<DesktopAuthenticationService>();
-        services.AddSingleton<WindowsRememberedSessionStore>();
-        services.AddSingleton<PreferenzeUtenteRepository>();
-        services.AddSingleton<WindowsDomainFirebirdConnectionFactory>();
-        services.AddSingleton<IDomainFirebirdConnectionFactory>(
-            provider => provider.GetRequiredService<WindowsDomainFirebirdConnectionFactory>());
-        services.AddSingleton<DebitoreRepository>();
-        services.AddSingleton<PosizioneRepository>();
-        services.AddSingleton<AgendaService>();
-        services.AddSingleton<IAgendaUiService, WindowsAgendaUiService>();
+        services.AddPelnoroWindows();
         // The same instance the drag handlers read, so a Handler assigned through DI is seen by
         // the window. The container does not dispose instances passed in directly.
         services.AddSingleton(agendaFileDrop);
@@ -66,54 +43,20 @@ public partial class MainWindow : Window
         // at print time.
         services.AddSingleton<IStampanteGriglia>(_ =>
             new WindowsStampanteGriglia(() => PelnoroWebView.WebView.CoreWebView2));
-        services.AddSingleton<FascicoloRepository>();
-        services.AddSingleton<PraticaService>();
-        services.AddSingleton<PraticaRepository>();
-        services.AddSingleton<PraticheExcelExportService>();
-        services.AddSingleton<RicorsoRepository>();
-        services.AddSingleton<WindowsAnagraficheUiService>();
-        services.AddSingleton<IAnagraficheUiService>(
-            provider => provider.GetRequiredService<WindowsAnagraficheUiService>());
-        services.AddSingleton<IPosizioniUiService>(
-            provider => provider.GetRequiredService<WindowsAnagraficheUiService>());
-        services.AddSingleton<WindowsPraticheUiService>();
-        services.AddSingleton<IPraticheUiService>(
-            provider => provider.GetRequiredService<WindowsPraticheUiService>());
-        services.AddSingleton<WindowsFascicoliUiService>();
-        services.AddSingleton<IFascicoliUiService>(
-            provider => provider.GetRequiredService<WindowsFascicoliUiService>());
-        services.AddSingleton<WindowsRicorsiUiService>();
-        services.AddSingleton<IRicorsiUiService>(
-            provider => provider.GetRequiredService<WindowsRicorsiUiService>());
-        services.AddSingleton<WindowsPreferenzeUiService>();
-        services.AddSingleton<IPreferenzeUiService>(
-            provider => provider.GetRequiredService<WindowsPreferenzeUiService>());
-        services.AddScoped<ThemeService>();
-        services.AddSingleton<WindowsUiNavigation>();
-        services.AddSingleton<IPelnoroUiNavigation>(
-            provider => provider.GetRequiredService<WindowsUiNavigation>());
-        services.AddSingleton<UtenteAmministrazioneRepository>();
-        services.AddSingleton<UtenteAmministrazioneService>();
-        services.AddSingleton<WindowsAdministrationUiService>();
-        services.AddSingleton<IAdministrationUiService>(
-            provider => provider.GetRequiredService<WindowsAdministrationUiService>());
-        services.AddSingleton<WindowsDemoModeUiService>();
-        services.AddSingleton<IDemoModeUiService>(
-            provider => provider.GetRequiredService<WindowsDemoModeUiService>());
-        services.AddSingleton<DesktopAuthSession>();
-        services.AddSingleton<IPelnoroUiSession>(
-            provider => provider.GetRequiredService<DesktopAuthSession>());
-        services.AddSingleton<IAuthenticationUiSession>(
-            provider => provider.GetRequiredService<DesktopAuthSession>());
-        services.AddSingleton<IPelnoroUiHostInfo, WindowsUiHostInfo>();
-        services.AddSingleton<AuthenticationStateProvider>(
-            provider => provider.GetRequiredService<DesktopAuthSession>());
 
         serviceProvider = services.BuildServiceProvider();
         // Must run before InitializeComponent: the BlazorWebView's Services property is bound to
         // the "services" resource, so the provider has to exist when the XAML builds the view.
         Resources.Add("services", serviceProvider);
         InitializeComponent();
+    }
+
+    private void OnBlazorWebViewInitializing(object? sender, BlazorWebViewInitializingEventArgs e)
+    {
+        // WebView2 keeps its profile beside the exe by default, in the install folder that users
+        // cannot write, so it is kept per user instead.
+        e.UserDataFolder = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pelnoro", "WebView2");
     }
 
     protected override void OnSourceInitialized(EventArgs e)

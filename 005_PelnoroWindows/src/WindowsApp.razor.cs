@@ -393,6 +393,30 @@ public partial class WindowsApp : ComponentBase, IDisposable
         }
     }
 
+    /// <summary>
+    /// Applies the candidate only once the diagnostic passes: the factory, the saved settings and
+    /// the applied copy then all point at it, and the panel closes. A signed-in session stays only
+    /// while the database is the same one.
+    /// </summary>
+    private async Task VerifyAndApplySettingsAsync(FirebirdClientSettings candidate, bool importedDatabase = false)
+    {
+        diagnosticResult = await Diagnostic.TestAsync(candidate);
+        if (!diagnosticResult.Success) return;
+
+        // Signed out while the factory still points at the old database, which holds the session.
+        if (AuthSession.CurrentUser is not null
+            && (importedDatabase || configuredSettings is null || !TargetsSameDatabase(configuredSettings, candidate)))
+        {
+            await AuthSession.LogoutAsync();
+        }
+
+        ConnectionFactory.Configure(candidate);
+        await SettingsStore.SaveAsync(candidate);
+        configuredSettings = candidate;
+        connectionReady = true;
+        showConnectionSettings = false;
+    }
+
     private async Task ImportDatabaseAsync(DatabaseImportRequest request)
     {
         if (busy) return;

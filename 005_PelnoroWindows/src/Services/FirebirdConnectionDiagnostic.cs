@@ -57,7 +57,7 @@ public sealed class FirebirdConnectionDiagnostic
         }
     }
 
-    private static string BuildConnectionString(FirebirdClientSettings settings, string database)
+    internal static string BuildConnectionString(FirebirdClientSettings settings, string database)
     {
         // WireCrypt Required makes the connection fail when the server will not encrypt traffic.
         FbConnectionStringBuilder builder = new()
