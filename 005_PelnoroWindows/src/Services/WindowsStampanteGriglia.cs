@@ -93,6 +93,6 @@ public sealed class WindowsStampanteGriglia(Func<CoreWebView2> webView) : IStamp
         if (esito == CoreWebView2PrintStatus.PrinterUnavailable)
             throw new InvalidOperationException($"La stampante '{nome}' non è disponibile.");
         if (esito != CoreWebView2PrintStatus.Succeeded)
-            throw new InvalidOperationException("Stampa non riuscita.");
+            throw new InvalidOperationException("WebView2 non ha completato la stampa.");
     }
 }
