@@ -1,5 +1,11 @@
+using Bunit;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Pelnoro.Shared.Auth;
+using Pelnoro.UI.Services;
+using Pelnoro.Windows;
+using Pelnoro.Windows.Auth;
 using Pelnoro.Windows.Configuration;
 using Pelnoro.Windows.Services;
 
@@ -11,6 +17,60 @@ public class DatabaseImportTests
     private static readonly string Host = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_HOST") ?? "localhost";
     private static readonly string AdminUser = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_USER") ?? "SYSDBA";
     private static readonly string AdminPassword = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
+
+    [Fact]
+    public async Task A_backup_is_imported_from_the_connection_panel_into_a_new_database_and_signed_in_on()
+    {
+        using var source = new FirebirdDatabase();
+        await using (var connection = source.Open())
+        await using (var command = new FbCommand(
+            "INSERT INTO UTENTE (OID, NOME_UTENTE, HASH_PASSWORD, PASSWORD_SCADE_IL) VALUES (1, 'importato', @HASH, DATEADD(1 YEAR TO CURRENT_TIMESTAMP))",
+            connection))
+        {
+            command.Parameters.AddWithValue("HASH", new PasswordHasher().Hash("Password-Import-1"));
+            await command.ExecuteNonQueryAsync();
+        }
+        string backup = await BackupAsync(source);
+        string target = NewPath();
+        string folder = Directory.CreateTempSubdirectory("pelnoro-import-").FullName;
+        // First start: the defaults name the server but no database, so the connection panel opens.
+        var defaults = Settings();
+        defaults.Database = "";
+        await File.WriteAllTextAsync(Path.Combine(folder, "appsettings.json"),
+            System.Text.Json.JsonSerializer.Serialize(new { FirebirdClient = defaults }));
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddPelnoroWindows();
+        ctx.Services.AddSingleton(new WindowsSettingsStore(Path.Combine(folder, "appsettings.json"), Path.Combine(folder, "settings.json")));
+        // MainWindow's own registrations, which the workspace pages inject.
+        ctx.Services.AddSingleton(new AgendaFileDrop());
+        ctx.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
+        try
+        {
+            var app = ctx.Render<WindowsApp>();
+            app.WaitForElement("#database-path");
+            // The backup file comes from the Windows open-file dialog, so the request the panel
+            // builds is handed to WindowsApp through the panel's own callback.
+            var setup = app.FindComponent<ConnectionSetup>();
+            await app.InvokeAsync(() => setup.Instance.OnImportDatabase.InvokeAsync(
+                new DatabaseImportRequest(backup, target, AdminUser, AdminPassword)));
+
+            app.WaitForAssertion(() => Assert.Contains("Database importato correttamente.", app.Markup));
+            Assert.Equal(target, (await ctx.Services.GetRequiredService<WindowsSettingsStore>().LoadAsync()).Database);
+            app.Find("#username").Change("importato");
+            app.Find("#password").Change("Password-Import-1");
+            app.Find("form").Submit();
+            app.WaitForAssertion(() => Assert.Equal("importato", ctx.Services.GetRequiredService<DesktopAuthSession>().CurrentUser?.NomeUtente));
+        }
+        finally
+        {
+            await ctx.DisposeAsync();
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(ConnectionString(target));
+            File.Delete(backup);
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 
     [Fact]
     public async Task Import_refuses_an_existing_target_and_a_wrong_administrator_password()
