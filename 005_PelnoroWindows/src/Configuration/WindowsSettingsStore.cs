@@ -55,11 +55,7 @@ public sealed class WindowsSettingsStore
         var section = document.RootElement.GetProperty(SectionName);
         var settings = section.Deserialize<FirebirdClientSettings>() ?? new FirebirdClientSettings();
         if (section.TryGetProperty(ProtectedPasswordProperty, out var protectedPassword))
-        {
-            var plaintext = ProtectedData.Unprotect(Convert.FromBase64String(protectedPassword.GetString()!), Entropy, DataProtectionScope.CurrentUser);
-            settings.Password = Encoding.UTF8.GetString(plaintext);
-            CryptographicOperations.ZeroMemory(plaintext);
-        }
+            settings.Password = Unprotect(protectedPassword.GetString()!);
         return settings;
     }
 
@@ -87,18 +83,38 @@ public sealed class WindowsSettingsStore
             [nameof(settings.ConnectionTimeoutSeconds)] = settings.ConnectionTimeoutSeconds
         };
         if (OperatingSystem.IsWindows())
-        {
-            var plaintext = Encoding.UTF8.GetBytes(settings.Password);
-            values[ProtectedPasswordProperty] = Convert.ToBase64String(
-                ProtectedData.Protect(plaintext, Entropy, DataProtectionScope.CurrentUser));
-            CryptographicOperations.ZeroMemory(plaintext);
-        }
+            values[ProtectedPasswordProperty] = Protect(settings.Password);
         else
-        {
             values[nameof(settings.Password)] = settings.Password;
-        }
 
         Directory.CreateDirectory(Path.GetDirectoryName(userPath)!);
         await File.WriteAllTextAsync(userPath, JsonSerializer.Serialize(new Dictionary<string, object> { [SectionName] = values }));
+    }
+
+    // DPAPI sits in the Windows desktop framework, so it is named only in these two methods.
+    private static string Protect(string password)
+    {
+        var plaintext = Encoding.UTF8.GetBytes(password);
+        try
+        {
+            return Convert.ToBase64String(ProtectedData.Protect(plaintext, Entropy, DataProtectionScope.CurrentUser));
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(plaintext);
+        }
+    }
+
+    private static string Unprotect(string protectedPassword)
+    {
+        var plaintext = ProtectedData.Unprotect(Convert.FromBase64String(protectedPassword), Entropy, DataProtectionScope.CurrentUser);
+        try
+        {
+            return Encoding.UTF8.GetString(plaintext);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(plaintext);
+        }
     }
 }
