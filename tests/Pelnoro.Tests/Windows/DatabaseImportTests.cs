@@ -38,13 +38,8 @@ public class DatabaseImportTests
         defaults.Database = "";
         await File.WriteAllTextAsync(Path.Combine(folder, "appsettings.json"),
             System.Text.Json.JsonSerializer.Serialize(new { FirebirdClient = defaults }));
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddPelnoroWindows();
-        ctx.Services.AddSingleton(new WindowsSettingsStore(Path.Combine(folder, "appsettings.json"), Path.Combine(folder, "settings.json")));
-        // MainWindow's own registrations, which the workspace pages inject.
-        ctx.Services.AddSingleton(new AgendaFileDrop());
-        ctx.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
+        var ctx = Context(folder);
+        BunitContext? restarted = null;
         try
         {
             var app = ctx.Render<WindowsApp>();
@@ -61,12 +56,20 @@ public class DatabaseImportTests
             app.Find("#password").Change("Password-Import-1");
             app.Find("form").Submit();
             app.WaitForAssertion(() => Assert.Equal("importato", ctx.Services.GetRequiredService<DesktopAuthSession>().CurrentUser?.NomeUtente));
+
+            // The next start opens the imported database from the saved settings. Restoring a
+            // remembered session fails here (no Windows registry), which must leave them applied.
+            restarted = Context(folder);
+            var next = restarted.Render<WindowsApp>();
+            next.WaitForElement("#username");
+            Assert.DoesNotContain("La configurazione salvata non può essere letta", next.Markup);
         }
         finally
         {
             await ctx.DisposeAsync();
+            if (restarted is not null) await restarted.DisposeAsync();
             FbConnection.ClearAllPools();
-            FbConnection.DropDatabase(ConnectionString(target));
+            if (File.Exists(target)) FbConnection.DropDatabase(ConnectionString(target));
             File.Delete(backup);
             Directory.Delete(folder, recursive: true);
         }
@@ -107,6 +110,18 @@ public class DatabaseImportTests
             FbConnection.DropDatabase(ConnectionString(existing));
             File.Delete(backup);
         }
+    }
+
+    /// <summary>WindowsApp's services as MainWindow registers them, with the settings kept in the folder.</summary>
+    private static BunitContext Context(string folder)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddPelnoroWindows();
+        ctx.Services.AddSingleton(new WindowsSettingsStore(Path.Combine(folder, "appsettings.json"), Path.Combine(folder, "settings.json")));
+        ctx.Services.AddSingleton(new AgendaFileDrop());
+        ctx.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
+        return ctx;
     }
 
     /// <summary>A backup of the database made with FirebirdClient's backup service, read on this machine.</summary>
