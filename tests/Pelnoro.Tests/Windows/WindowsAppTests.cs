@@ -30,6 +30,7 @@ public sealed class WindowsAppDatabase : IDisposable
         {
             Insert(connection, $"INSERT INTO FASCICOLO_SOGGETTO (OID, FASCICOLO_OID, SOGGETTO_OID, RUOLO, CREATO_IL) VALUES (NEXT VALUE FOR SQ_FASCICOLO_SOGGETTO, {FascicoloOid}, @P, '{ruolo}', CURRENT_TIMESTAMP) RETURNING OID", soggetto);
         }
+        Insert(connection, "INSERT INTO AGENDA_AVVOCATO (OID, NOMINATIVO, CREATO_IL) VALUES (NEXT VALUE FOR SQ_AGENDA_AVVOCATO, 'Avvocato Uno', CURRENT_TIMESTAMP) RETURNING OID");
         Insert(connection, $"INSERT INTO AFFIDO (OID, FASCICOLO_OID, ID_AFFIDO, DATA_AFFIDO, CREATO_IL) VALUES (NEXT VALUE FOR SQ_AFFIDO, {FascicoloOid}, 'AFF-1', CURRENT_DATE, CURRENT_TIMESTAMP) RETURNING OID");
     }
 
@@ -72,6 +73,8 @@ public sealed class WindowsAppDatabase : IDisposable
 /// </summary>
 public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<WindowsAppDatabase>, IDisposable
 {
+    /// <summary>A database check is re-run only on renders, so it gets time to see the write.</summary>
+    private static readonly TimeSpan DatabaseWait = TimeSpan.FromSeconds(10);
     private static readonly string ServerPassword = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
     private readonly string folder = Directory.CreateTempSubdirectory("pelnoro-windows-").FullName;
     private readonly BunitContext context = new();
@@ -173,14 +176,17 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
         app.WaitForAssertion(() => app.FindAll(".theme-card").Last().Click());
         app.WaitForAssertion(() => Assert.Contains("Tema applicato e salvato.", app.Markup));
 
-        foreach (var (route, button, name) in new[]
+        // Each list is waited for with a row of the fixture, so its loading does not re-render
+        // the dialog being filled.
+        foreach (var (route, existing, button, name) in new[]
         {
-            ("/anagrafiche/debitori", "Nuovo soggetto", "Soggetto Nuovo"),
-            ("/anagrafiche/posizioni", "Nuova posizione", "Posizione Nuova"),
-            ("/anagrafiche/avvocati", "Nuovo avvocato", "Avvocato Nuovo")
+            ("/anagrafiche/debitori", "Debitore Uno", "Nuovo soggetto", "Soggetto Nuovo"),
+            ("/anagrafiche/posizioni", "Posizione Alfa", "Nuova posizione", "Posizione Nuova"),
+            ("/anagrafiche/avvocati", "Avvocato Uno", "Nuovo avvocato", "Avvocato Nuovo")
         })
         {
             Navigate(app, route);
+            app.WaitForAssertion(() => Assert.Contains(existing, app.Markup));
             ClickButton(app, button);
             app.WaitForElement("#anagrafica-value").Input(name);
             app.Find("#anagrafica-value").ParentElement!.Closest("form")!.Submit();
@@ -188,6 +194,7 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
         }
 
         Navigate(app, "/amministrazione");
+        app.WaitForAssertion(() => Assert.Contains("scaduto", app.Find(".administration-users-table").TextContent));
         ClickButton(app, "Nuovo utente");
         app.WaitForElement("input[autocomplete=username]").Change("nuovo.utente");
         app.Find("input[autocomplete=given-name]").Change("Nuovo");
@@ -205,21 +212,21 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
         var pratiche = data.Count("PRATICA");
         Navigate(app, $"/pratiche/nuova?fascicoloOid={data.FascicoloOid}");
         app.WaitForAssertion(() => app.FindAll("button[type=submit]").First(button => button.TextContent.Contains("Salva pratica")).Closest("form")!.Submit());
-        try { app.WaitForAssertion(() => Assert.Equal(pratiche + 1, data.Count("PRATICA"))); } catch { File.WriteAllText("/tmp/prat.html", app.Markup); throw; }
+        app.WaitForAssertion(() => Assert.Equal(pratiche + 1, data.Count("PRATICA")), DatabaseWait);
 
         var ricorsi = data.Count("RICORSO");
         Navigate(app, $"/ricorsi/nuovo?fascicoloOid={data.FascicoloOid}");
         ClickButton(app, "Crea Ricorso");
-        app.WaitForAssertion(() => Assert.Equal(ricorsi + 1, data.Count("RICORSO")));
+        app.WaitForAssertion(() => Assert.Equal(ricorsi + 1, data.Count("RICORSO")), DatabaseWait);
 
         Navigate(app, "/?sezione=agenda");
         ClickButton(app, "Nuova scadenza");
-        app.WaitForElement(".smart-selector-input input").Click();
+        app.WaitForElement(".modal-card .smart-selector-input input").Input("Alfa");
         app.WaitForAssertion(() => app.FindAll(".smart-selector-option").First(option => option.TextContent.Contains("Posizione Alfa")).Click());
-        app.Find("textarea").Change("Deposito memoria");
-        app.Find("input[type=date]").Change(DateTime.Today.AddDays(3).ToString("yyyy-MM-dd"));
-        app.Find("textarea").Closest("form")!.Submit();
-        app.WaitForAssertion(() => Assert.Equal(1, data.Count("AGENDA_SCADENZA")));
+        app.Find(".modal-card textarea").Change("Deposito memoria");
+        app.Find(".modal-card input[type=date]").Change(DateTime.Today.AddDays(3).ToString("yyyy-MM-dd"));
+        app.Find(".modal-card textarea").Closest("form")!.Submit();
+        app.WaitForAssertion(() => Assert.Equal(1, data.Count("AGENDA_SCADENZA")), DatabaseWait);
     }
 
     public void Dispose()
