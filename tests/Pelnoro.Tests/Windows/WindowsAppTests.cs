@@ -90,6 +90,8 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
         context.Services.AddSingleton(NewStore());
         context.Services.AddSingleton(new AgendaFileDrop());
         context.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
+        // The update notice asks a closed port on this machine, never the portal the code names.
+        context.Services.AddSingleton(new WindowsUpdateService(new Uri("http://127.0.0.1:9/"), folder));
         return context.Render<WindowsApp>();
     }
 
