@@ -1,0 +1,159 @@
+using Bunit;
+using FirebirdSql.Data.FirebirdClient;
+using FirebirdSql.Data.Services;
+using Microsoft.Extensions.DependencyInjection;
+using Pelnoro.Shared.Auth;
+using Pelnoro.UI.Services;
+using Pelnoro.Windows;
+using Pelnoro.Windows.Auth;
+using Pelnoro.Windows.Configuration;
+using Pelnoro.Windows.Services;
+
+namespace Pelnoro.Tests.Windows;
+
+public class DatabaseImportTests
+{
+    private static readonly string Folder = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_DIR") ?? Path.GetTempPath();
+    private static readonly string Host = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_HOST") ?? "localhost";
+    private static readonly string AdminUser = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_USER") ?? "SYSDBA";
+    private static readonly string AdminPassword = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
+
+    [Fact]
+    public async Task A_backup_is_imported_from_the_connection_panel_into_a_new_database_and_signed_in_on()
+    {
+        using var source = new FirebirdDatabase();
+        await using (var connection = source.Open())
+        await using (var command = new FbCommand(
+            "INSERT INTO UTENTE (OID, NOME_UTENTE, HASH_PASSWORD, PASSWORD_SCADE_IL) VALUES (1, 'importato', @HASH, DATEADD(1 YEAR TO CURRENT_TIMESTAMP))",
+            connection))
+        {
+            command.Parameters.AddWithValue("HASH", new PasswordHasher().Hash("Password-Import-1"));
+            await command.ExecuteNonQueryAsync();
+        }
+        string backup = await BackupAsync(source);
+        string target = NewPath();
+        string folder = Directory.CreateTempSubdirectory("pelnoro-import-").FullName;
+        // First start: the defaults name the server but no database, so the connection panel opens.
+        var defaults = Settings();
+        defaults.Database = "";
+        await File.WriteAllTextAsync(Path.Combine(folder, "appsettings.json"),
+            System.Text.Json.JsonSerializer.Serialize(new { FirebirdClient = defaults }));
+        var ctx = Context(folder);
+        BunitContext? restarted = null;
+        try
+        {
+            var app = ctx.Render<WindowsApp>();
+            app.WaitForElement("#database-path");
+            // The backup file comes from the Windows open-file dialog, so the request the panel
+            // builds is handed to WindowsApp through the panel's own callback.
+            var setup = app.FindComponent<ConnectionSetup>();
+            await app.InvokeAsync(() => setup.Instance.OnImportDatabase.InvokeAsync(
+                new DatabaseImportRequest(backup, target, AdminUser, AdminPassword)));
+
+            app.WaitForAssertion(() => Assert.Contains("Database importato correttamente.", app.Markup));
+            Assert.Equal(target, (await ctx.Services.GetRequiredService<WindowsSettingsStore>().LoadAsync()).Database);
+            app.Find("#username").Change("importato");
+            app.Find("#password").Change("Password-Import-1");
+            app.Find("form").Submit();
+            app.WaitForAssertion(() => Assert.Equal("importato", ctx.Services.GetRequiredService<DesktopAuthSession>().CurrentUser?.NomeUtente));
+
+            // The next start opens the imported database from the saved settings. Restoring a
+            // remembered session fails here (no Windows registry), which must leave them applied.
+            restarted = Context(folder);
+            var next = restarted.Render<WindowsApp>();
+            next.WaitForElement("#username");
+            Assert.DoesNotContain("La configurazione salvata non può essere letta", next.Markup);
+        }
+        finally
+        {
+            await ctx.DisposeAsync();
+            if (restarted is not null) await restarted.DisposeAsync();
+            FbConnection.ClearAllPools();
+            if (File.Exists(target)) FbConnection.DropDatabase(ConnectionString(target));
+            File.Delete(backup);
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task Import_refuses_an_existing_target_and_a_wrong_administrator_password()
+    {
+        using var source = new FirebirdDatabase();
+        string backup = await BackupAsync(source);
+        // An empty database: were it overwritten, it would come back with the Pelnoro schema.
+        string existing = NewPath();
+        FbConnection.CreateDatabase(ConnectionString(existing), 16384, false, false);
+        string target = NewPath();
+        DatabaseImportService service = new();
+        try
+        {
+            var refused = await service.ImportAsync(new DatabaseImportRequest(backup, existing, AdminUser, AdminPassword), Settings());
+            var denied = await service.ImportAsync(new DatabaseImportRequest(backup, target, AdminUser, AdminPassword + "x"), Settings());
+
+            Assert.False(refused.Success);
+            Assert.Contains("esiste già e non è stato sovrascritto", refused.Message);
+            await using (var connection = new FbConnection(ConnectionString(existing)))
+            {
+                await connection.OpenAsync();
+                await using var command = new FbCommand(
+                    "SELECT COUNT(*) FROM RDB$RELATIONS WHERE TRIM(RDB$RELATION_NAME) = 'VERSIONE_SCHEMA'", connection);
+                Assert.Equal(0, Convert.ToInt32(await command.ExecuteScalarAsync()));
+            }
+
+            Assert.False(denied.Success);
+            Assert.Equal("Utente o password dell'amministratore Firebird non validi.", denied.Message);
+            Assert.False(File.Exists(target));
+        }
+        finally
+        {
+            FbConnection.ClearAllPools();
+            FbConnection.DropDatabase(ConnectionString(existing));
+            File.Delete(backup);
+        }
+    }
+
+    /// <summary>WindowsApp's services as MainWindow registers them, with the settings kept in the folder.</summary>
+    private static BunitContext Context(string folder)
+    {
+        var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddPelnoroWindows();
+        ctx.Services.AddSingleton(new WindowsSettingsStore(Path.Combine(folder, "appsettings.json"), Path.Combine(folder, "settings.json")));
+        ctx.Services.AddSingleton(new AgendaFileDrop());
+        ctx.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
+        return ctx;
+    }
+
+    /// <summary>A backup of the database made with FirebirdClient's backup service, read on this machine.</summary>
+    internal static async Task<string> BackupAsync(FirebirdDatabase database)
+    {
+        string backup = Path.Combine(Folder, $"pelnoro-test-{Guid.NewGuid():N}.fbk");
+        await using FileStream output = File.Create(backup);
+        FbStreamingBackup service = new(database.ConnectionString) { OutputStream = output };
+        await service.ExecuteAsync();
+        return backup;
+    }
+
+    internal static string NewPath() => Path.Combine(Folder, $"pelnoro-test-{Guid.NewGuid():N}.fdb");
+
+    private static FirebirdClientSettings Settings() => new()
+    {
+        Server = Host,
+        Port = 3050,
+        Database = "pelnoro",
+        User = AdminUser,
+        Password = AdminPassword,
+        Charset = "UTF8",
+        ConnectionTimeoutSeconds = 15
+    };
+
+    private static string ConnectionString(string path) => new FbConnectionStringBuilder
+    {
+        DataSource = Host,
+        Port = 3050,
+        Database = path,
+        UserID = AdminUser,
+        Password = AdminPassword,
+        Pooling = false
+    }.ToString();
+}
