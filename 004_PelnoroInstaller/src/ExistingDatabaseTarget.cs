@@ -21,7 +21,7 @@ internal sealed class ExistingDatabaseTarget
         {
             using JsonDocument settings = JsonDocument.Parse(
                 File.ReadAllBytes(Path.Combine(appDirectory, "appsettings.json")));
-            if (!settings.RootElement.TryGetProperty("Firebird", out JsonElement firebird) ||
+            if (!settings.RootElement.TryGetProperty("FirebirdClient", out JsonElement firebird) ||
                 !firebird.TryGetProperty("Database", out JsonElement database) ||
                 string.IsNullOrWhiteSpace(database.GetString()))
             {

@@ -121,6 +121,8 @@ public class DatabaseImportTests
         ctx.Services.AddSingleton(new WindowsSettingsStore(Path.Combine(folder, "appsettings.json"), Path.Combine(folder, "settings.json")));
         ctx.Services.AddSingleton(new AgendaFileDrop());
         ctx.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
+        // The update notice asks a closed port on this machine, never the portal the code names.
+        ctx.Services.AddSingleton(new WindowsUpdateService(new Uri("http://127.0.0.1:9/"), folder));
         return ctx;
     }
 
