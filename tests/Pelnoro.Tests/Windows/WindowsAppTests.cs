@@ -133,8 +133,10 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
         app.WaitForAssertion(() => Assert.Contains("Verifica non riuscita", app.Find(".diagnostic-panel.error").TextContent));
         Assert.False(File.Exists(Path.Combine(folder, WindowsSettingsStore.UserFileName)));
 
-        app.Find("#password").Change(ServerPassword);
-        app.Find("form").Submit();
+        // The panel may render once more after the failed check: the change is retried on a
+        // fresh element rather than on a handler that render has replaced.
+        app.WaitForAssertion(() => app.Find("#password").Change(ServerPassword));
+        app.WaitForAssertion(() => app.Find("form").Submit());
         app.WaitForElement("#username");
         var saved = await NewStore().LoadAsync();
         Assert.Equal((data.Database.Path, ServerPassword), (saved.Database, saved.Password));
