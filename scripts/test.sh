@@ -22,4 +22,12 @@ export PELNORO_TEST_FB_DIR=/var/tmp/pelnoro-tests
 mkdir -p "$PELNORO_TEST_FB_DIR" && chown firebird:firebird "$PELNORO_TEST_FB_DIR" && chmod 1777 "$PELNORO_TEST_FB_DIR"
 
 dotnet build Pelnoro.sln -p:UseSharedCompilation=false -nologo -v q
-dotnet test tests/Pelnoro.Tests/Pelnoro.Tests.csproj --no-build -nologo -v q --logger "console;verbosity=normal"
+log="$(mktemp)"
+status=0
+dotnet test tests/Pelnoro.Tests/Pelnoro.Tests.csproj --no-build -nologo -v q --logger "console;verbosity=normal" \
+  | tee "$log" || status=$?
+passed="$(sed -n 's/^ *Passed: *\([0-9]*\) *$/\1/p' "$log" | tail -n 1)"
+failed="$(sed -n 's/^ *Failed: *\([0-9]*\) *$/\1/p' "$log" | tail -n 1)"
+rm -f "$log"
+echo "tests: ${passed:-0} passed, ${failed:-0} failed"
+exit "$status"
