@@ -303,7 +303,7 @@ public static class FascicoloDataWriter
         return Convert.ToInt32(result);
     }
 
-    private static async Task<int> ExecuteAsync(
+    internal static async Task<int> ExecuteAsync(
         FbConnection connection,
         DbTransaction transaction,
         string sql,

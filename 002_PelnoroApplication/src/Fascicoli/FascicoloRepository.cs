@@ -564,21 +564,10 @@ public sealed class FascicoloRepository
         return Convert.ToInt32(await command.ExecuteScalarAsync()) > 0;
     }
 
-    private static async Task<int> ExecuteAsync(
+    private static Task<int> ExecuteAsync(
         FbConnection connection,
         DbTransaction transaction,
         string sql,
         params (string Name, object? Value)[] parameters)
-    {
-        await using var command = new FbCommand(sql, connection)
-        {
-            Transaction = transaction as FbTransaction
-        };
-        foreach (var parameter in parameters)
-        {
-            command.Parameters.AddWithValue(parameter.Name, parameter.Value ?? DBNull.Value);
-        }
-
-        return await command.ExecuteNonQueryAsync();
-    }
+        => FascicoloDataWriter.ExecuteAsync(connection, transaction, sql, CancellationToken.None, parameters);
 }
