@@ -285,14 +285,14 @@ public static class FascicoloDataWriter
         }
     }
 
-    private static async Task<int> GetNextOidAsync(
+    internal static async Task<int> GetNextOidAsync(
         FbConnection connection,
         DbTransaction transaction,
         string sequence,
         CancellationToken cancellationToken)
     {
-        // A sequence name cannot be a parameter, so it is interpolated. Only the fixed names used
-        // in this class reach it.
+        // A sequence name cannot be a parameter, so it is interpolated. Only fixed names written
+        // in the fascicoli classes reach it.
         await using var command = new FbCommand(
             $"SELECT NEXT VALUE FOR {sequence} FROM RDB$DATABASE",
             connection)

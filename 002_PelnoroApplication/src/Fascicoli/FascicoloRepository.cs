@@ -208,30 +208,24 @@ public sealed class FascicoloRepository
             return FascicoloWriteResult.DuplicateAffido();
         }
 
-        await using (var sequence = new FbCommand("SELECT NEXT VALUE FOR SQ_AFFIDO FROM RDB$DATABASE", connection)
-        {
-            Transaction = transaction as FbTransaction
-        })
-        {
-            var affidoOid = Convert.ToInt32(await sequence.ExecuteScalarAsync());
-            await ExecuteAsync(
-                connection,
-                transaction,
-                """
-                INSERT INTO AFFIDO
-                    (OID, FASCICOLO_OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE,
-                     CREATO_IL, CREATO_DA_UTENTE_OID)
-                VALUES
-                    (@OID, @FASCICOLO, @ID_AFFIDO, @DATA_AFFIDO, 1,
-                     @CREATO_IL, @CREATO_DA)
-                """,
-                ("OID", affidoOid),
-                ("FASCICOLO", fascicoloOid),
-                ("ID_AFFIDO", idAffido),
-                ("DATA_AFFIDO", request.DataAffido!.Value.ToDateTime(TimeOnly.MinValue)),
-                ("CREATO_IL", DateTime.UtcNow),
-                ("CREATO_DA", oidUtente));
-        }
+        var affidoOid = await FascicoloDataWriter.GetNextOidAsync(connection, transaction, "SQ_AFFIDO", CancellationToken.None);
+        await ExecuteAsync(
+            connection,
+            transaction,
+            """
+            INSERT INTO AFFIDO
+                (OID, FASCICOLO_OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE,
+                 CREATO_IL, CREATO_DA_UTENTE_OID)
+            VALUES
+                (@OID, @FASCICOLO, @ID_AFFIDO, @DATA_AFFIDO, 1,
+                 @CREATO_IL, @CREATO_DA)
+            """,
+            ("OID", affidoOid),
+            ("FASCICOLO", fascicoloOid),
+            ("ID_AFFIDO", idAffido),
+            ("DATA_AFFIDO", request.DataAffido!.Value.ToDateTime(TimeOnly.MinValue)),
+            ("CREATO_IL", DateTime.UtcNow),
+            ("CREATO_DA", oidUtente));
 
         return await CommitAndReadAsync(connection, transaction, fascicoloOid);
     }
