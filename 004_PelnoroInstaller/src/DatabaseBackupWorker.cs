@@ -116,11 +116,15 @@ internal static class DatabaseBackupWorker
             WireCrypt = FbWireCrypt.Enabled,
             ApplicationName = "Pelnoro.Installer"
         }.ConnectionString;
+        // Opened before the cleanup block: a file already standing under this name is never deleted.
+        FileStream output = new(path, FileMode.CreateNew, FileAccess.Write);
         try
         {
-            using FileStream output = new(path, FileMode.CreateNew, FileAccess.Write);
-            FbStreamingBackup backup = new(connectionString) { OutputStream = output };
-            await backup.ExecuteAsync(CancellationToken.None);
+            using (output)
+            {
+                FbStreamingBackup backup = new(connectionString) { OutputStream = output };
+                await backup.ExecuteAsync(CancellationToken.None);
+            }
         }
         catch
         {

@@ -88,6 +88,21 @@ public sealed class AppSettingsAndBackupTests
         Assert.Equal(2, requests);
         Assert.Equal(InstallerConstants.BackupDirectory, Path.GetDirectoryName(result.Path));
 
+        // Files already standing under the names the next backup may take stay intact when it fails.
+        string stem = Path.Combine(InstallerConstants.BackupDirectory, Path.GetFileNameWithoutExtension(database.Path) + "-");
+        string[] standing = Enumerable.Range(0, 30)
+            .Select(s => $"{stem}{DateTime.Now.AddSeconds(s):yyyyMMdd-HHmmss}.fbk")
+            .Where(p => !File.Exists(p)).ToArray();
+        foreach (string p in standing) File.WriteAllText(p, "earlier");
+        WindowsDatabaseBackupResult clash = await DatabaseBackupService.RunAsync(
+            target,
+            () => Task.FromResult<string?>(SysdbaPassword),
+            id => worker = DatabaseBackupWorker.RunAsync(id),
+            CancellationToken.None);
+        Assert.Equal(WindowsDatabaseBackupStatus.Failed, clash.Status);
+        Assert.All(standing, p => Assert.Equal("earlier", File.ReadAllText(p)));
+        foreach (string p in standing) File.Delete(p);
+
         string restored = Path.Combine(Path.GetDirectoryName(database.Path)!, $"restored-{Guid.NewGuid():N}.fdb");
         string restoredConnection = new FbConnectionStringBuilder(database.ConnectionString) { Database = restored }.ToString();
         try
