@@ -103,19 +103,7 @@ internal static class DatabaseBackupWorker
         string path = Path.Combine(
             InstallerConstants.BackupDirectory,
             $"{Path.GetFileNameWithoutExtension(target.Database.Trim())}-{DateTime.Now:yyyyMMdd-HHmmss}.fbk");
-        string connectionString = new FbConnectionStringBuilder
-        {
-            DataSource = "localhost",
-            Port = target.Port,
-            Database = target.Database.Trim(),
-            UserID = "SYSDBA",
-            Password = sysdbaPassword,
-            ServerType = FbServerType.Default,
-            Pooling = false,
-            ConnectionTimeout = 10,
-            WireCrypt = FbWireCrypt.Enabled,
-            ApplicationName = "Pelnoro.Installer"
-        }.ConnectionString;
+        string connectionString = FirebirdSetupService.SysdbaConnectionString(target.Port, sysdbaPassword, target.Database.Trim());
         // Opened before the cleanup block: a file already standing under this name is never deleted.
         FileStream output = new(path, FileMode.CreateNew, FileAccess.Write);
         try

@@ -44,8 +44,8 @@ internal sealed class DatabaseProvisioner
         CancellationToken cancellationToken = default)
     {
         string script = ReadSchemaScript();
-        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath);
-        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath);
+        string realDatabase = FirebirdSetupService.SysdbaConnectionString(port, secrets.SysdbaPassword, RealDatabasePath);
+        string demoDatabase = FirebirdSetupService.SysdbaConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath);
         List<string> created = [];
         try
         {
@@ -79,27 +79,22 @@ internal sealed class DatabaseProvisioner
         string administratorPassword,
         CancellationToken cancellationToken = default)
     {
-        string actualSha256;
-        using (FileStream stream = File.OpenRead(backupPath))
-        using (SHA256 sha256 = SHA256.Create())
-        {
-            actualSha256 = Convert.ToHexString(sha256.ComputeHash(stream));
-        }
-
-        if (!actualSha256.Equals(backupSha256, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new InvalidOperationException(
-                "Il backup di migrazione non corrisponde a quello autorizzato. Nessun database è stato creato.");
-        }
-
         string script = ReadSchemaScript();
-        string realDatabase = BuildConnectionString(port, secrets.SysdbaPassword, RealDatabasePath);
-        string demoDatabase = BuildConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath);
-        _log.Write("Ripristino del backup di migrazione nel database reale.");
+        string realDatabase = FirebirdSetupService.SysdbaConnectionString(port, secrets.SysdbaPassword, RealDatabasePath);
+        string demoDatabase = FirebirdSetupService.SysdbaConnectionString(port, secrets.SysdbaPassword, DemoDatabasePath);
         // The backup is streamed from this process, so the Firebird service needs no access to
-        // the installer's temporary folder.
+        // the installer's temporary folder. One open stream is hashed and then restored, so the
+        // file restored is the one checked.
         using (FileStream backup = File.OpenRead(backupPath))
         {
+            if (!Convert.ToHexString(SHA256.HashData(backup)).Equals(backupSha256, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException(
+                    "Il backup di migrazione non corrisponde a quello autorizzato. Nessun database è stato creato.");
+            }
+
+            backup.Position = 0;
+            _log.Write("Ripristino del backup di migrazione nel database reale.");
             FbStreamingRestore restore = new(realDatabase)
             {
                 InputStream = backup,
@@ -170,7 +165,7 @@ internal sealed class DatabaseProvisioner
                 "Database Pelnoro del server non trovato: l'aggiornamento del database non è possibile.");
         }
 
-        string connectionString = BuildConnectionString(port, sysdbaPassword!, database.DatabasePath);
+        string connectionString = FirebirdSetupService.SysdbaConnectionString(port, sysdbaPassword!, database.DatabasePath);
         if (await UpgradeSchemaAsync(connectionString, ReadSchemaScript(), cancellationToken))
         {
             using FbConnection connection = new(connectionString);
@@ -418,24 +413,6 @@ internal sealed class DatabaseProvisioner
             ?? throw new InvalidOperationException("Installer di sviluppo privo dello schema del database.");
         using StreamReader reader = new(stream, Encoding.UTF8);
         return reader.ReadToEnd();
-    }
-
-    private static string BuildConnectionString(int port, string sysdbaPassword, string database)
-    {
-        return new FbConnectionStringBuilder
-        {
-            DataSource = "localhost",
-            Port = port,
-            Database = database,
-            UserID = "SYSDBA",
-            Password = sysdbaPassword,
-            Charset = "UTF8",
-            ServerType = FbServerType.Default,
-            Pooling = false,
-            ConnectionTimeout = 10,
-            WireCrypt = FbWireCrypt.Enabled,
-            ApplicationName = "Pelnoro.Installer"
-        }.ConnectionString;
     }
 
     private static string QuoteLiteral(string value) => "'" + value.Replace("'", "''") + "'";

@@ -645,7 +645,18 @@ internal sealed class FirebirdSetupService
         string password,
         CancellationToken cancellationToken = default)
     {
-        // Always localhost. Pooling is off so no connection outlives the check; failures surface
+        FbServerProperties firebird = new(SysdbaConnectionString(port, password));
+        // The version request goes through the services API and needs a successful SYSDBA login,
+        // so it serves as the password check.
+        await firebird.GetServerVersionAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// SYSDBA on the local server, for the services API or, with a database, for that database.
+    /// </summary>
+    internal static string SysdbaConnectionString(int port, string password, string? database = null)
+    {
+        // Always localhost. Pooling is off so no connection outlives its use; failures surface
         // as FbException within about 10 seconds.
         FbConnectionStringBuilder connectionString = new()
         {
@@ -660,11 +671,12 @@ internal sealed class FirebirdSetupService
             WireCrypt = FbWireCrypt.Enabled,
             ApplicationName = "Pelnoro.Installer"
         };
+        if (database is not null)
+        {
+            connectionString.Database = database;
+        }
 
-        FbServerProperties firebird = new(connectionString.ConnectionString);
-        // The version request goes through the services API and needs a successful SYSDBA login,
-        // so it serves as the password check.
-        await firebird.GetServerVersionAsync(cancellationToken);
+        return connectionString.ConnectionString;
     }
 
     private async Task EnsureServiceStartedAsync(string serviceName, CancellationToken cancellationToken)
