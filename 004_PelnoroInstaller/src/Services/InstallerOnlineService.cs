@@ -135,14 +135,7 @@ internal sealed class InstallerOnlineService
         catch
         {
             // A partial or rejected download never stays on disk.
-            try
-            {
-                Directory.Delete(directory, true);
-            }
-            catch
-            {
-            }
-
+            PayloadService.TryDeleteDirectory(directory);
             throw;
         }
     }
@@ -185,21 +178,13 @@ internal sealed class InstallerOnlineService
         }
     }
 
-    private static Task<T> PostAsync<T>(Uri uri, object body, CancellationToken cancellationToken)
+    private static async Task<T> PostAsync<T>(Uri uri, object body, CancellationToken cancellationToken)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, uri)
+        using var request = new HttpRequestMessage(HttpMethod.Post, uri)
         {
             Content = new StringContent(JsonSerializer.Serialize(body, JsonOptions), Encoding.UTF8, "application/json")
         };
-        return SendAndDisposeAsync<T>(request, cancellationToken);
-    }
-
-    private static async Task<T> SendAndDisposeAsync<T>(HttpRequestMessage request, CancellationToken cancellationToken)
-    {
-        using (request)
-        {
-            return await SendAsync<T>(request, cancellationToken);
-        }
+        return await SendAsync<T>(request, cancellationToken);
     }
 
     private static async Task<T> SendAsync<T>(HttpRequestMessage request, CancellationToken cancellationToken)
