@@ -706,7 +706,7 @@ public partial class WindowsApp : ComponentBase, IDisposable
         && !string.IsNullOrWhiteSpace(value.User)
         && !string.IsNullOrWhiteSpace(value.Password);
 
-    private static string DesktopVersion =>
+    internal static string DesktopVersion =>
         typeof(WindowsApp).Assembly.GetName().Version?.ToString(3) ?? "non disponibile";
 
     private enum WorkspaceView

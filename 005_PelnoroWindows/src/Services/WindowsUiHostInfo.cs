@@ -5,8 +5,7 @@ namespace Pelnoro.Windows.Services;
 
 public sealed class WindowsUiHostInfo : IPelnoroUiHostInfo
 {
-    public string Version { get; } =
-        typeof(WindowsUiHostInfo).Assembly.GetName().Version?.ToString(3) ?? "non disponibile";
+    public string Version => WindowsApp.DesktopVersion;
 
     public string BuildDescription { get; } = "Applicazione Windows · " + RuntimeInformation.FrameworkDescription;
 }

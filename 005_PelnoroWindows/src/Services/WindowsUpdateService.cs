@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Pelnoro.Shared.Installazione;
+using Pelnoro.Windows.Configuration;
 
 namespace Pelnoro.Windows.Services;
 
@@ -147,7 +148,7 @@ public sealed class WindowsUpdateService
         try
         {
             using var settings = JsonDocument.Parse(
-                File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "appsettings.json")),
+                File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, WindowsSettingsStore.DefaultsFileName)),
                 new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
             if (settings.RootElement.ValueKind == JsonValueKind.Object &&
                 settings.RootElement.TryGetProperty(PortalBaseUrlSetting, out var value) &&
