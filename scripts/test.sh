@@ -21,7 +21,7 @@ export PELNORO_TEST_FB_PASSWORD="$(sed -n 's/^ISC_PASSWORD="\{0,1\}\([^"]*\)"\{0
 export PELNORO_TEST_FB_DIR=/var/tmp/pelnoro-tests
 mkdir -p "$PELNORO_TEST_FB_DIR" && chown firebird:firebird "$PELNORO_TEST_FB_DIR" && chmod 1777 "$PELNORO_TEST_FB_DIR"
 
-dotnet build Pelnoro.sln -p:UseSharedCompilation=false -nologo -v q
+dotnet build Pelnoro.sln -nologo -v q
 log="$(mktemp)"
 status=0
 dotnet test tests/Pelnoro.Tests/Pelnoro.Tests.csproj --no-build -nologo -v q --logger "console;verbosity=normal" \
