@@ -517,7 +517,7 @@ WHERE V.TIPO_PROCEDURA = @TIPO AND {filtro}
     private async Task<IReadOnlyList<PraticaDettaglioDto>> DettagliAsync(
         FbConnection connection, FbTransaction? transaction, string where, int oid, CancellationToken cancellationToken)
     {
-        var soggetti = await SoggettiAsync(connection, transaction, cancellationToken);
+        var soggetti = await SoggettiAsync(connection, transaction, where, oid, cancellationToken);
         await using var command = Comando(connection, transaction, DettaglioSelect + "\n" + where + "\nORDER BY PR.OID", ("OID", oid));
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var pratiche = new List<PraticaDettaglioDto>();
@@ -581,16 +581,20 @@ WHERE V.TIPO_PROCEDURA = @TIPO AND {filtro}
     }
 
     /// <summary>
-    /// Debtors and creditors of every file, by (file, role), in name order.
+    /// Debtors and creditors of the files of the pratiche that the same where clause (on PR) and
+    /// OID select, by (file, role), in name order.
     /// </summary>
     private static async Task<Dictionary<(int, string), List<SoggettoProceduraDto>>> SoggettiAsync(
-        FbConnection connection, FbTransaction? transaction, CancellationToken cancellationToken)
+        FbConnection connection, FbTransaction? transaction, string where, int oid, CancellationToken cancellationToken)
     {
-        await using var command = Comando(connection, transaction, """
+        await using var command = Comando(connection, transaction, $"""
 SELECT FS.FASCICOLO_OID, FS.RUOLO, S.OID, S.DENOMINAZIONE
-FROM FASCICOLO_SOGGETTO FS INNER JOIN SOGGETTO S ON S.OID = FS.SOGGETTO_OID
+FROM (SELECT DISTINCT PR.FASCICOLO_OID FROM PRATICA PR
+      {where}) P
+INNER JOIN FASCICOLO_SOGGETTO FS ON FS.FASCICOLO_OID = P.FASCICOLO_OID
+INNER JOIN SOGGETTO S ON S.OID = FS.SOGGETTO_OID
 ORDER BY S.DENOMINAZIONE, S.OID
-""");
+""", ("OID", oid));
         await using var reader = await command.ExecuteReaderAsync(cancellationToken);
         var soggetti = new Dictionary<(int, string), List<SoggettoProceduraDto>>();
         while (await reader.ReadAsync(cancellationToken))
