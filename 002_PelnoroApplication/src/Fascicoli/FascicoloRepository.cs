@@ -89,7 +89,7 @@ public sealed class FascicoloRepository
         var matches = new List<FascicoloCorrispondenzaDto>();
         foreach (var oid in candidates)
         {
-            var fascicolo = await GetAsync(connection, null, oid, CancellationToken.None);
+            var fascicolo = await GetIdentificationAsync(connection, null, oid, CancellationToken.None);
             if (fascicolo is null)
             {
                 continue;
@@ -106,7 +106,7 @@ public sealed class FascicoloRepository
 
             matches.Add(new FascicoloCorrispondenzaDto
             {
-                Oid = fascicolo.Oid,
+                Oid = oid,
                 PosizioneOid = fascicolo.PosizioneOid,
                 NumeroArchivio = fascicolo.NumeroArchivio,
                 Debitori = fascicolo.Debitori,
@@ -338,6 +338,62 @@ public sealed class FascicoloRepository
         int oid,
         CancellationToken cancellationToken)
     {
+        var identification = await GetIdentificationAsync(connection, transaction, oid, cancellationToken);
+        if (identification is null)
+        {
+            return null;
+        }
+
+        var affidi = new List<AffidoDto>();
+        await using (var command = new FbCommand(
+            """
+            SELECT OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE
+            FROM AFFIDO
+            WHERE FASCICOLO_OID = @OID
+            ORDER BY DATA_AFFIDO, OID
+            """,
+            connection)
+        {
+            Transaction = transaction as FbTransaction
+        })
+        {
+            command.Parameters.AddWithValue("OID", oid);
+            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+            while (await reader.ReadAsync(cancellationToken))
+            {
+                affidi.Add(new AffidoDto(
+                    reader.GetInt32(0),
+                    oid,
+                    reader.GetString(1).Trim(),
+                    DateOnly.FromDateTime(reader.GetDateTime(2)),
+                    reader.GetInt32(3)));
+            }
+        }
+
+        return new FascicoloDettaglioDto
+        {
+            Oid = oid,
+            Versione = identification.Versione,
+            PosizioneOid = identification.PosizioneOid,
+            NumeroArchivio = identification.NumeroArchivio,
+            Debitori = identification.Debitori,
+            Creditori = identification.Creditori,
+            Posizione = identification.Posizione,
+            Procedure = await GetProcedureAsync(connection, transaction, oid, identification.NumeroArchivio, cancellationToken),
+            Affidi = affidi
+        };
+    }
+
+    /// <summary>
+    /// The file's header (version, archive number, position) and its debtors and creditors,
+    /// without its Affidi and procedures; null when the file does not exist.
+    /// </summary>
+    private static async Task<Identification?> GetIdentificationAsync(
+        FbConnection connection,
+        DbTransaction? transaction,
+        int oid,
+        CancellationToken cancellationToken)
+    {
         int versione;
         int posizioneOid;
         string numeroArchivio;
@@ -391,44 +447,7 @@ public sealed class FascicoloRepository
             }
         }
 
-        var affidi = new List<AffidoDto>();
-        await using (var command = new FbCommand(
-            """
-            SELECT OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE
-            FROM AFFIDO
-            WHERE FASCICOLO_OID = @OID
-            ORDER BY DATA_AFFIDO, OID
-            """,
-            connection)
-        {
-            Transaction = transaction as FbTransaction
-        })
-        {
-            command.Parameters.AddWithValue("OID", oid);
-            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-            while (await reader.ReadAsync(cancellationToken))
-            {
-                affidi.Add(new AffidoDto(
-                    reader.GetInt32(0),
-                    oid,
-                    reader.GetString(1).Trim(),
-                    DateOnly.FromDateTime(reader.GetDateTime(2)),
-                    reader.GetInt32(3)));
-            }
-        }
-
-        return new FascicoloDettaglioDto
-        {
-            Oid = oid,
-            Versione = versione,
-            PosizioneOid = posizioneOid,
-            NumeroArchivio = numeroArchivio,
-            Debitori = debitori,
-            Creditori = creditori,
-            Posizione = posizione,
-            Procedure = await GetProcedureAsync(connection, transaction, oid, numeroArchivio, cancellationToken),
-            Affidi = affidi
-        };
+        return new Identification(versione, posizioneOid, numeroArchivio, posizione, debitori, creditori);
     }
 
     /// <summary>
@@ -564,4 +583,12 @@ public sealed class FascicoloRepository
         string sql,
         params (string Name, object? Value)[] parameters)
         => FascicoloDataWriter.ExecuteAsync(connection, transaction, sql, CancellationToken.None, parameters);
+
+    private sealed record Identification(
+        int Versione,
+        int PosizioneOid,
+        string NumeroArchivio,
+        string Posizione,
+        IReadOnlyList<SoggettoProceduraDto> Debitori,
+        IReadOnlyList<SoggettoProceduraDto> Creditori);
 }
