@@ -95,30 +95,15 @@ public static class FascicoloDataWriter
 
         foreach (var affido in normalizedAffidi)
         {
-            var affidoOid = await GetNextOidAsync(
+            await InsertAffidoAsync(
                 connection,
                 transaction,
-                "SQ_AFFIDO",
+                fascicoloOid,
+                affido.IdAffido,
+                affido.DataAffido,
+                oidUtente,
+                now,
                 cancellationToken);
-            // DATA_AFFIDO is stored as midnight (00:00:00) of the assignment's date.
-            await ExecuteAsync(
-                connection,
-                transaction,
-                """
-                INSERT INTO AFFIDO
-                    (OID, FASCICOLO_OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE,
-                     CREATO_IL, CREATO_DA_UTENTE_OID)
-                VALUES
-                    (@OID, @FASCICOLO, @ID_AFFIDO, @DATA_AFFIDO, 1,
-                     @CREATO_IL, @CREATO_DA)
-                """,
-                cancellationToken,
-                ("OID", affidoOid),
-                ("FASCICOLO", fascicoloOid),
-                ("ID_AFFIDO", affido.IdAffido),
-                ("DATA_AFFIDO", affido.DataAffido.ToDateTime(TimeOnly.MinValue)),
-                ("CREATO_IL", now),
-                ("CREATO_DA", oidUtente));
         }
 
         return FascicoloCreationResult.Succeeded(fascicoloOid);
@@ -283,6 +268,46 @@ public static class FascicoloDataWriter
                 ("CREATO_IL", now),
                 ("CREATO_DA", oidUtente));
         }
+    }
+
+    /// <summary>
+    /// Inserts one Affido of the file, with its OID from SQ_AFFIDO. The caller gives the code
+    /// already trimmed and the creation time stamp.
+    /// </summary>
+    internal static async Task InsertAffidoAsync(
+        FbConnection connection,
+        DbTransaction transaction,
+        int fascicoloOid,
+        string idAffido,
+        DateOnly dataAffido,
+        int oidUtente,
+        DateTime now,
+        CancellationToken cancellationToken)
+    {
+        var affidoOid = await GetNextOidAsync(
+            connection,
+            transaction,
+            "SQ_AFFIDO",
+            cancellationToken);
+        // DATA_AFFIDO is stored as midnight (00:00:00) of the assignment's date.
+        await ExecuteAsync(
+            connection,
+            transaction,
+            """
+            INSERT INTO AFFIDO
+                (OID, FASCICOLO_OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE,
+                 CREATO_IL, CREATO_DA_UTENTE_OID)
+            VALUES
+                (@OID, @FASCICOLO, @ID_AFFIDO, @DATA_AFFIDO, 1,
+                 @CREATO_IL, @CREATO_DA)
+            """,
+            cancellationToken,
+            ("OID", affidoOid),
+            ("FASCICOLO", fascicoloOid),
+            ("ID_AFFIDO", idAffido),
+            ("DATA_AFFIDO", dataAffido.ToDateTime(TimeOnly.MinValue)),
+            ("CREATO_IL", now),
+            ("CREATO_DA", oidUtente));
     }
 
     internal static async Task<int> GetNextOidAsync(

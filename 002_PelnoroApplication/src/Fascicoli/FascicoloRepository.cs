@@ -208,24 +208,15 @@ public sealed class FascicoloRepository
             return FascicoloWriteResult.DuplicateAffido();
         }
 
-        var affidoOid = await FascicoloDataWriter.GetNextOidAsync(connection, transaction, "SQ_AFFIDO", CancellationToken.None);
-        await ExecuteAsync(
+        await FascicoloDataWriter.InsertAffidoAsync(
             connection,
             transaction,
-            """
-            INSERT INTO AFFIDO
-                (OID, FASCICOLO_OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE,
-                 CREATO_IL, CREATO_DA_UTENTE_OID)
-            VALUES
-                (@OID, @FASCICOLO, @ID_AFFIDO, @DATA_AFFIDO, 1,
-                 @CREATO_IL, @CREATO_DA)
-            """,
-            ("OID", affidoOid),
-            ("FASCICOLO", fascicoloOid),
-            ("ID_AFFIDO", idAffido),
-            ("DATA_AFFIDO", request.DataAffido!.Value.ToDateTime(TimeOnly.MinValue)),
-            ("CREATO_IL", DateTime.UtcNow),
-            ("CREATO_DA", oidUtente));
+            fascicoloOid,
+            idAffido,
+            request.DataAffido!.Value,
+            oidUtente,
+            DateTime.UtcNow,
+            CancellationToken.None);
 
         return await CommitAndReadAsync(connection, transaction, fascicoloOid);
     }
