@@ -170,18 +170,15 @@ WHERE OID = @OID
         await transaction.CommitAsync(cancellationToken);
     }
 
-    public async Task InsertAccessoLogAsync(
+    public Task InsertAccessoLogAsync(
         int userOid, string userName, bool success, string? error, string? ip, string userAgent, DateTime now,
-        CancellationToken cancellationToken)
-    {
-        var oid = await GetNextOidAsync("SQ_LOG_ACCESSO", cancellationToken);
-        await ExecuteAsync(
+        CancellationToken cancellationToken) =>
+        ExecuteAsync(
             """
 INSERT INTO LOG_ACCESSO (OID, UTENTE_OID, NOME_UTENTE, SUCCESSO, ERRORE, IP, USER_AGENT, CREATO_IL)
-VALUES (@OID, @UTENTE_OID, @NOME_UTENTE, @SUCCESSO, @ERRORE, @IP, @USER_AGENT, @CREATO_IL)
+VALUES (NEXT VALUE FOR SQ_LOG_ACCESSO, @UTENTE_OID, @NOME_UTENTE, @SUCCESSO, @ERRORE, @IP, @USER_AGENT, @CREATO_IL)
 """,
             cancellationToken,
-            ("OID", oid),
             ("UTENTE_OID", userOid),
             // The name comes from the sign-in form and is cut to the column size.
             ("NOME_UTENTE", userName.Length > 80 ? userName[..80] : userName),
@@ -190,7 +187,6 @@ VALUES (@OID, @UTENTE_OID, @NOME_UTENTE, @SUCCESSO, @ERRORE, @IP, @USER_AGENT, @
             ("IP", ip),
             ("USER_AGENT", userAgent),
             ("CREATO_IL", now));
-    }
 
     private async Task<UtenteRecord?> GetUtenteAsync(string sql, object valore, CancellationToken cancellationToken)
     {
