@@ -172,7 +172,7 @@ public sealed class FascicoloRepository
             ("VERSIONE", request.Versione));
         if (rows == 0)
         {
-            return await ExistsAsync(connection, transaction, "FASCICOLO", oid)
+            return await ExistsAsync(connection, transaction, oid)
                 ? FascicoloWriteResult.ConcurrencyConflict()
                 : FascicoloWriteResult.NotFound();
         }
@@ -197,7 +197,7 @@ public sealed class FascicoloRepository
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 
-        if (!await ExistsAsync(connection, transaction, "FASCICOLO", fascicoloOid))
+        if (!await ExistsAsync(connection, transaction, fascicoloOid))
         {
             return FascicoloWriteResult.NotFound();
         }
@@ -555,12 +555,9 @@ public sealed class FascicoloRepository
         return Convert.ToInt32(await command.ExecuteScalarAsync()) > 0;
     }
 
-    /// <summary>
-    /// The table name is one of the fixed names in this class, never user input.
-    /// </summary>
-    private static async Task<bool> ExistsAsync(FbConnection connection, DbTransaction transaction, string table, int oid)
+    private static async Task<bool> ExistsAsync(FbConnection connection, DbTransaction transaction, int oid)
     {
-        await using var command = new FbCommand($"SELECT COUNT(*) FROM {table} WHERE OID = @OID", connection)
+        await using var command = new FbCommand("SELECT COUNT(*) FROM FASCICOLO WHERE OID = @OID", connection)
         {
             Transaction = transaction as FbTransaction
         };
