@@ -89,7 +89,7 @@ public sealed class FascicoloRepository
         var matches = new List<FascicoloCorrispondenzaDto>();
         foreach (var oid in candidates)
         {
-            var fascicolo = await GetAsync(connection, null, oid, CancellationToken.None);
+            var fascicolo = await GetIdentificationAsync(connection, null, oid, CancellationToken.None);
             if (fascicolo is null)
             {
                 continue;
@@ -106,7 +106,7 @@ public sealed class FascicoloRepository
 
             matches.Add(new FascicoloCorrispondenzaDto
             {
-                Oid = fascicolo.Oid,
+                Oid = oid,
                 PosizioneOid = fascicolo.PosizioneOid,
                 NumeroArchivio = fascicolo.NumeroArchivio,
                 Debitori = fascicolo.Debitori,
@@ -172,7 +172,7 @@ public sealed class FascicoloRepository
             ("VERSIONE", request.Versione));
         if (rows == 0)
         {
-            return await ExistsAsync(connection, transaction, "FASCICOLO", oid)
+            return await ExistsAsync(connection, transaction, oid)
                 ? FascicoloWriteResult.ConcurrencyConflict()
                 : FascicoloWriteResult.NotFound();
         }
@@ -197,7 +197,7 @@ public sealed class FascicoloRepository
         await connection.OpenAsync();
         await using var transaction = await connection.BeginTransactionAsync();
 
-        if (!await ExistsAsync(connection, transaction, "FASCICOLO", fascicoloOid))
+        if (!await ExistsAsync(connection, transaction, fascicoloOid))
         {
             return FascicoloWriteResult.NotFound();
         }
@@ -208,24 +208,15 @@ public sealed class FascicoloRepository
             return FascicoloWriteResult.DuplicateAffido();
         }
 
-        var affidoOid = await FascicoloDataWriter.GetNextOidAsync(connection, transaction, "SQ_AFFIDO", CancellationToken.None);
-        await ExecuteAsync(
+        await FascicoloDataWriter.InsertAffidoAsync(
             connection,
             transaction,
-            """
-            INSERT INTO AFFIDO
-                (OID, FASCICOLO_OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE,
-                 CREATO_IL, CREATO_DA_UTENTE_OID)
-            VALUES
-                (@OID, @FASCICOLO, @ID_AFFIDO, @DATA_AFFIDO, 1,
-                 @CREATO_IL, @CREATO_DA)
-            """,
-            ("OID", affidoOid),
-            ("FASCICOLO", fascicoloOid),
-            ("ID_AFFIDO", idAffido),
-            ("DATA_AFFIDO", request.DataAffido!.Value.ToDateTime(TimeOnly.MinValue)),
-            ("CREATO_IL", DateTime.UtcNow),
-            ("CREATO_DA", oidUtente));
+            fascicoloOid,
+            idAffido,
+            request.DataAffido!.Value,
+            oidUtente,
+            DateTime.UtcNow,
+            CancellationToken.None);
 
         return await CommitAndReadAsync(connection, transaction, fascicoloOid);
     }
@@ -338,6 +329,62 @@ public sealed class FascicoloRepository
         int oid,
         CancellationToken cancellationToken)
     {
+        var identification = await GetIdentificationAsync(connection, transaction, oid, cancellationToken);
+        if (identification is null)
+        {
+            return null;
+        }
+
+        var affidi = new List<AffidoDto>();
+        await using (var command = new FbCommand(
+            """
+            SELECT OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE
+            FROM AFFIDO
+            WHERE FASCICOLO_OID = @OID
+            ORDER BY DATA_AFFIDO, OID
+            """,
+            connection)
+        {
+            Transaction = transaction as FbTransaction
+        })
+        {
+            command.Parameters.AddWithValue("OID", oid);
+            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
+            while (await reader.ReadAsync(cancellationToken))
+            {
+                affidi.Add(new AffidoDto(
+                    reader.GetInt32(0),
+                    oid,
+                    reader.GetString(1).Trim(),
+                    DateOnly.FromDateTime(reader.GetDateTime(2)),
+                    reader.GetInt32(3)));
+            }
+        }
+
+        return new FascicoloDettaglioDto
+        {
+            Oid = oid,
+            Versione = identification.Versione,
+            PosizioneOid = identification.PosizioneOid,
+            NumeroArchivio = identification.NumeroArchivio,
+            Debitori = identification.Debitori,
+            Creditori = identification.Creditori,
+            Posizione = identification.Posizione,
+            Procedure = await GetProcedureAsync(connection, transaction, oid, identification.NumeroArchivio, cancellationToken),
+            Affidi = affidi
+        };
+    }
+
+    /// <summary>
+    /// The file's header (version, archive number, position) and its debtors and creditors,
+    /// without its Affidi and procedures; null when the file does not exist.
+    /// </summary>
+    private static async Task<Identification?> GetIdentificationAsync(
+        FbConnection connection,
+        DbTransaction? transaction,
+        int oid,
+        CancellationToken cancellationToken)
+    {
         int versione;
         int posizioneOid;
         string numeroArchivio;
@@ -391,44 +438,7 @@ public sealed class FascicoloRepository
             }
         }
 
-        var affidi = new List<AffidoDto>();
-        await using (var command = new FbCommand(
-            """
-            SELECT OID, ID_AFFIDO, DATA_AFFIDO, VERSIONE
-            FROM AFFIDO
-            WHERE FASCICOLO_OID = @OID
-            ORDER BY DATA_AFFIDO, OID
-            """,
-            connection)
-        {
-            Transaction = transaction as FbTransaction
-        })
-        {
-            command.Parameters.AddWithValue("OID", oid);
-            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-            while (await reader.ReadAsync(cancellationToken))
-            {
-                affidi.Add(new AffidoDto(
-                    reader.GetInt32(0),
-                    oid,
-                    reader.GetString(1).Trim(),
-                    DateOnly.FromDateTime(reader.GetDateTime(2)),
-                    reader.GetInt32(3)));
-            }
-        }
-
-        return new FascicoloDettaglioDto
-        {
-            Oid = oid,
-            Versione = versione,
-            PosizioneOid = posizioneOid,
-            NumeroArchivio = numeroArchivio,
-            Debitori = debitori,
-            Creditori = creditori,
-            Posizione = posizione,
-            Procedure = await GetProcedureAsync(connection, transaction, oid, numeroArchivio, cancellationToken),
-            Affidi = affidi
-        };
+        return new Identification(versione, posizioneOid, numeroArchivio, posizione, debitori, creditori);
     }
 
     /// <summary>
@@ -545,12 +555,9 @@ public sealed class FascicoloRepository
         return Convert.ToInt32(await command.ExecuteScalarAsync()) > 0;
     }
 
-    /// <summary>
-    /// The table name is one of the fixed names in this class, never user input.
-    /// </summary>
-    private static async Task<bool> ExistsAsync(FbConnection connection, DbTransaction transaction, string table, int oid)
+    private static async Task<bool> ExistsAsync(FbConnection connection, DbTransaction transaction, int oid)
     {
-        await using var command = new FbCommand($"SELECT COUNT(*) FROM {table} WHERE OID = @OID", connection)
+        await using var command = new FbCommand("SELECT COUNT(*) FROM FASCICOLO WHERE OID = @OID", connection)
         {
             Transaction = transaction as FbTransaction
         };
@@ -564,4 +571,12 @@ public sealed class FascicoloRepository
         string sql,
         params (string Name, object? Value)[] parameters)
         => FascicoloDataWriter.ExecuteAsync(connection, transaction, sql, CancellationToken.None, parameters);
+
+    private sealed record Identification(
+        int Versione,
+        int PosizioneOid,
+        string NumeroArchivio,
+        string Posizione,
+        IReadOnlyList<SoggettoProceduraDto> Debitori,
+        IReadOnlyList<SoggettoProceduraDto> Creditori);
 }
