@@ -1,5 +1,6 @@
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Isql;
+using Pelnoro.Windows.Configuration;
 
 namespace Pelnoro.Tests;
 
@@ -10,20 +11,52 @@ namespace Pelnoro.Tests;
 /// </summary>
 public sealed class FirebirdDatabase : IDisposable
 {
-    public FirebirdDatabase()
-    {
-        var folder = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_DIR") ?? System.IO.Path.GetTempPath();
-        Path = System.IO.Path.Combine(folder, $"pelnoro-test-{Guid.NewGuid():N}.fdb");
-        ConnectionString = new FbConnectionStringBuilder
+    /// <summary>The folder the Firebird server keeps the test databases in.</summary>
+    public static string Folder { get; } = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_DIR") ?? System.IO.Path.GetTempPath();
+
+    public static string Host { get; } = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_HOST") ?? "localhost";
+
+    /// <summary>The server's administrator, who creates and drops the test databases.</summary>
+    public static string User { get; } = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_USER") ?? "SYSDBA";
+
+    public static string Password { get; } = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
+
+    /// <summary>A file name in <see cref="Folder"/> that no test has taken yet.</summary>
+    public static string NewPath(string extension = ".fdb") =>
+        System.IO.Path.Combine(Folder, $"pelnoro-test-{Guid.NewGuid():N}{extension}");
+
+    /// <summary>
+    /// A connection string to the database at <paramref name="path"/> on port 3050, as the
+    /// administrator unless another user is named, on <see cref="Host"/> unless another is named.
+    /// </summary>
+    public static string ConnectionStringFor(string path, string? user = null, string? password = null, string? host = null) =>
+        new FbConnectionStringBuilder
         {
-            DataSource = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_HOST") ?? "localhost",
+            DataSource = host ?? Host,
             Port = 3050,
-            Database = Path,
-            UserID = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_USER") ?? "SYSDBA",
-            Password = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey",
+            Database = path,
+            UserID = user ?? User,
+            Password = password ?? Password,
             Charset = "UTF8",
             Pooling = false
         }.ToString();
+
+    /// <summary>The app's connection settings for <paramref name="database"/> on the test server, as the administrator.</summary>
+    public static FirebirdClientSettings ClientSettings(string database) => new()
+    {
+        Server = Host,
+        Port = 3050,
+        Database = database,
+        User = User,
+        Password = Password,
+        Charset = "UTF8",
+        ConnectionTimeoutSeconds = 15
+    };
+
+    public FirebirdDatabase()
+    {
+        Path = NewPath();
+        ConnectionString = ConnectionStringFor(Path);
         FbConnection.CreateDatabase(ConnectionString, pageSize: 16384, forcedWrites: false, overwrite: false);
         var schema = System.IO.Path.Combine(AppContext.BaseDirectory, "schema.sql");
         if (File.Exists(schema))

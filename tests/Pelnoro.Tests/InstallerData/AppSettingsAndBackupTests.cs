@@ -11,9 +11,6 @@ namespace Pelnoro.Tests.InstallerData;
 
 public sealed class AppSettingsAndBackupTests
 {
-    private static readonly string SysdbaPassword =
-        Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
-
     [Fact]
     public async Task The_settings_written_after_a_client_install_are_what_the_app_loads()
     {
@@ -58,7 +55,8 @@ public sealed class AppSettingsAndBackupTests
             insert.ExecuteNonQuery();
         }
 
-        // The app connects as the application user, so the worker must ask for SYSDBA.
+        // The app connects as the application user, so the worker must ask for SYSDBA. The
+        // worker always connects to localhost, whatever server the settings name.
         FirebirdClientSettings target = new()
         {
             Server = "localhost",
@@ -80,7 +78,7 @@ public sealed class AppSettingsAndBackupTests
 
         WindowsDatabaseBackupResult result = await DatabaseBackupService.RunAsync(
             target,
-            () => { requests++; return Task.FromResult<string?>(SysdbaPassword); },
+            () => { requests++; return Task.FromResult<string?>(FirebirdDatabase.Password); },
             id => worker = DatabaseBackupWorker.RunAsync(id),
             CancellationToken.None);
         Assert.Equal(WindowsDatabaseBackupStatus.Success, result.Status);
@@ -96,15 +94,14 @@ public sealed class AppSettingsAndBackupTests
         foreach (string p in standing) File.WriteAllText(p, "earlier");
         WindowsDatabaseBackupResult clash = await DatabaseBackupService.RunAsync(
             target,
-            () => Task.FromResult<string?>(SysdbaPassword),
+            () => Task.FromResult<string?>(FirebirdDatabase.Password),
             id => worker = DatabaseBackupWorker.RunAsync(id),
             CancellationToken.None);
         Assert.Equal(WindowsDatabaseBackupStatus.Failed, clash.Status);
         Assert.All(standing, p => Assert.Equal("earlier", File.ReadAllText(p)));
         foreach (string p in standing) File.Delete(p);
 
-        string restored = Path.Combine(Path.GetDirectoryName(database.Path)!, $"restored-{Guid.NewGuid():N}.fdb");
-        string restoredConnection = new FbConnectionStringBuilder(database.ConnectionString) { Database = restored }.ToString();
+        string restoredConnection = FirebirdDatabase.ConnectionStringFor(FirebirdDatabase.NewPath());
         try
         {
             using (FileStream input = File.OpenRead(result.Path!))

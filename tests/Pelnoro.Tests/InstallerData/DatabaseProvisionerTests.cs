@@ -18,16 +18,14 @@ public sealed class DatabaseProvisionerTests : IDisposable
 {
     private const string Administrator = "amministratore";
     private const string AdministratorPassword = "Primo-Accesso-2024";
-    private static readonly string SysdbaPassword =
-        Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
 
     private readonly string directory = Path.Combine(
-        Environment.GetEnvironmentVariable("PELNORO_TEST_FB_DIR") ?? Path.GetTempPath(),
+        FirebirdDatabase.Folder,
         "installer-" + Guid.NewGuid().ToString("N"));
     private readonly InstallerLog log;
     private readonly DatabaseProvisioner provisioner;
     private readonly ServerSecrets secrets = new(
-        SysdbaPassword,
+        FirebirdDatabase.Password,
         Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
         Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
         "FirebirdServerDefaultInstance",
@@ -168,18 +166,11 @@ public sealed class DatabaseProvisionerTests : IDisposable
     private string ApplicationConnection(string file) =>
         Connection(file, InstallerConstants.AppFirebirdUser, secrets.ApplicationPassword);
 
-    private string SysdbaConnection(string file) => Connection(file, "SYSDBA", SysdbaPassword);
+    private string SysdbaConnection(string file) => Connection(file, "SYSDBA", FirebirdDatabase.Password);
 
-    private string Connection(string file, string user, string password) => new FbConnectionStringBuilder
-    {
-        DataSource = "localhost",
-        Port = 3050,
-        Database = Path.Combine(directory, file),
-        UserID = user,
-        Password = password,
-        Charset = "UTF8",
-        Pooling = false
-    }.ToString();
+    // The provisioner always works on localhost, so its databases are reached there.
+    private string Connection(string file, string user, string password) =>
+        FirebirdDatabase.ConnectionStringFor(Path.Combine(directory, file), user, password, host: "localhost");
 
     public void Dispose()
     {

@@ -13,11 +13,6 @@ namespace Pelnoro.Tests.Windows;
 
 public class DatabaseImportTests
 {
-    private static readonly string Folder = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_DIR") ?? Path.GetTempPath();
-    private static readonly string Host = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_HOST") ?? "localhost";
-    private static readonly string AdminUser = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_USER") ?? "SYSDBA";
-    private static readonly string AdminPassword = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
-
     [Fact]
     public async Task A_backup_is_imported_from_the_connection_panel_into_a_new_database_and_signed_in_on()
     {
@@ -31,10 +26,10 @@ public class DatabaseImportTests
             await command.ExecuteNonQueryAsync();
         }
         string backup = await BackupAsync(source);
-        string target = NewPath();
+        string target = FirebirdDatabase.NewPath();
         string folder = Directory.CreateTempSubdirectory("pelnoro-import-").FullName;
         // First start: the defaults name the server but no database, so the connection panel opens.
-        var defaults = Settings();
+        var defaults = FirebirdDatabase.ClientSettings("pelnoro");
         defaults.Database = "";
         await File.WriteAllTextAsync(Path.Combine(folder, "appsettings.json"),
             System.Text.Json.JsonSerializer.Serialize(new { FirebirdClient = defaults }));
@@ -48,7 +43,7 @@ public class DatabaseImportTests
             // builds is handed to WindowsApp through the panel's own callback.
             var setup = app.FindComponent<ConnectionSetup>();
             await app.InvokeAsync(() => setup.Instance.OnImportDatabase.InvokeAsync(
-                new DatabaseImportRequest(backup, target, AdminUser, AdminPassword)));
+                new DatabaseImportRequest(backup, target, FirebirdDatabase.User, FirebirdDatabase.Password)));
 
             app.WaitForAssertion(() => Assert.Contains("Database importato correttamente.", app.Markup));
             Assert.Equal(target, (await ctx.Services.GetRequiredService<WindowsSettingsStore>().LoadAsync()).Database);
@@ -69,7 +64,7 @@ public class DatabaseImportTests
             await ctx.DisposeAsync();
             if (restarted is not null) await restarted.DisposeAsync();
             FbConnection.ClearAllPools();
-            if (File.Exists(target)) FbConnection.DropDatabase(ConnectionString(target));
+            if (File.Exists(target)) FbConnection.DropDatabase(FirebirdDatabase.ConnectionStringFor(target));
             File.Delete(backup);
             Directory.Delete(folder, recursive: true);
         }
@@ -81,18 +76,18 @@ public class DatabaseImportTests
         using var source = new FirebirdDatabase();
         string backup = await BackupAsync(source);
         // An empty database: were it overwritten, it would come back with the Pelnoro schema.
-        string existing = NewPath();
-        FbConnection.CreateDatabase(ConnectionString(existing), 16384, false, false);
-        string target = NewPath();
+        string existing = FirebirdDatabase.NewPath();
+        FbConnection.CreateDatabase(FirebirdDatabase.ConnectionStringFor(existing), 16384, false, false);
+        string target = FirebirdDatabase.NewPath();
         DatabaseImportService service = new();
         try
         {
-            var refused = await service.ImportAsync(new DatabaseImportRequest(backup, existing, AdminUser, AdminPassword), Settings());
-            var denied = await service.ImportAsync(new DatabaseImportRequest(backup, target, AdminUser, AdminPassword + "x"), Settings());
+            var refused = await service.ImportAsync(new DatabaseImportRequest(backup, existing, FirebirdDatabase.User, FirebirdDatabase.Password), FirebirdDatabase.ClientSettings("pelnoro"));
+            var denied = await service.ImportAsync(new DatabaseImportRequest(backup, target, FirebirdDatabase.User, FirebirdDatabase.Password + "x"), FirebirdDatabase.ClientSettings("pelnoro"));
 
             Assert.False(refused.Success);
             Assert.Contains("esiste già e non è stato sovrascritto", refused.Message);
-            await using (var connection = new FbConnection(ConnectionString(existing)))
+            await using (var connection = new FbConnection(FirebirdDatabase.ConnectionStringFor(existing)))
             {
                 await connection.OpenAsync();
                 await using var command = new FbCommand(
@@ -107,7 +102,7 @@ public class DatabaseImportTests
         finally
         {
             FbConnection.ClearAllPools();
-            FbConnection.DropDatabase(ConnectionString(existing));
+            FbConnection.DropDatabase(FirebirdDatabase.ConnectionStringFor(existing));
             File.Delete(backup);
         }
     }
@@ -129,33 +124,10 @@ public class DatabaseImportTests
     /// <summary>A backup of the database made with FirebirdClient's backup service, read on this machine.</summary>
     internal static async Task<string> BackupAsync(FirebirdDatabase database)
     {
-        string backup = Path.Combine(Folder, $"pelnoro-test-{Guid.NewGuid():N}.fbk");
+        string backup = FirebirdDatabase.NewPath(".fbk");
         await using FileStream output = File.Create(backup);
         FbStreamingBackup service = new(database.ConnectionString) { OutputStream = output };
         await service.ExecuteAsync();
         return backup;
     }
-
-    internal static string NewPath() => Path.Combine(Folder, $"pelnoro-test-{Guid.NewGuid():N}.fdb");
-
-    private static FirebirdClientSettings Settings() => new()
-    {
-        Server = Host,
-        Port = 3050,
-        Database = "pelnoro",
-        User = AdminUser,
-        Password = AdminPassword,
-        Charset = "UTF8",
-        ConnectionTimeoutSeconds = 15
-    };
-
-    private static string ConnectionString(string path) => new FbConnectionStringBuilder
-    {
-        DataSource = Host,
-        Port = 3050,
-        Database = path,
-        UserID = AdminUser,
-        Password = AdminPassword,
-        Pooling = false
-    }.ToString();
 }

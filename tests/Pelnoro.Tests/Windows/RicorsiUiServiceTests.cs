@@ -6,7 +6,6 @@ using Pelnoro.Tests.Application;
 using Pelnoro.UI.Services;
 using Pelnoro.Windows;
 using Pelnoro.Windows.Auth;
-using Pelnoro.Windows.Configuration;
 using Pelnoro.Windows.Data;
 
 namespace Pelnoro.Tests.Windows;
@@ -21,15 +20,7 @@ public sealed class RicorsiUiServiceTests : IClassFixture<FirebirdDatabase>
     public async Task A_ricorso_is_created_and_opened_through_the_adapter_and_a_read_only_user_is_refused()
     {
         await using var provider = new ServiceCollection().AddPelnoroWindows().BuildServiceProvider();
-        var connection = new FbConnectionStringBuilder(database.ConnectionString);
-        provider.GetRequiredService<WindowsFirebirdConnectionFactory>().Configure(new FirebirdClientSettings
-        {
-            Server = connection.DataSource,
-            Port = connection.Port,
-            Database = connection.Database,
-            User = connection.UserID,
-            Password = connection.Password
-        });
+        provider.GetRequiredService<WindowsFirebirdConnectionFactory>().Configure(FirebirdDatabase.ClientSettings(database.Path));
         var session = provider.GetRequiredService<DesktopAuthSession>();
         var ricorsi = provider.GetRequiredService<IRicorsiUiService>();
         SeedUser(5001, "operativo.ricorsi", AppRoles.Operativo);

@@ -75,7 +75,6 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
 {
     /// <summary>A database check is re-run only on renders, so it gets time to see the write.</summary>
     private static readonly TimeSpan DatabaseWait = TimeSpan.FromSeconds(10);
-    private static readonly string ServerPassword = Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
     private readonly string folder = Directory.CreateTempSubdirectory("pelnoro-windows-").FullName;
     private readonly BunitContext context = new();
 
@@ -97,10 +96,10 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
 
     private static void SubmitConnection(IRenderedComponent<WindowsApp> app, string database, string password)
     {
-        app.WaitForElement("#server").Change(Environment.GetEnvironmentVariable("PELNORO_TEST_FB_HOST") ?? "localhost");
+        app.WaitForElement("#server").Change(FirebirdDatabase.Host);
         app.Find("#port").Change("3050");
         app.Find("#database").Change(database);
-        app.Find("#user").Change(Environment.GetEnvironmentVariable("PELNORO_TEST_FB_USER") ?? "SYSDBA");
+        app.Find("#user").Change(FirebirdDatabase.User);
         app.Find("#password").Change(password);
         app.Find("form").Submit();
     }
@@ -108,7 +107,7 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
     private IRenderedComponent<WindowsApp> SignIn(string user = "admin", string password = WindowsAppDatabase.AdminPassword)
     {
         var app = Start();
-        SubmitConnection(app, data.Database.Path, ServerPassword);
+        SubmitConnection(app, data.Database.Path, FirebirdDatabase.Password);
         app.WaitForElement("#username").Change(user);
         app.Find("#password").Change(password);
         app.Find("form").Submit();
@@ -135,11 +134,11 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
 
         // The panel may render once more after the failed check: the change is retried on a
         // fresh element rather than on a handler that render has replaced.
-        app.WaitForAssertion(() => app.Find("#password").Change(ServerPassword));
+        app.WaitForAssertion(() => app.Find("#password").Change(FirebirdDatabase.Password));
         app.WaitForAssertion(() => app.Find("form").Submit());
         app.WaitForElement("#username");
         var saved = await NewStore().LoadAsync();
-        Assert.Equal((data.Database.Path, ServerPassword), (saved.Database, saved.Password));
+        Assert.Equal((data.Database.Path, FirebirdDatabase.Password), (saved.Database, saved.Password));
     }
 
     [Fact]
