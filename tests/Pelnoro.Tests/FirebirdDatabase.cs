@@ -1,5 +1,6 @@
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Isql;
+using FirebirdSql.Data.Services;
 using Pelnoro.Windows.Configuration;
 
 namespace Pelnoro.Tests;
@@ -80,6 +81,19 @@ public sealed class FirebirdDatabase : IDisposable
         var connection = new FbConnection(ConnectionString);
         connection.Open();
         return connection;
+    }
+
+    /// <summary>
+    /// A backup of the database made with FirebirdClient's backup service and read on this
+    /// machine, written to <paramref name="path"/> or to a new file in <see cref="Folder"/>.
+    /// </summary>
+    public async Task<string> BackupAsync(string? path = null)
+    {
+        string backup = path ?? NewPath(".fbk");
+        await using FileStream output = File.Create(backup);
+        FbStreamingBackup service = new(ConnectionString) { OutputStream = output };
+        await service.ExecuteAsync(CancellationToken.None);
+        return backup;
     }
 
     public void Dispose()

@@ -1,6 +1,5 @@
 extern alias Installer;
 using FirebirdSql.Data.FirebirdClient;
-using FirebirdSql.Data.Services;
 using Pelnoro.Application.Auth;
 using Pelnoro.Application.Data;
 using Installer::Pelnoro.Installer;
@@ -90,9 +89,7 @@ public sealed class DatabaseProvisionerTests : IDisposable
                 insert.ExecuteNonQuery();
             }
 
-            using FileStream output = File.Create(backupPath);
-            FbStreamingBackup backup = new(cloud.ConnectionString) { OutputStream = output };
-            await backup.ExecuteAsync(CancellationToken.None);
+            await cloud.BackupAsync(backupPath);
         }
 
         string sha256;

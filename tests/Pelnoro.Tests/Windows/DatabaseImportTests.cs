@@ -1,6 +1,5 @@
 using Bunit;
 using FirebirdSql.Data.FirebirdClient;
-using FirebirdSql.Data.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Pelnoro.Shared.Auth;
 using Pelnoro.UI.Services;
@@ -25,7 +24,7 @@ public class DatabaseImportTests
             command.Parameters.AddWithValue("HASH", new PasswordHasher().Hash("Password-Import-1"));
             await command.ExecuteNonQueryAsync();
         }
-        string backup = await BackupAsync(source);
+        string backup = await source.BackupAsync();
         string target = FirebirdDatabase.NewPath();
         string folder = Directory.CreateTempSubdirectory("pelnoro-import-").FullName;
         // First start: the defaults name the server but no database, so the connection panel opens.
@@ -74,7 +73,7 @@ public class DatabaseImportTests
     public async Task Import_refuses_an_existing_target_and_a_wrong_administrator_password()
     {
         using var source = new FirebirdDatabase();
-        string backup = await BackupAsync(source);
+        string backup = await source.BackupAsync();
         // An empty database: were it overwritten, it would come back with the Pelnoro schema.
         string existing = FirebirdDatabase.NewPath();
         FbConnection.CreateDatabase(FirebirdDatabase.ConnectionStringFor(existing), 16384, false, false);
@@ -119,15 +118,5 @@ public class DatabaseImportTests
         // The update notice asks a closed port on this machine, never the portal the code names.
         ctx.Services.AddSingleton(new WindowsUpdateService(new Uri("http://127.0.0.1:9/"), folder));
         return ctx;
-    }
-
-    /// <summary>A backup of the database made with FirebirdClient's backup service, read on this machine.</summary>
-    internal static async Task<string> BackupAsync(FirebirdDatabase database)
-    {
-        string backup = FirebirdDatabase.NewPath(".fbk");
-        await using FileStream output = File.Create(backup);
-        FbStreamingBackup service = new(database.ConnectionString) { OutputStream = output };
-        await service.ExecuteAsync();
-        return backup;
     }
 }
