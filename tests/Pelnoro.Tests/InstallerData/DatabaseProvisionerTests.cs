@@ -1,7 +1,7 @@
 extern alias Installer;
 using FirebirdSql.Data.FirebirdClient;
 using Pelnoro.Application.Auth;
-using Pelnoro.Application.Data;
+using Pelnoro.Tests.Application;
 using Installer::Pelnoro.Installer;
 using Installer::Pelnoro.Installer.Services;
 using Pelnoro.Shared.Auth;
@@ -141,7 +141,7 @@ public sealed class DatabaseProvisionerTests : IDisposable
     {
         // The app signs in with the application user, so this also proves its grants.
         DesktopAuthenticationService authentication = new(
-            new AuthRepository(new ConnectionFactory(ApplicationConnection("pelnoro.fdb"))),
+            new AuthRepository(new TestConnectionFactory(ApplicationConnection("pelnoro.fdb"))),
             new PasswordHasher(),
             new TokenHasher());
         DesktopAuthenticationResult result = await authentication.LoginAsync(
@@ -185,10 +185,5 @@ public sealed class DatabaseProvisionerTests : IDisposable
 
         log.Dispose();
         Directory.Delete(directory, recursive: true);
-    }
-
-    private sealed class ConnectionFactory(string connectionString) : IFirebirdConnectionFactory
-    {
-        public FbConnection Create() => new(connectionString);
     }
 }
