@@ -107,16 +107,6 @@ public class DatabaseImportTests
     }
 
     /// <summary>WindowsApp's services as MainWindow registers them, with the settings kept in the folder.</summary>
-    private static BunitContext Context(string folder)
-    {
-        var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        ctx.Services.AddPelnoroWindows();
-        ctx.Services.AddSingleton(new WindowsSettingsStore(Path.Combine(folder, "appsettings.json"), Path.Combine(folder, "settings.json")));
-        ctx.Services.AddSingleton(new AgendaFileDrop());
-        ctx.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
-        // The update notice asks a closed port on this machine, never the portal the code names.
-        ctx.Services.AddSingleton(new WindowsUpdateService(new Uri("http://127.0.0.1:9/"), folder));
-        return ctx;
-    }
+    private static BunitContext Context(string folder) => new BunitContext().AddWindowsAppServices(
+        new WindowsSettingsStore(Path.Combine(folder, "appsettings.json"), Path.Combine(folder, "settings.json")), folder);
 }

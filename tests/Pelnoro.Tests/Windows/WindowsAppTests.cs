@@ -84,13 +84,7 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
 
     private IRenderedComponent<WindowsApp> Start()
     {
-        context.JSInterop.Mode = JSRuntimeMode.Loose;
-        context.Services.AddPelnoroWindows();
-        context.Services.AddSingleton(NewStore());
-        context.Services.AddSingleton(new AgendaFileDrop());
-        context.Services.AddSingleton<IStampanteGriglia>(new WindowsStampanteGriglia(() => null!));
-        // The update notice asks a closed port on this machine, never the portal the code names.
-        context.Services.AddSingleton(new WindowsUpdateService(new Uri("http://127.0.0.1:9/"), folder));
+        context.AddWindowsAppServices(NewStore(), folder);
         return context.Render<WindowsApp>();
     }
 
