@@ -1,8 +1,7 @@
 extern alias Installer;
 using FirebirdSql.Data.FirebirdClient;
-using FirebirdSql.Data.Services;
 using Pelnoro.Application.Auth;
-using Pelnoro.Application.Data;
+using Pelnoro.Tests.Application;
 using Installer::Pelnoro.Installer;
 using Installer::Pelnoro.Installer.Services;
 using Pelnoro.Shared.Auth;
@@ -18,16 +17,14 @@ public sealed class DatabaseProvisionerTests : IDisposable
 {
     private const string Administrator = "amministratore";
     private const string AdministratorPassword = "Primo-Accesso-2024";
-    private static readonly string SysdbaPassword =
-        Environment.GetEnvironmentVariable("PELNORO_TEST_FB_PASSWORD") ?? "masterkey";
 
     private readonly string directory = Path.Combine(
-        Environment.GetEnvironmentVariable("PELNORO_TEST_FB_DIR") ?? Path.GetTempPath(),
+        FirebirdDatabase.Folder,
         "installer-" + Guid.NewGuid().ToString("N"));
     private readonly InstallerLog log;
     private readonly DatabaseProvisioner provisioner;
     private readonly ServerSecrets secrets = new(
-        SysdbaPassword,
+        FirebirdDatabase.Password,
         Convert.ToHexString(RandomNumberGenerator.GetBytes(32)),
         Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
         "FirebirdServerDefaultInstance",
@@ -92,9 +89,7 @@ public sealed class DatabaseProvisionerTests : IDisposable
                 insert.ExecuteNonQuery();
             }
 
-            using FileStream output = File.Create(backupPath);
-            FbStreamingBackup backup = new(cloud.ConnectionString) { OutputStream = output };
-            await backup.ExecuteAsync(CancellationToken.None);
+            await cloud.BackupAsync(backupPath);
         }
 
         string sha256;
@@ -146,7 +141,7 @@ public sealed class DatabaseProvisionerTests : IDisposable
     {
         // The app signs in with the application user, so this also proves its grants.
         DesktopAuthenticationService authentication = new(
-            new AuthRepository(new ConnectionFactory(ApplicationConnection("pelnoro.fdb"))),
+            new AuthRepository(new TestConnectionFactory(ApplicationConnection("pelnoro.fdb"))),
             new PasswordHasher(),
             new TokenHasher());
         DesktopAuthenticationResult result = await authentication.LoginAsync(
@@ -168,18 +163,11 @@ public sealed class DatabaseProvisionerTests : IDisposable
     private string ApplicationConnection(string file) =>
         Connection(file, InstallerConstants.AppFirebirdUser, secrets.ApplicationPassword);
 
-    private string SysdbaConnection(string file) => Connection(file, "SYSDBA", SysdbaPassword);
+    private string SysdbaConnection(string file) => Connection(file, "SYSDBA", FirebirdDatabase.Password);
 
-    private string Connection(string file, string user, string password) => new FbConnectionStringBuilder
-    {
-        DataSource = "localhost",
-        Port = 3050,
-        Database = Path.Combine(directory, file),
-        UserID = user,
-        Password = password,
-        Charset = "UTF8",
-        Pooling = false
-    }.ToString();
+    // The provisioner always works on localhost, so its databases are reached there.
+    private string Connection(string file, string user, string password) =>
+        FirebirdDatabase.ConnectionStringFor(Path.Combine(directory, file), user, password, host: "localhost");
 
     public void Dispose()
     {
@@ -197,10 +185,5 @@ public sealed class DatabaseProvisionerTests : IDisposable
 
         log.Dispose();
         Directory.Delete(directory, recursive: true);
-    }
-
-    private sealed class ConnectionFactory(string connectionString) : IFirebirdConnectionFactory
-    {
-        public FbConnection Create() => new(connectionString);
     }
 }
