@@ -192,11 +192,12 @@ public class Login : ComponentBase
 
     /// <summary>
     /// Only local absolute paths are accepted. "/ordini?id=5" is kept; blank input, "ordini", or a
-    /// protocol-relative "//host/x" all fall back to "/".
+    /// protocol-relative "//host/x" or "/\host/x" all fall back to "/".
     /// </summary>
     private string Destination() => string.IsNullOrWhiteSpace(ReturnUrl)
         || !ReturnUrl.StartsWith("/", StringComparison.Ordinal)
         || ReturnUrl.StartsWith("//", StringComparison.Ordinal)
+        || ReturnUrl.StartsWith("/\\", StringComparison.Ordinal)
             ? "/"
             : ReturnUrl;
 

@@ -119,7 +119,8 @@ public partial class Mfa : ComponentBase
 
     private string Destination() => string.IsNullOrWhiteSpace(ReturnUrl) ||
                                     !ReturnUrl.StartsWith("/", System.StringComparison.Ordinal) ||
-                                    ReturnUrl.StartsWith("//", System.StringComparison.Ordinal)
+                                    ReturnUrl.StartsWith("//", System.StringComparison.Ordinal) ||
+                                    ReturnUrl.StartsWith("/\\", System.StringComparison.Ordinal)
         ? "/"
         : ReturnUrl!;
 

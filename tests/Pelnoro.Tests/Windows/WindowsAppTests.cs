@@ -1,5 +1,6 @@
 using Bunit;
 using FirebirdSql.Data.FirebirdClient;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Pelnoro.Shared.Auth;
 using Pelnoro.UI.Services;
@@ -141,9 +142,18 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
         var app = SignIn(password: "Sbagliata-1");
         app.WaitForAssertion(() => Assert.Contains("Credenziali non valide.", app.Find(".alert").TextContent));
 
-        app.Find("#password").Change(WindowsAppDatabase.AdminPassword);
+        // A return address that a backslash would make protocol-relative is not followed.
+        List<string> requested = [];
+        context.Services.GetRequiredService<WindowsUiNavigation>().NavigationRequested += destination =>
+        {
+            requested.Add(destination);
+            return Task.CompletedTask;
+        };
+        app.InvokeAsync(() => context.Services.GetRequiredService<NavigationManager>().NavigateTo("/?returnUrl=%2F%5Cesterno.example"));
+        app.WaitForAssertion(() => app.Find("#password").Change(WindowsAppDatabase.AdminPassword));
         app.Find("form").Submit();
         app.WaitForElement(".menu-toggle").Click();
+        app.WaitForAssertion(() => Assert.Equal("/", Assert.Single(requested)));
         app.WaitForElement(".drawer-logout").Click();
         app.WaitForElement("#username");
         Assert.Null(context.Services.GetRequiredService<IPelnoroUiSession>().CurrentUser);
