@@ -25,6 +25,7 @@ public class AnagraficheDebitori : ComponentBase, IDisposable
     private string? editorError;
     private bool includeInactive;
     private bool loading;
+    private int loadGeneration;
     private bool editorOpen;
     private bool saving;
     private bool changingStatus;
@@ -185,6 +186,9 @@ public class AnagraficheDebitori : ComponentBase, IDisposable
 
     private async Task LoadAsync()
     {
+        // Only the latest load applies its response and clears the loading flag, so a slower
+        // search for older text can't overwrite the rows of a newer one.
+        var generation = ++loadGeneration;
         loading = true;
         pageError = null;
 
@@ -192,6 +196,7 @@ public class AnagraficheDebitori : ComponentBase, IDisposable
         {
             // At most 50 rows are shown. An empty search is still sent as is.
             var result = await ApiClient.SearchAsync(search, includeInactive, limit: 50);
+            if (generation != loadGeneration) return;
             if (result.Success && result.Value is not null)
             {
                 items = result.Value;
@@ -203,7 +208,7 @@ public class AnagraficheDebitori : ComponentBase, IDisposable
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 

@@ -22,6 +22,7 @@ public class AnagrafichePosizioni : ComponentBase, IDisposable
     private string? editorError;
     private bool includeInactive;
     private bool loading;
+    private int loadGeneration;
     private bool editorOpen;
     private bool saving;
     private bool changingStatus;
@@ -198,6 +199,9 @@ public class AnagrafichePosizioni : ComponentBase, IDisposable
 
     private async Task LoadAsync()
     {
+        // Only the latest load applies its response and clears the loading flag, so a slower
+        // search for older text can't overwrite the rows of a newer one.
+        var generation = ++loadGeneration;
         loading = true;
         pageError = null;
 
@@ -205,6 +209,7 @@ public class AnagrafichePosizioni : ComponentBase, IDisposable
         {
             // At most 50 rows are loaded.
             var result = await ApiClient.SearchAsync(search, includeInactive, 50);
+            if (generation != loadGeneration) return;
             if (result.Success && result.Value is not null)
             {
                 items = result.Value;
@@ -217,7 +222,7 @@ public class AnagrafichePosizioni : ComponentBase, IDisposable
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 

@@ -702,9 +702,8 @@ public class Pratiche : ComponentBase, IDisposable
         // first load and the counters finish.
         loading = true;
         // The three lookup lists load in parallel. Each returns an error message or null, and all
-        // non-empty messages are joined into one banner text.
+        // non-empty messages are joined into one banner text after the first page has loaded.
         var errori = await Task.WhenAll(LoadSubjectsAsync(), LoadPositionsAsync(), LoadPhasesAsync());
-        error = string.Join(" ", errori.Where(value => !string.IsNullOrWhiteSpace(value)));
         // Preferences are restored only after the lookups, because the saved ids are pruned
         // against those lists next.
         await RestorePreferencesAsync();
@@ -719,9 +718,13 @@ public class Pratiche : ComponentBase, IDisposable
         // missing value yields null and leaves the saved filter in place.
         filters.StatoScadenza = NormalizeDeadlineFilter(StatoScadenzaQuery) ?? filters.StatoScadenza;
 
-        await Task.WhenAll(
-            LoadAsync(),
-            LoadCountersAsync());
+        // A successful load clears error, so the lookup failures that disable the filters are put
+        // in front of the load's own message only afterwards, and null when there are none; the
+        // counters then report a failure only when nothing else is shown.
+        await LoadAsync();
+        error = string.Join(" ", errori.Append(error).Where(value => !string.IsNullOrWhiteSpace(value)));
+        if (error.Length == 0) error = null;
+        await LoadCountersAsync();
         loading = false;
     }
 

@@ -260,6 +260,9 @@ public class AnagraficaEditorDialog : ComponentBase, IDisposable
         // While saving, cancel is ignored from every source: backdrop, close icon and Annulla.
         if (Saving) return Task.CompletedTask;
         duplicateSearchCancellation?.Cancel();
+        // The cancelled search leaves the hint to its owner, so it is cleared here for a reopening
+        // with the same InstanceKey.
+        checkingDuplicates = false;
         return OnCancel.InvokeAsync();
     }
 

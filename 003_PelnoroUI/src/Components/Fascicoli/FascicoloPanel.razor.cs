@@ -656,7 +656,7 @@ public class FascicoloPanel : ComponentBase, IDisposable
             builder.OpenElement(10, "button");
             builder.AddAttribute(11, "type", "button");
             builder.AddAttribute(12, "class", "text-button");
-            builder.AddAttribute(13, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => EditAffido(item)));
+            builder.AddAttribute(13, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => EditAffidoAsync(item)));
             builder.AddContent(14, "Modifica");
             builder.CloseElement();
             builder.OpenElement(15, "button");
@@ -1106,9 +1106,11 @@ public class FascicoloPanel : ComponentBase, IDisposable
         affidoDirty = true;
     }
 
-    private void EditAffido(AffidoDto item)
+    private async Task EditAffidoAsync(AffidoDto item)
     {
-        // Opening an edit is not a change. Only typing in the editor sets affidoDirty.
+        // Typing in an open editor is only discarded once the user confirms. Opening an edit is
+        // not a change. Only typing in the editor sets affidoDirty.
+        if (affidoDirty && !await ConfirmNavigationIfDirtyAsync()) return;
         editor = new AffidoEditor { Oid = item.Oid, IdAffido = item.IdAffido, DataAffido = item.DataAffido, Versione = item.Versione };
         affidoDirty = false;
     }
