@@ -59,7 +59,7 @@ public sealed class DebitoreRepository
                 results.Add(Read(reader));
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             throw new InvalidOperationException("An error occurred while searching for debitori.", ex);
         }
