@@ -15,7 +15,17 @@ internal sealed class InstallerLog : IDisposable
             InstallerConstants.LogDirectory,
             $"Pelnoro-{DateTime.Now:yyyyMMdd-HHmmss}-{requestId[..8]}.log");
         persistentWriter = CreateWriter(logPath);
-        progressWriter = CreateWriter(progressPath);
+        try
+        {
+            progressWriter = CreateWriter(progressPath);
+        }
+        catch
+        {
+            // The constructor throws, so nobody else could close the log file already opened.
+            persistentWriter.Dispose();
+            throw;
+        }
+
         Write("Avvio procedura Pelnoro.");
     }
 

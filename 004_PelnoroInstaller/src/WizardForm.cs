@@ -336,7 +336,10 @@ internal sealed class WizardForm : Form
         clientModeRadio.CheckedChanged += (_, _) =>
         {
             if (clientModeRadio.Checked)
+            {
                 serverModeRadio.Checked = false;
+                migrationModeRadio.Checked = false;
+            }
         };
         serverModeRadio.CheckedChanged += (_, _) =>
         {
