@@ -34,6 +34,7 @@ public partial class Amministrazione : ComponentBase, IDisposable
     private string? copyMessage;
     private bool includeInactive;
     private bool loading;
+    private int loadGeneration;
     private bool editorOpen;
     private bool saving;
     private bool changingStatus;
@@ -79,6 +80,9 @@ public partial class Amministrazione : ComponentBase, IDisposable
 
     private async Task LoadAsync()
     {
+        // Only the latest load applies its response and clears the loading flag, so a slower
+        // search for older text can't overwrite the rows of a newer one.
+        var generation = ++loadGeneration;
         loading = true;
         pageError = null;
 
@@ -86,6 +90,7 @@ public partial class Amministrazione : ComponentBase, IDisposable
         {
             // Results are capped at 100 users.
             var response = await ApiClient.SearchAsync(search, roleFilter, includeInactive, 100);
+            if (generation != loadGeneration) return;
             if (response.Success && response.Value is not null)
             {
                 users = response.Value;
@@ -98,7 +103,7 @@ public partial class Amministrazione : ComponentBase, IDisposable
         }
         finally
         {
-            loading = false;
+            if (generation == loadGeneration) loading = false;
         }
     }
 
