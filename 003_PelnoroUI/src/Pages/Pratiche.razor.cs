@@ -797,7 +797,10 @@ public class Pratiche : ComponentBase, IDisposable
         {
             if (append)
             {
-                items.AddRange(risultato.Value.Items);
+                // Rows are keyed by type and Oid in the markup. A row that a change since the last
+                // page moved onto this one is skipped, as the Agenda does.
+                var presenti = items.Select(item => (item.TipoProcedura, item.Oid)).ToHashSet();
+                items.AddRange(risultato.Value.Items.Where(item => presenti.Add((item.TipoProcedura, item.Oid))));
             }
             else
             {

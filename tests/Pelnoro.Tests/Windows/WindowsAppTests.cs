@@ -236,6 +236,33 @@ public sealed class WindowsAppTests(WindowsAppDatabase data) : IClassFixture<Win
         app.WaitForAssertion(() => Assert.Equal(1, data.Count("AGENDA_SCADENZA")), DatabaseWait);
     }
 
+    [Fact]
+    public void Loading_more_pratiche_after_another_user_adds_one_shows_each_row_once()
+    {
+        using (var connection = data.Database.Open())
+        {
+            for (var oid = 100001; oid <= 100051; oid++) AddPratica(connection, oid);
+        }
+        var app = SignIn();
+        app.WaitForElement(".menu-toggle");
+        Navigate(app, "/pratiche");
+        app.WaitForAssertion(() => Assert.Equal(50, app.FindAll("tr.clickable-row").Count));
+
+        // Sorting before the others, it moves the first page's last row onto the second page.
+        using (var connection = data.Database.Open()) AddPratica(connection, 100000);
+        ClickButton(app, "Carica altre pratiche");
+        // Every row but the new one, which sorts ahead of the rows loaded and shows on a reload.
+        app.WaitForAssertion(() => Assert.Equal(data.Count("PRATICA") - 1, app.FindAll("tr.clickable-row").Count));
+    }
+
+    private void AddPratica(FbConnection connection, int oid)
+    {
+        using var command = new FbCommand(
+            $"INSERT INTO PRATICA (OID, FASCICOLO_OID, TIPO_PROCEDURA, FASE_OID, CREATO_IL) VALUES ({oid}, {data.FascicoloOid}, 'PIGNORAMENTO_PRESSO_TERZI', 1, CURRENT_TIMESTAMP)",
+            connection);
+        command.ExecuteNonQuery();
+    }
+
     public void Dispose()
     {
         context.Dispose();
