@@ -7,15 +7,15 @@ public sealed record ApiValidationError(string Messaggio, IReadOnlyList<string> 
 public sealed class AuthenticatedPasswordChangeRequest
 {
     [Required]
-    [StringLength(128)]
+    [StringLength(PasswordPolicy.MaxLength)]
     public string PasswordAttuale { get; set; } = string.Empty;
 
     [Required]
-    [StringLength(128)]
+    [StringLength(PasswordPolicy.MaxLength)]
     public string NuovaPassword { get; set; } = string.Empty;
 
     [Required]
-    [StringLength(128)]
+    [StringLength(PasswordPolicy.MaxLength)]
     public string ConfermaPassword { get; set; } = string.Empty;
 }
 
@@ -30,11 +30,11 @@ public sealed class ExpiredPasswordChangeRequest
     public string TokenCambioPassword { get; set; } = string.Empty;
 
     [Required]
-    [StringLength(128)]
+    [StringLength(PasswordPolicy.MaxLength)]
     public string NuovaPassword { get; set; } = string.Empty;
 
     [Required]
-    [StringLength(128)]
+    [StringLength(PasswordPolicy.MaxLength)]
     public string ConfermaPassword { get; set; } = string.Empty;
 }
 
