@@ -74,7 +74,7 @@ internal static partial class AgendaKleosReader
         int Colonna(string nome) => Array.FindIndex(intestazioni, titolo => nome.Equals(titolo, StringComparison.OrdinalIgnoreCase)) + 1;
         var ultimaRiga = foglio.LastRowUsed()?.RowNumber() ?? 1;
         // Row 1 holds the headers, so the data row count is the last used row minus one.
-        if (ultimaRiga - 1 > 5000) throw new AgendaException($"Il file supera il limite di {5000:N0} righe.");
+        if (ultimaRiga - 1 > AgendaImportLimiti.MaxRighe) throw new AgendaException($"Il file supera il limite di {AgendaImportLimiti.MaxRighe:N0} righe.");
         var colFascicolo = Colonna("Fascicolo");
         var colOggetto = Colonna("Oggetto");
         var colStato = Colonna("Stato");
