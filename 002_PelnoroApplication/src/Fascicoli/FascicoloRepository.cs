@@ -287,7 +287,7 @@ public sealed class FascicoloRepository
             "SELECT COUNT(*) FROM AFFIDO WHERE FASCICOLO_OID = @FASCICOLO",
             connection)
         {
-            Transaction = transaction as FbTransaction
+            Transaction = transaction
         })
         {
             count.Parameters.AddWithValue("FASCICOLO", fascicoloOid);
