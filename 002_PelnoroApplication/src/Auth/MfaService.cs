@@ -235,7 +235,7 @@ public sealed class MfaService
             challenge.Tipo == expectedType &&
             !challenge.UsatoAl.HasValue &&
             challenge.ScadeAl > now &&
-            challenge.TentativiFalliti < 5 &&
+            challenge.TentativiFalliti < MfaRepository.MaxFailedAttempts &&
             challenge.UtenteAttivo &&
             challenge.PasswordScadeAl > now
                 ? challenge
