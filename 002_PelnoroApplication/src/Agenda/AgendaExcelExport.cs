@@ -173,7 +173,7 @@ internal static class AgendaExcelExport
             ApplicaColori(statiPresenti.AddConditionalFormat().WhenIsTrue(formula), stile);
         }
 
-        var intero = foglio.Range(2, 2, ultimaRiga, 2);
+        var termini = foglio.Range(2, 2, ultimaRiga, 2);
         var nonInCorso = "OR($F2=\"Non iniziata\",$F2=\"Rinviata\")";
         // The export date is written into the formula as a constant. Colours therefore show days
         // left as of the export, not as of when the file is opened. A deadline three days after
@@ -188,7 +188,7 @@ internal static class AgendaExcelExport
             if (regola.Da is { } da) vincoli.Add($"{differenzaGiorni}>={da}");
             if (regola.A is { } a) vincoli.Add($"{differenzaGiorni}<={a}");
             var formula = "AND(" + string.Join(",", vincoli) + ")";
-            ApplicaColori(intero.AddConditionalFormat().WhenIsTrue(formula), regola.Colori);
+            ApplicaColori(termini.AddConditionalFormat().WhenIsTrue(formula), regola.Colori);
         }
     }
 

@@ -101,7 +101,7 @@ SELECT {ScadenzeColonne}
         {
             throw new AgendaException("La versione dei colori non è valida. Ricarica la pagina.", false);
         }
-        var da = colori.NormalizzaEValida();
+        var normalizzati = colori.NormalizzaEValida();
 
         await using var connection = _database.Create();
         await connection.OpenAsync(ct);
@@ -113,16 +113,16 @@ SET VERSIONE = VERSIONE + 1, CONFIGURAZIONE = @CONF, AGGIORNATO_IL = @ORA,
     AGGIORNATO_DA_UTENTE_OID = @UTENTE
 WHERE ID = 1 AND VERSIONE = @VERSIONE
 """,
-            ("CONF", JsonSerializer.Serialize(da, Pelnoro.Shared.Generated.PelnoroJsonContext.Default.AgendaColori)),
+            ("CONF", JsonSerializer.Serialize(normalizzati, Pelnoro.Shared.Generated.PelnoroJsonContext.Default.AgendaColori)),
             ("ORA", DateTime.UtcNow),
             ("UTENTE", utente),
-            ("VERSIONE", da.Versione));
+            ("VERSIONE", normalizzati.Versione));
         if (await aggiorna.ExecuteNonQueryAsync(ct) != 1)
         {
             throw new AgendaException("La configurazione colori è stata modificata da un altro utente. Ricarica la pagina.", true);
         }
 
-        return da with { Versione = da.Versione + 1 };
+        return normalizzati with { Versione = normalizzati.Versione + 1 };
     }
 
     public async Task<AgendaPaginaDto> CercaAsync(
@@ -911,8 +911,7 @@ WHERE OID = @OID AND VERSIONE = @VERSIONE
         }
 
         // The row is re-read to return the joined names and the new version.
-        var aggiornata = await ScadenzaAsync(connection, transaction, oid, cancellationToken);
-        _ = aggiornata ?? throw ScadenzaModificata();
+        var aggiornata = await ScadenzaAsync(connection, transaction, oid, cancellationToken) ?? throw ScadenzaModificata();
         await transaction.CommitAsync(cancellationToken);
 
         return aggiornata;

@@ -9,7 +9,7 @@ namespace Pelnoro.Application.Auth;
 /// </summary>
 public sealed class AuthRepository
 {
-    private const string UtenteColonne = """
+    private const string SelectUtente = """
 SELECT OID, NOME_UTENTE, HASH_PASSWORD, NOME, COGNOME, ALIAS, EMAIL, ATTIVO,
        TENTATIVI_FALLITI, BLOCCATO_FINO_AL, PASSWORD_SCADE_IL, MFA_SECRET_CIFRATO,
        MFA_ATTIVA, MFA_ULTIMO_STEP
@@ -24,13 +24,13 @@ FROM UTENTE
     }
 
     public Task<UtenteRecord?> GetUtenteByOidAsync(int oid, CancellationToken cancellationToken) =>
-        GetUtenteAsync(UtenteColonne + "\nWHERE OID = @VALORE", oid, cancellationToken);
+        GetUtenteAsync(SelectUtente + "\nWHERE OID = @VALORE", oid, cancellationToken);
 
     /// <summary>
     /// User names match trimmed and ignoring case, as the unique index on UTENTE does.
     /// </summary>
     public Task<UtenteRecord?> GetUtenteByNomeAsync(string nomeUtente, CancellationToken cancellationToken) =>
-        GetUtenteAsync(UtenteColonne + "\nWHERE UPPER(TRIM(NOME_UTENTE)) = UPPER(TRIM(CAST(@VALORE AS VARCHAR(80))))", nomeUtente, cancellationToken);
+        GetUtenteAsync(SelectUtente + "\nWHERE UPPER(TRIM(NOME_UTENTE)) = UPPER(TRIM(CAST(@VALORE AS VARCHAR(80))))", nomeUtente, cancellationToken);
 
     public async Task<IReadOnlyList<string>> GetRuoliUtenteAsync(int userOid, CancellationToken cancellationToken)
     {

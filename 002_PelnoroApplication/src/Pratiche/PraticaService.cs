@@ -185,7 +185,7 @@ public sealed class PraticaService
 
         int? differenzaGiorni492Bis = null;
         DateOnly? termineVisto492 = null;
-        DateOnly? termineIscrizione492 = null;
+        DateOnly? perenzioneProrogata = null;
 
         if (request.DataInvioIstanza492Bis is not null
             && request.DataRestituzioneVerbale492Bis is not null)
@@ -198,7 +198,7 @@ public sealed class PraticaService
                                      - request.DataInvioIstanza492Bis.Value.DayNumber;
 
             termineVisto492 = request.DataRestituzioneVerbale492Bis.Value.AddDays(10);
-            termineIscrizione492 = perenzionePrecetto?.AddDays(differenzaGiorni492Bis.Value);
+            perenzioneProrogata = perenzionePrecetto?.AddDays(differenzaGiorni492Bis.Value);
         }
 
         // Only the choice-of-goods alternative must fall within 10 days of the returned 492-bis
@@ -245,7 +245,7 @@ public sealed class PraticaService
             DataRestituzioneVerbale492Bis: request.DataRestituzioneVerbale492Bis,
             GiorniSospensionePrecetto492Bis: differenzaGiorni492Bis,
             TermineComunicazioneSceltaBeni: termineVisto492,
-            DataPerenzioneProrogata: termineIscrizione492,
+            DataPerenzioneProrogata: perenzioneProrogata,
 
             DataComunicazioneSceltaBeniUnep: request.DataComunicazioneSceltaBeniUnep,
             DataInvioAttoPignoramentoUnep: request.DataInvioAttoPignoramentoUnep,

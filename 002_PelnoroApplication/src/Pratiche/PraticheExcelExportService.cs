@@ -244,13 +244,13 @@ public sealed class PraticheExcelExportService
         // appended after them. Blanks are dropped, and case-insensitive de-duplication keeps the
         // first spelling.
         string[] phases = fasi.Select(f => f.Descrizione).Concat(practices.Select(item => item.Fase)).Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.CurrentCultureIgnoreCase).ToArray();
-        string[] deadlinePhases = practices.Select(item => item.DescrizioneProssimaScadenza).Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.CurrentCultureIgnoreCase).OrderBy(value => value, StringComparer.CurrentCultureIgnoreCase).ToArray();
+        string[] deadlineDescriptions = practices.Select(item => item.DescrizioneProssimaScadenza).Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.CurrentCultureIgnoreCase).OrderBy(value => value, StringComparer.CurrentCultureIgnoreCase).ToArray();
         // Column D's Sì/No pair needs at least two rows. The two fixed types always provide them.
-        var rows = Math.Max(types.Length, deadlinePhases.Length);
+        var rows = Math.Max(types.Length, deadlineDescriptions.Length);
         for (var index = 0; index < rows; index++)
         {
             if (index < types.Length) menu.Cell(index + 2, 1).Value = types[index];
-            if (index < deadlinePhases.Length) menu.Cell(index + 2, 3).Value = deadlinePhases[index];
+            if (index < deadlineDescriptions.Length) menu.Cell(index + 2, 3).Value = deadlineDescriptions[index];
             if (index < 2) menu.Cell(index + 2, 4).Value = index == 0 ? "Sì" : "No";
         }
         var summary = workbook.Worksheet(SummarySheetName);
