@@ -14,7 +14,7 @@ public sealed record DesktopAuthenticationResult(
     UserInfo? User)
 {
     /// <summary>
-    /// A failure still reports Completed as its next step.
+    /// A failure still reports Authenticated as its next step.
     /// </summary>
     public static DesktopAuthenticationResult Failed(string message) =>
         new(false, message, LoginNextStep.Authenticated, null, null);
