@@ -46,9 +46,9 @@ public partial class AgendaPanel : IDisposable
     var coloriStampa = colori;
     var dataStampa = oggi;
     return StampaGriglia.CaricaAsync(
-      async procedentesOffset =>
+      async offset =>
       {
-        var result = await Agenda.CercaAsync(filtri with { Offset = procedentesOffset });
+        var result = await Agenda.CercaAsync(filtri with { Offset = offset });
         var pagina = result.Success ? result.Value : null;
         if (pagina is null) throw new InvalidOperationException(result.ErrorMessage ?? "Impossibile caricare le scadenze.");
         return (pagina.Scadenze, pagina.Altre);
@@ -489,8 +489,8 @@ public partial class AgendaPanel : IDisposable
     {
       // Selected-only mode is never persisted. A reopened agenda always starts from the normal
       // filtered view.
-      var datiDisponibili = PreparaRichiesta() with { SoloSelezionate = false };
-      await Js.InvokeVoidAsync("localStorage.setItem", chiavePreferenze, JsonSerializer.Serialize(datiDisponibili));
+      var preferenze = PreparaRichiesta() with { SoloSelezionate = false };
+      await Js.InvokeVoidAsync("localStorage.setItem", chiavePreferenze, JsonSerializer.Serialize(preferenze));
     }
     catch (JSException) { }
   }

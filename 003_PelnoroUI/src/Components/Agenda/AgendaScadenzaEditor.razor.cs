@@ -60,8 +60,8 @@ public partial class AgendaScadenzaEditor : ComponentBase
         caricamento = true;
         try
         {
-            var localizzati = await Agenda.AvvocatiAsync();
-            if (localizzati.Success && localizzati.Value is { } avvocatiCaricati)
+            var risultato = await Agenda.AvvocatiAsync();
+            if (risultato.Success && risultato.Value is { } avvocatiCaricati)
             {
                 avvocati = avvocatiCaricati;
                 avvocatiDisponibili = true;
@@ -69,7 +69,7 @@ public partial class AgendaScadenzaEditor : ComponentBase
                 // only when loading fails.
                 return;
             }
-            errore = localizzati.ErrorMessage ?? "Impossibile caricare gli avvocati interni.";
+            errore = risultato.ErrorMessage ?? "Impossibile caricare gli avvocati interni.";
         }
         finally { caricamento = false; }
     }
