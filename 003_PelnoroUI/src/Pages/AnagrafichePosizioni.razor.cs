@@ -110,7 +110,7 @@ public class AnagrafichePosizioni : ComponentBase, IDisposable
 
                 builder.OpenElement(37, "tr");
                 builder.AddAttribute(38, "class", rowClass);
-                builder.AddAttribute(39, "tabindex", (object?)tabIndex);
+                builder.AddAttribute(39, "tabindex", tabIndex);
                 builder.AddAttribute(40, "title", Session.CanWriteData ? "Modifica posizione" : null);
                 // Click and key handlers are attached to every row; OpenEdit enforces the write
                 // permission.

@@ -29,7 +29,7 @@ public class StatoChecklistCombo : ComponentBase
     {
         builder.OpenComponent<FiltroMultiplo<string, string>>(0);
         builder.AddComponentParameter(1, "Label", Label);
-        builder.AddComponentParameter(2, "Opzioni", (IReadOnlyList<string>)(MostraEliminate ? StatiPratiche : StatiAgenda));
+        builder.AddComponentParameter(2, "Opzioni", MostraEliminate ? StatiPratiche : StatiAgenda);
         builder.AddComponentParameter(3, "Chiave", (Func<string, string>)(s => s));
         builder.AddComponentParameter(4, "Testo", (Func<string, string>)(s => s));
         builder.AddComponentParameter(5, "TestoTutti", "Tutto");
