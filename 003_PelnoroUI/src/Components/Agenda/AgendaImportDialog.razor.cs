@@ -22,7 +22,7 @@ public class AgendaImportDialog : ComponentBase, IDisposable
     /// <summary>
     /// 5 MB is 5 * 1024 * 1024 = 5,242,880 bytes.
     /// </summary>
-    private const long DimensioneMassimaExcel = 5 * 1024 * 1024;
+    private const long DimensioneMassimaExcel = AgendaImportLimiti.MaxFileBytes;
 
     /// <summary>
     /// Client names that differ only in case count as one selection.
