@@ -157,7 +157,7 @@ public class CambiaPassword : ComponentBase
             var next = await AuthState.ChangeExpiredPasswordAsync(
                 model.NuovaPassword,
                 model.ConfermaPassword);
-            // Both ChangePassword and Mfa lead to the MFA page, carrying the checked return URL.
+            // PasswordChangeRequired and both MFA steps lead to the MFA page, carrying the checked return URL.
             if (next is LoginNextStep.PasswordChangeRequired or LoginNextStep.MfaSetupRequired or LoginNextStep.MfaVerificationRequired)
             {
                 Navigation.NavigateTo(WithReturnUrl("/mfa"), forceLoad: false, replace: true);
