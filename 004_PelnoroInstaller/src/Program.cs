@@ -31,12 +31,12 @@ internal static class Program
         {
             // Exactly one GUID in "N" format is required. Any other arguments return 2.
             if (args.Length != 2 ||
-                !Guid.TryParseExact(args[1], "N", out Guid migrationId))
+                !Guid.TryParseExact(args[1], "N", out Guid operationId))
             {
                 return 2;
             }
 
-            return DatabaseBackupWorker.RunAsync(migrationId).GetAwaiter().GetResult();
+            return DatabaseBackupWorker.RunAsync(operationId).GetAwaiter().GetResult();
         }
 
         ApplicationConfiguration.Initialize();
