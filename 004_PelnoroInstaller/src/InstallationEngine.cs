@@ -93,14 +93,13 @@ internal sealed class InstallationEngine(InstallerLog log)
 
         // The file update receives the incomplete-registration callback and the database upgrade.
         // Their order relative to the file copy is decided there.
-        InstallerResult updateResult = await ApplicationFileUpdate.ExecuteAsync(
+        return await ApplicationFileUpdate.ExecuteAsync(
             appDirectory,
             InstallerConstants.InstallerCacheDirectory,
             log.Write,
             registerIncomplete,
             databaseUpgrade,
             cancellationToken);
-        return updateResult;
     }
 
     private async Task<InstallerResult> InstallOrRepairAsync(
