@@ -240,23 +240,23 @@ internal sealed class WizardForm : Form
             if (action == InstallerAction.Install &&
                 pageIndex == pages.Count - 3)
             {
-                destination = clientModeRadio.Checked ? 2 : 5;
+                destination = clientModeRadio.Checked ? ClientConfigurationPageIndex : ServerConfigurationPageIndex;
             }
-            else if (action == InstallerAction.Install && pageIndex == 2)
+            else if (action == InstallerAction.Install && pageIndex == ClientConfigurationPageIndex)
             {
-                destination = 1;
+                destination = ModePageIndex;
             }
-            else if (action == InstallerAction.Install && pageIndex == 3)
+            else if (action == InstallerAction.Install && pageIndex == ActivationPageIndex)
             {
-                destination = 1;
+                destination = ModePageIndex;
             }
-            else if (action == InstallerAction.Install && pageIndex == 4)
+            else if (action == InstallerAction.Install && pageIndex == MigrationPageIndex)
             {
-                destination = 3;
+                destination = ActivationPageIndex;
             }
-            else if (action == InstallerAction.Install && pageIndex == 5)
+            else if (action == InstallerAction.Install && pageIndex == ServerConfigurationPageIndex)
             {
-                destination = migrationModeRadio.Checked ? 4 : 3;
+                destination = migrationModeRadio.Checked ? MigrationPageIndex : ActivationPageIndex;
             }
 
             // Math.Max keeps Back from producing a negative index.

@@ -369,8 +369,8 @@ internal sealed class FirebirdSetupService
             }
         }
 
-        // 3050 when firebird.conf is missing or has no valid RemoteServicePort.
-        return 3050;
+        // Firebird's default port when firebird.conf is missing or has no valid RemoteServicePort.
+        return InstallerConstants.DefaultFirebirdPort;
     }
 
     private static (string RealAlias, string DemoAlias) SelectAvailableAliases(string configurationPath)
