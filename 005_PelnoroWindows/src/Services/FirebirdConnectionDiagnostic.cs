@@ -97,9 +97,7 @@ public sealed class FirebirdConnectionDiagnostic
                 $"Il database '{database}' è raggiungibile, ma non contiene VERSIONE_SCHEMA.");
         }
 
-        var requiredTableCount = await CountRequiredTablesAsync(connection, cancellationToken);
-
-        if (requiredTableCount != RequiredTableCount)
+        if (await CountRequiredTablesAsync(connection, cancellationToken) != RequiredTableCount)
         {
             throw new InvalidOperationException(
                 $"Il database '{database}' è raggiungibile, ma lo schema Pelnoro è incompleto.");
